@@ -1131,7 +1131,7 @@ public class HeaderPanel : MonoBehaviour
             {
 				// The firmware update first forces a settings backup. The OK handler opens a save
 				// dialog, and only a successful save leads on to the binary picker.
-				if (CommManager.currentState != CommStates.Off) 
+				if (CommManager.currentState != CommManager.States.Off) 
 				{
 					messageBox.setLeftBtnDelegate (autosaveSettingOKMessageBox);
                     messageBox.setRightBtnDelegate(null);

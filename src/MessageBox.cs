@@ -21,7 +21,7 @@ public class MessageBox : MonoBehaviour
     /// Both labels empty hides every button, so only Hide closes the box. Exactly one label shows
     /// the centre button with that label. Two labels show left and right.
     /// </summary>
-    public void Show(string message, string leftBtnText, string rightBtnText)
+    public void Show(string message, string leftBtnText = "", string rightBtnText = "")
     {
         gameObject.SetActive(true);
         messageToShow.text = message;
