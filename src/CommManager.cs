@@ -290,14 +290,89 @@ public class CommManager : MonoBehaviour
         return _hardwareWentOffline;
     }
 
+    /// <summary>
+    /// The cloud service that receives the installation reports and the uploaded logs: the URL in
+    /// the DSP_CLOUD_URL setting, else the vendor's host.
+    /// </summary>
+    private const string cCloudURLSetting = "DSP_CLOUD_URL";
+    private const string cDefaultCloudURL = "https://cloud.dsp-vendor.example/";
+    private static readonly System.Net.Http.HttpClient cloudClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+
+    private static string cloudURL()
+    {
+        return Environment.GetEnvironmentVariable(cCloudURLSetting) ?? cDefaultCloudURL;
+    }
+
+    /// <summary>
+    /// Reports a firmware installation (type 1; reason 0 failed, 2 auto-update, 3 from a file) to
+    /// the cloud service, which mails it. Sent in the background; the result is only logged.
+    /// </summary>
     public static void sendNewInstallationEMail(int type, int reason, string product)
     {
         Debug.Log("sendNewInstallationEMail(" + type + ", " + reason + ", " + product + "): firmware " + Persister.instance.hardwareFirmwareVersion + ", serial " + Persister.instance.HWSerialNumber);
+
+        string report = "type=" + type + "\nreason=" + reason + "\nproduct=" + product
+            + "\napp version=" + Persister.instance.version
+            + "\nfirmware=" + Persister.instance.hardwareFirmwareVersion
+            + "\nserial=" + Persister.instance.HWSerialNumber
+            + "\nprevious firmware=" + PlayerPrefs.GetString("previous_FW_version", "")
+            + "\nnew firmware=" + PlayerPrefs.GetString("current_FW_version", "") + "\n";
+        System.Threading.Tasks.Task send = sendToCloud(new[] { cloudURL() + "email" }, new[] { Encoding.UTF8.GetBytes(report) });
+        _instance.StartCoroutine(waitForCloud(send, "sendNewInstallationEMail", null));
     }
 
+    /// <summary>
+    /// Uploads every file of the log folder (the session logs and bugReportForm.txt) to the cloud
+    /// service. The state is WaitingForAWSService until the upload ends, then the one it left.
+    /// </summary>
     public static void UploadFilesToAWS()
     {
         Debug.Log("UploadFilesToAWS(): session logs and bug report form of " + Persister.instance.appDestinationFolder);
+
+        States stateBefore = currentState;
+        currentState = States.WaitingForAWSService;
+
+        // The files are read here, in the frame, so that no log line is appended while they are read.
+        string[] files = Directory.GetFiles(Persister.instance.appDestinationFolder + "/DMSmartLogs");
+        string folderURL = cloudURL() + "logs/" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "/";
+        string[] urls = new string[files.Length];
+        byte[][] contents = new byte[files.Length][];
+        for (int i = 0; i < files.Length; i++)
+        {
+            urls[i] = folderURL + Path.GetFileName(files[i]);
+            contents[i] = File.ReadAllBytes(files[i]);
+        }
+
+        System.Threading.Tasks.Task upload = sendToCloud(urls, contents);
+        _instance.StartCoroutine(waitForCloud(upload, "UploadFilesToAWS", () => currentState = stateBefore));
+    }
+
+    private static async System.Threading.Tasks.Task sendToCloud(string[] urls, byte[][] contents)
+    {
+        for (int i = 0; i < urls.Length; i++)
+        {
+            using (System.Net.Http.HttpResponseMessage response = await cloudClient.PutAsync(urls[i], new System.Net.Http.ByteArrayContent(contents[i])))
+            {
+                response.EnsureSuccessStatusCode();
+            }
+        }
+    }
+
+    private static System.Collections.IEnumerator waitForCloud(System.Threading.Tasks.Task task, string what, Action done)
+    {
+        yield return new WaitUntil(() => task.IsCompleted);
+        if (task.IsFaulted)
+        {
+            Debug.Log(what + ": the cloud service failed: " + task.Exception.GetBaseException().Message);
+        }
+        else
+        {
+            Debug.Log(what + ": the cloud service received it");
+        }
+        if (done != null)
+        {
+            done();
+        }
     }
 
     /// <summary>

@@ -15,6 +15,9 @@ public static class Program
         bool stopped = false;
         Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stopped = true; };
 
+        // DSP_CLOUD_STANDIN=port starts the cloud service stand-in in this process (point DSP_CLOUD_URL at it).
+        if (Environment.GetEnvironmentVariable("DSP_CLOUD_STANDIN") != null) CloudService.Start(int.Parse(Environment.GetEnvironmentVariable("DSP_CLOUD_STANDIN")), System.IO.Path.Combine(Application.persistentDataPath, "CloudService"));
+
         SceneManager.RegisterScene("AppLoader", SceneBuilder.BuildAppLoader);
         SceneManager.RegisterScene("MainScene", SceneBuilder.BuildMainScene);
         SceneManager.LoadScene("AppLoader");
