@@ -113,6 +113,8 @@ public static class SceneBuilder
         header.BTDeviceList = deviceList;
         Fill(header);
         Child<RectTransform>(header.ProductDropdown.transform, "Arrow");
+        header.HWConnectionStatusLabel.text = "(No DSP connected)";
+        header.HWConnectionStatusLabel.gameObject.AddComponent<LocalizationText>().textId = TextID.HW_connection_status_label;
         header.SiteFileDropdown.onValueChanged.AddListener(value => header.OnValueChangeSiteFileDropdown(header.SiteFileDropdown));
         header.ToolsDropdown.onValueChanged.AddListener(value => header.OnValueChangedToolsDropdown(header.ToolsDropdown));
         header.HelpDropdown.onValueChanged.AddListener(value => header.OnValueChangeHelpDropdown(header.HelpDropdown));
@@ -144,6 +146,7 @@ public static class SceneBuilder
         box.rightButton.onClick.AddListener(box.RightButtonOnPointerUp);
         box.leftButton.onClick.AddListener(box.LeftButtonOnPointerUp);
         box.centerButton.onClick.AddListener(box.LeftButtonOnPointerUp);
+        box.gameObject.SetActive(false);
         return box;
     }
 
@@ -223,17 +226,19 @@ public static class SceneBuilder
         eq.PEQSlidersContainer = Child<HorizontalLayoutGroup>(eq.transform, "PEQSlidersContainer").transform;
         eq.LinesContainer = Child<UILineRenderer>(eq.transform, "LinesContainer").transform;
         Fill(eq);
+        eq.QFilterSlider.minValue = 0.25f;
+        eq.QFilterSlider.maxValue = 30;
         for (int i = 0; i < 30; i++)
         {
             int band = i;
-            Slider slider = EQSlider(eq.SlidersContainer, "Band" + i);
+            Slider slider = EQSlider(eq.SlidersContainer, "Band" + i, i);
             Trigger(slider, EventTriggerType.Select, () => eq.sliderEQOnSelect(band));
             Trigger(slider, EventTriggerType.Deselect, eq.sliderEQOnDeselect);
             Trigger(slider, EventTriggerType.PointerDown, eq.sliderEQPointerDown);
             Trigger(slider, EventTriggerType.PointerUp, () => eq.sliderEQPointerUp(band));
             Trigger(slider, EventTriggerType.PointerClick, () => eq.sliderEQOnClick(band));
 
-            Slider peqSlider = EQSlider(eq.PEQSlidersContainer, "PEQBand" + i);
+            Slider peqSlider = EQSlider(eq.PEQSlidersContainer, "PEQBand" + i, i);
             Trigger(peqSlider, EventTriggerType.Select, () => eq.sliderEQOnSelect(band));
             Trigger(peqSlider, EventTriggerType.Deselect, eq.sliderEQOnDeselect);
             Trigger(peqSlider, EventTriggerType.PointerDown, eq.sliderEQPointerDown);
@@ -263,10 +268,17 @@ public static class SceneBuilder
         return eq;
     }
 
-    private static Slider EQSlider(Transform container, string name)
+    /// <summary>
+    /// A slider column with its handle, placed as the container's layout group lays the 30 columns
+    /// out from left to right.
+    /// </summary>
+    private static Slider EQSlider(Transform container, string name, int column)
     {
-        Slider slider = Child<Slider>(container, name);
-        Fill(slider);
+        Slider slider = Control<Slider>(container, name);
+        Rect area = container.GetComponent<RectTransform>().rect;
+        RectTransform rect = slider.GetComponent<RectTransform>();
+        rect.sizeDelta = new Vector2(area.width / 30, area.height);
+        rect.localPosition = new Vector3(area.xMin + area.width / 30 * (column + 0.5f), 0, 0);
         slider.minValue = -12;
         slider.maxValue = 12;
         slider.direction = Slider.Direction.BottomToTop;
