@@ -123,6 +123,7 @@ public static class SceneBuilder
         autoUpdate.messageBoxPrefab = messageBoxPrefab;
         Fill(autoUpdate);
         autoUpdate.gameObject.SetActive(false);
+        managers.GetComponent<CommManager>().firmwareAutoUpdatePanel = autoUpdate;
 
         AboutMenuModifier about = new GameObject("About").AddComponent<AboutMenuModifier>();
         Fill(about);

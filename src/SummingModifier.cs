@@ -1198,7 +1198,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFFreqBand0Left > 0) {
             _timeoutLinkAPFFreqBand0Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFFreqBand0Left > -0.5f) {
-            OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, outputChannel.APFChState, (byte)0, outputChannel.APFFreqLeft[0], false);
+            OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, (byte)0, (byte)0, outputChannel.APFFreqLeft[0], false);
             _timeoutLinkAPFFreqBand0Left = -1;
         }
         if (Persister.instance.currentDevice.outputChannels[linkingTo].APFFreqLeft[1] != outputChannel.APFFreqLeft[1]) {
@@ -1207,7 +1207,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFFreqBand1Left > 0) {
             _timeoutLinkAPFFreqBand1Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFFreqBand1Left > -0.5f) {
-            OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, outputChannel.APFChState, (byte)1, outputChannel.APFFreqLeft[1], false);
+            OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, (byte)0, (byte)1, outputChannel.APFFreqLeft[1], false);
             _timeoutLinkAPFFreqBand1Left = -1;
         }
 
@@ -1217,7 +1217,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFQBand0Left > 0) {
             _timeoutLinkAPFQBand0Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFQBand0Left > -0.5f) {
-            OutputAllPassModifier.sendAPF_QToDSP(linkingTo, outputChannel.APFChState, (byte)0, outputChannel.APFQLeft[0]);
+            OutputAllPassModifier.sendAPF_QToDSP(linkingTo, (byte)0, (byte)0, outputChannel.APFQLeft[0]);
             _timeoutLinkAPFQBand0Left = -1;
         }
         if (Persister.instance.currentDevice.outputChannels[linkingTo].APFQLeft[1] != outputChannel.APFQLeft[1]) {
@@ -1226,7 +1226,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFQBand1Left > 0) {
             _timeoutLinkAPFQBand1Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFQBand1Left > -0.5f) {
-            OutputAllPassModifier.sendAPF_QToDSP(linkingTo, outputChannel.APFChState, (byte)1, outputChannel.APFQLeft[1]);
+            OutputAllPassModifier.sendAPF_QToDSP(linkingTo, (byte)0, (byte)1, outputChannel.APFQLeft[1]);
             _timeoutLinkAPFQBand1Left = -1;
         }
 
@@ -1236,7 +1236,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFOrderBand0Left > 0) {
             _timeoutLinkAPFOrderBand0Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFOrderBand0Left > -0.5f) {
-            OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, outputChannel.APFChState, (byte)0, outputChannel.APFOrderOptionLeft[0]);
+            OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, (byte)0, (byte)0, outputChannel.APFOrderOptionLeft[0]);
             _timeoutLinkAPFOrderBand0Left = -1;
         }
         if (Persister.instance.currentDevice.outputChannels[linkingTo].APFOrderOptionLeft[1] != outputChannel.APFOrderOptionLeft[1]) {
@@ -1245,7 +1245,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFOrderBand1Left > 0) {
             _timeoutLinkAPFOrderBand1Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFOrderBand1Left > -0.5f) {
-            OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, outputChannel.APFChState, (byte)1, outputChannel.APFOrderOptionLeft[1]);
+            OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, (byte)0, (byte)1, outputChannel.APFOrderOptionLeft[1]);
             _timeoutLinkAPFOrderBand1Left = -1;
         }
 
@@ -1257,7 +1257,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFFreqBand0Right > 0) {
                 _timeoutLinkAPFFreqBand0Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFFreqBand0Right > -0.5f) {
-                OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, outputChannel.APFChState, (byte)0, outputChannel.APFFreqRight[0], false);
+                OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, (byte)1, (byte)0, outputChannel.APFFreqRight[0], false);
                 _timeoutLinkAPFFreqBand0Right = -1;
             }
             if (Persister.instance.currentDevice.outputChannels[linkingTo].APFFreqRight[1] != outputChannel.APFFreqRight[1]) {
@@ -1266,7 +1266,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFFreqBand1Right > 0) {
                 _timeoutLinkAPFFreqBand1Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFFreqBand1Right > -0.5f) {
-                OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, outputChannel.APFChState, (byte)1, outputChannel.APFFreqRight[1], false);
+                OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, (byte)1, (byte)1, outputChannel.APFFreqRight[1], false);
                 _timeoutLinkAPFFreqBand1Right = -1;
             }
 
@@ -1276,7 +1276,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFQBand0Right > 0) {
                 _timeoutLinkAPFQBand0Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFQBand0Right > -0.5f) {
-                OutputAllPassModifier.sendAPF_QToDSP(linkingTo, outputChannel.APFChState, (byte)0, outputChannel.APFQRight[0]);
+                OutputAllPassModifier.sendAPF_QToDSP(linkingTo, (byte)1, (byte)0, outputChannel.APFQRight[0]);
                 _timeoutLinkAPFQBand0Right = -1;
             }
             if (Persister.instance.currentDevice.outputChannels[linkingTo].APFQRight[1] != outputChannel.APFQRight[1]) {
@@ -1285,7 +1285,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFQBand1Right > 0) {
                 _timeoutLinkAPFQBand1Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFQBand1Right > -0.5f) {
-                OutputAllPassModifier.sendAPF_QToDSP(linkingTo, outputChannel.APFChState, (byte)1, outputChannel.APFQRight[1]);
+                OutputAllPassModifier.sendAPF_QToDSP(linkingTo, (byte)1, (byte)1, outputChannel.APFQRight[1]);
                 _timeoutLinkAPFQBand1Right = -1;
             }
 
@@ -1295,7 +1295,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFOrderBand0Right > 0) {
                 _timeoutLinkAPFOrderBand0Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFOrderBand0Right > -0.5f) {
-                OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, outputChannel.APFChState, (byte)0, outputChannel.APFOrderOptionRight[0]);
+                OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, (byte)1, (byte)0, outputChannel.APFOrderOptionRight[0]);
                 _timeoutLinkAPFOrderBand0Right = -1;
             }
             if (Persister.instance.currentDevice.outputChannels[linkingTo].APFOrderOptionRight[1] != outputChannel.APFOrderOptionRight[1]) {
@@ -1304,7 +1304,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFOrderBand1Right > 0) {
                 _timeoutLinkAPFOrderBand1Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFOrderBand1Right > -0.5f) {
-                OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, outputChannel.APFChState, (byte)1, outputChannel.APFOrderOptionRight[1]);
+                OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, (byte)1, (byte)1, outputChannel.APFOrderOptionRight[1]);
                 _timeoutLinkAPFOrderBand1Right = -1;
             }
         }

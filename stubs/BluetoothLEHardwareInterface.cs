@@ -27,6 +27,8 @@ public class BluetoothLEHardwareInterface
     {
         if (_receiver == null)
         {
+            // A new receiver (first start, or the engine was reset): nothing queued for the old one.
+            _pending.Clear();
             GameObject go = new GameObject("BluetoothLEReceiver");
             _receiver = go.AddComponent<BluetoothLEReceiver>();
             UnityEngine.Object.DontDestroyOnLoad(go);

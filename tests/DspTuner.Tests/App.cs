@@ -15,7 +15,7 @@ public sealed class App : IDisposable
 {
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "dsptuner-" + Guid.NewGuid().ToString("N"));
 
-    public App(UnitLink unitLink = UnitLink.None, string product = null, Action beforeStart = null)
+    public App(UnitLink unitLink = UnitLink.None, string product = null, Action beforeStart = null, bool keepUnit = false)
     {
         Directory.CreateDirectory(Folder);
         Player.Reset();
@@ -23,7 +23,7 @@ public sealed class App : IDisposable
         Player.PlayerPrefsPath = Path.Combine(Folder, "prefs.json");
         Player.Reset();
         ResetStatics();
-        ProcessorUnit.Unplug();
+        if (keepUnit) ProcessorUnit.Unplug(); else ProcessorUnit.Forget();
         if (unitLink != UnitLink.None) ProcessorUnit.Plug(unitLink, product);
         beforeStart?.Invoke();
         SceneManager.RegisterScene("AppLoader", SceneBuilder.BuildAppLoader);
