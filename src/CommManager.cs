@@ -547,11 +547,6 @@ public class CommManager : MonoBehaviour
         Persister.instance.streamAutoconnect = r[i++] != 0;
         Persister.instance.isAPFSettingsEnable = r[i++] != 0;
         Persister.instance.presetFromHW = r[i++];
-        for (int m = 0; m < 4; m++, i += 24)
-        {
-            string name = readText(r, i, 24);
-            Persister.instance.memoriesNames[m] = (name != "") ? name : JsonController.GetText(TextID.memory_lowercase, "Memory") + " " + (m + 1);
-        }
         HeaderPanel.mustUpdateToolsMenu = true;
 
         // The product dropdown shrinks to the unit's product.
@@ -565,6 +560,14 @@ public class CommManager : MonoBehaviour
         else
         {
             Debug.LogWarning("CommManager >> unknown product: " + product);
+        }
+
+        // Read after the product change, whose default values would reset them (mended: they were
+        // read before it, so another product's unit showed "Memory 1".."Memory 4").
+        for (int m = 0; m < 4; m++, i += 24)
+        {
+            string name = readText(r, i, 24);
+            Persister.instance.memoriesNames[m] = (name != "") ? name : JsonController.GetText(TextID.memory_lowercase, "Memory") + " " + (m + 1);
         }
         MemoriesModifier.mustUpdateMemoriesNamesTextBoxes = true;
     }

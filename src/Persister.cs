@@ -263,7 +263,7 @@ public class Persister : MonoBehaviour {
     }
 
     /// <summary>
-    /// Same as MemoriesModifier.Update, for when the presets are needed before its first frame.
+    /// Same as MemoriesModifier.Update, for the product AppLoader selects before MainScene exists.
     /// </summary>
     private static void initMemories()
     {
@@ -300,7 +300,6 @@ public class Persister : MonoBehaviour {
         deviceElement.Add(writeFields("ChLinking", MemoriesModifier.currentChLinking));
         root.Add(deviceElement);
 
-        initMemories();
         for (int p = 0; p < Memory.cMaxMemoryPresets; p++)
         {
             Memory memory = MemoriesModifier.memories[p];
@@ -356,7 +355,6 @@ public class Persister : MonoBehaviour {
         }
         readFields(deviceElement.Element("ChLinking"), MemoriesModifier.currentChLinking);
 
-        initMemories();
         foreach (XElement memoryElement in root.Elements("Memory"))
         {
             int p = int.Parse(memoryElement.Attribute("index").Value);

@@ -27,5 +27,7 @@ public static class Program
             Player.Step();
             Thread.Sleep((int)(Player.DeltaTime * 1000));
         }
+        // Unity writes PlayerPrefs when the app quits (e.g. the device picker's remembered choice).
+        PlayerPrefs.Save();
     }
 }

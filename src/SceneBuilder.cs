@@ -190,8 +190,15 @@ public static class SceneBuilder
         summing.channelPref = channelButtonPrefab;
         Fill(summing);
         SummingModifier s = summing;
+        foreach (Slider level in new[] { s.levelStereoSlider, s.levelLeftSlider, s.levelRightSlider })
+        {
+            level.minValue = StaticVars.OUTCH_LEVEL_MAX;
+            level.maxValue = StaticVars.OUTCH_LEVEL_MIN;
+        }
         Trigger(s.levelStereoSlider, EventTriggerType.Drag, s.sliderOutputLevelStereoOnDrag);
         Trigger(s.levelStereoSlider, EventTriggerType.PointerUp, s.sliderOutputLevelStereoPointerUp);
+        // The left handler's keys move both sides and the stereo slider when the sides are linked.
+        Trigger(s.levelStereoSlider, EventTriggerType.Move, s.sliderOutputLevelLeftOnMove);
         Trigger(s.levelLeftSlider, EventTriggerType.Drag, s.sliderOutputLevelLeftOnDrag);
         Trigger(s.levelLeftSlider, EventTriggerType.PointerUp, s.sliderOutputLevelLeftPointerUp);
         Trigger(s.levelLeftSlider, EventTriggerType.Move, s.sliderOutputLevelLeftOnMove);

@@ -15,8 +15,10 @@ public sealed class App : IDisposable
 {
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "dsptuner-" + Guid.NewGuid().ToString("N"));
 
-    public App(UnitLink unitLink = UnitLink.None, string product = null, Action beforeStart = null, bool keepUnit = false)
+    /// <summary>folder: start again in an earlier app's folder (its files and PlayerPrefs), as a restart.</summary>
+    public App(UnitLink unitLink = UnitLink.None, string product = null, Action beforeStart = null, bool keepUnit = false, string folder = null)
     {
+        if (folder != null) Folder = folder;
         Directory.CreateDirectory(Folder);
         Player.Reset();
         Player.PersistentDataPath = Folder;
