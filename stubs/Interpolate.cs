@@ -6,13 +6,6 @@ using UnityEngine;
 
 public static class Interpolate
 {
-    public static IEnumerable<Vector3> NewCatmullRom(Transform[] nodes, int slices, bool loop)
-    {
-        var points = new Vector3[nodes.Length];
-        for (int i = 0; i < nodes.Length; i++) points[i] = nodes[i].position;
-        return NewCatmullRom(points, slices, loop);
-    }
-
     public static IEnumerable<Vector3> NewCatmullRom(Vector3[] points, int slices, bool loop)
     {
         if (points.Length < 2) yield break;

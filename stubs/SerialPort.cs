@@ -9,11 +9,7 @@ namespace System.IO.Ports
 {
     public enum Parity
     {
-        None = 0,
-        Odd = 1,
-        Even = 2,
-        Mark = 3,
-        Space = 4
+        None = 0
     }
 
     public class SerialPort : IDisposable
@@ -23,18 +19,12 @@ namespace System.IO.Ports
         private bool _isOpen;
 
         public string PortName { get; private set; }
-        public int BaudRate { get; private set; }
-        public Parity Parity { get; private set; }
-        public int DataBits { get; private set; }
         public int ReadTimeout { get; set; } = -1;
         public int WriteTimeout { get; set; } = -1;
 
         public SerialPort(string portName, int baudRate, Parity parity, int dataBits)
         {
             PortName = portName;
-            BaudRate = baudRate;
-            Parity = parity;
-            DataBits = dataBits;
         }
 
         public static string[] GetPortNames()

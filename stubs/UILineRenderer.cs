@@ -8,6 +8,5 @@ namespace UnityEngine.UI.Extensions
     {
         [SerializeField] Vector2[] m_points = new Vector2[0];
         public Vector2[] Points { get => m_points; set => m_points = value ?? new Vector2[0]; }
-        public float LineThickness { get; set; } = 2f;
     }
 }

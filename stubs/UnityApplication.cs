@@ -9,9 +9,7 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public static class Application
     {
@@ -32,12 +30,6 @@ namespace UnityEngine
             }
         }
         public static string version => "1.0";
-        public static bool isEditor => false;
-        public static bool isPlaying => true;
-        public static RuntimePlatform platform =>
-            RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer
-            : RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
-            : RuntimePlatform.LinuxPlayer;
 
         /// <summary>Prints "OpenURL: url" and records the URL in openedURLs.</summary>
         public static void OpenURL(string url)
@@ -55,13 +47,8 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogException(Exception exception, Object context) => LogException(exception);
 
         public static void LogException(Exception exception)
         {
@@ -104,8 +91,5 @@ namespace UnityEngine
                 return Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? RuntimeInformation.ProcessArchitecture.ToString();
             }
         }
-        public static int processorCount => Environment.ProcessorCount;
-        public static string operatingSystem => RuntimeInformation.OSDescription;
-        public static string deviceName => Environment.MachineName;
     }
 }

@@ -33,18 +33,10 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
         internal IEnumerator routine;
-        internal string methodName;
         internal bool done;
         internal Coroutine waitingOn;
         internal bool ownsWaitingOn, atEndOfFrame;
@@ -57,14 +49,14 @@ namespace UnityEngine
     {
         static readonly List<Coroutine> running = new List<Coroutine>();
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
             if (owner.isDestroyed || !owner.gameObject.activeInHierarchy)
             {
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + owner.name + "' is inactive!");
                 return null;
             }
-            var co = new Coroutine { owner = owner, routine = routine, methodName = methodName };
+            var co = new Coroutine { owner = owner, routine = routine };
             running.Add(co);
             Advance(co);
             return co;
@@ -92,7 +84,7 @@ namespace UnityEngine
                 case WaitForEndOfFrame: co.atEndOfFrame = true; co.readyFrame = Time.frameCount; break;
                 case Coroutine c: co.waitingOn = c; break;
                 case IEnumerator nested:
-                    co.waitingOn = Start(co.owner, nested, null);
+                    co.waitingOn = Start(co.owner, nested);
                     co.ownsWaitingOn = true;
                     break;
             }

@@ -11,14 +11,9 @@ using UnityEngine.Events;
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
-    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public interface IUpdateSelectedHandler : IEventSystemHandler { void OnUpdateSelected(BaseEventData eventData); }
@@ -30,39 +25,22 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { currentEventSystem = eventSystem; }
-        public EventSystem currentEventSystem { get; }
+        public BaseEventData(EventSystem eventSystem) { }
         public bool used { get; private set; }
         public void Use() => used = true;
-        public GameObject selectedObject
-        {
-            get => EventSystem.selected;
-            set => EventSystem.Select(value, this);
-        }
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public int pointerId { get; set; } = -1;
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public int clickCount { get; set; }
-        public bool dragging { get; set; }
-        public bool eligibleForClick { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
     }
 
     public class AxisEventData : BaseEventData
     {
         public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
         public MoveDirection moveDir { get; set; }
-        public Vector2 moveVector { get; set; }
     }
 
     public abstract class UIBehaviour : MonoBehaviour
@@ -87,9 +65,7 @@ namespace UnityEngine.EventSystems
 
         public bool sendNavigationEvents { get; set; } = true;
         public GameObject currentSelectedGameObject => selected;
-        public bool alreadySelecting => selecting;
         public void SetSelectedGameObject(GameObject selected) => Select(selected, new BaseEventData(this));
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer) => Select(selected, pointer);
 
         /// <summary>Deselect handlers of the old selection, then select handlers of the new one.</summary>
         internal static void Select(GameObject go, BaseEventData data)
@@ -148,14 +124,9 @@ namespace UnityEngine.EventSystems
         public static T ValidateEventData<T>(BaseEventData data) where T : class =>
             data as T ?? throw new ArgumentException("Invalid type: " + data?.GetType() + " passed to event expecting " + typeof(T));
 
-        public static EventFunction<IPointerEnterHandler> pointerEnterHandler => (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerExitHandler> pointerExitHandler => (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerDownHandler> pointerDownHandler => (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerUpHandler> pointerUpHandler => (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerClickHandler> pointerClickHandler => (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IBeginDragHandler> beginDragHandler => (h, d) => h.OnBeginDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IDragHandler> dragHandler => (h, d) => h.OnDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IEndDragHandler> endDragHandler => (h, d) => h.OnEndDrag(ValidateEventData<PointerEventData>(d));
         public static EventFunction<ISelectHandler> selectHandler => (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler => (h, d) => h.OnDeselect(d);
         public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler => (h, d) => h.OnUpdateSelected(d);
@@ -175,18 +146,10 @@ namespace UnityEngine.EventSystems
             }
             return handlers.Count > 0;
         }
-
-        /// <summary>Execute on target or, failing a handler there, on its nearest parent that has one; returns that object.</summary>
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            for (var t = root == null ? null : root.transform; t != null; t = t.parent)
-                if (Execute(t.gameObject, eventData, callbackFunction)) return t.gameObject;
-            return null;
-        }
     }
 
-    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler,
-        IPointerClickHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, ISelectHandler, IDeselectHandler,
+    public class EventTrigger : MonoBehaviour, IPointerDownHandler, IPointerUpHandler,
+        IPointerClickHandler, ISelectHandler, IDeselectHandler,
         IUpdateSelectedHandler, IMoveHandler, ISubmitHandler, ICancelHandler
     {
         [Serializable] public class TriggerEvent : UnityEvent<BaseEventData> { }
@@ -207,14 +170,9 @@ namespace UnityEngine.EventSystems
                 if (entry.eventID == id) entry.callback?.Invoke(eventData);
         }
 
-        public virtual void OnPointerEnter(PointerEventData eventData) => Execute(EventTriggerType.PointerEnter, eventData);
-        public virtual void OnPointerExit(PointerEventData eventData) => Execute(EventTriggerType.PointerExit, eventData);
         public virtual void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
         public virtual void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
         public virtual void OnPointerClick(PointerEventData eventData) => Execute(EventTriggerType.PointerClick, eventData);
-        public virtual void OnBeginDrag(PointerEventData eventData) => Execute(EventTriggerType.BeginDrag, eventData);
-        public virtual void OnDrag(PointerEventData eventData) => Execute(EventTriggerType.Drag, eventData);
-        public virtual void OnEndDrag(PointerEventData eventData) => Execute(EventTriggerType.EndDrag, eventData);
         public virtual void OnSelect(BaseEventData eventData) => Execute(EventTriggerType.Select, eventData);
         public virtual void OnDeselect(BaseEventData eventData) => Execute(EventTriggerType.Deselect, eventData);
         public virtual void OnUpdateSelected(BaseEventData eventData) => Execute(EventTriggerType.UpdateSelected, eventData);
@@ -225,8 +183,8 @@ namespace UnityEngine.EventSystems
 
     public enum EventTriggerType
     {
-        PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3, PointerClick = 4, Drag = 5, Drop = 6, Scroll = 7,
-        UpdateSelected = 8, Select = 9, Deselect = 10, Move = 11, InitializePotentialDrag = 12, BeginDrag = 13, EndDrag = 14,
+        PointerDown = 2, PointerUp = 3, PointerClick = 4, Drag = 5,
+        UpdateSelected = 8, Select = 9, Deselect = 10, Move = 11,
         Submit = 15, Cancel = 16,
     }
 }

@@ -17,7 +17,6 @@ namespace UnityEngine
         internal bool isPrefabRoot;
         internal bool dontDestroyOnLoad;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -59,8 +58,7 @@ namespace UnityEngine
         {
             if (typeof(Transform).IsAssignableFrom(type)) return transform;
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             components.Add(c);
@@ -76,7 +74,6 @@ namespace UnityEngine
             return default;
         }
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -111,8 +108,6 @@ namespace UnityEngine
         public override string name { get => go.name; set => go.name = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
@@ -146,7 +141,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            return Coroutines.Start(this, routine, null);
+            return Coroutines.Start(this, routine);
         }
 
         public Coroutine StartCoroutine(string methodName)
@@ -160,14 +155,9 @@ namespace UnityEngine
                 Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
                 return null;
             }
-            return Coroutines.Start(this, (IEnumerator)method.Invoke(this, null), methodName);
+            return Coroutines.Start(this, (IEnumerator)method.Invoke(this, null));
         }
 
-        public void StopCoroutine(Coroutine routine) => Coroutines.Stop(c => c == routine);
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(c => c.owner == this && c.routine == routine);
-        public void StopCoroutine(string methodName) => Coroutines.Stop(c => c.owner == this && c.methodName == methodName);
         public void StopAllCoroutines() => Coroutines.Stop(c => c.owner == this);
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -17,7 +17,6 @@ namespace UnityEngine
         internal bool isDestroyed;
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public int GetInstanceID() => id;
 
         /// <summary>A copy with a fresh identity, used by Instantiate.</summary>
         internal Object CloneShallow()
@@ -31,27 +30,14 @@ namespace UnityEngine
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.isDestroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && isDestroyed;
         public override int GetHashCode() => id;
         public override string ToString() => IsNull(this) ? "null" : name + " (" + GetType().FullName + ")";
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
-            (T)Cloner.Instantiate(original, parent, instantiateInWorldSpace);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var clone = Instantiate(original);
-            Cloner.RootOf(clone).transform.position = position;
-            return clone;
-        }
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, true);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false);
 
         /// <summary>Destroyed at the end of the current frame; a component goes alone, a GameObject with its children.</summary>
         public static void Destroy(Object obj) => Engine.DestroyLater(obj);
-        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
 
         /// <summary>Keeps a root GameObject (or the root GameObject of a component) across LoadScene.</summary>
         public static void DontDestroyOnLoad(Object target)
@@ -94,20 +80,11 @@ namespace UnityEngine
         public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HeaderAttribute : Attribute
-    {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
-    }
-
     /// <summary>AddComponent adds the required components first when they are missing.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
     }
 }

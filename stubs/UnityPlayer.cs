@@ -117,8 +117,6 @@ namespace UnityEngine
         public static float time => (float)timeExact;
         public static float deltaTime => delta;
         public static float unscaledTime => (float)timeExact;
-        public static float unscaledDeltaTime => delta;
-        public static float realtimeSinceStartup => (float)timeExact;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)

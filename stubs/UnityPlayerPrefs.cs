@@ -47,15 +47,10 @@ namespace UnityEngine
         public static string GetString(string key, string defaultValue) => Get(key, defaultValue ?? "");
         public static int GetInt(string key) => Get(key, 0);
         public static int GetInt(string key, int defaultValue) => Get(key, defaultValue);
-        public static float GetFloat(string key) => Get(key, 0f);
-        public static float GetFloat(string key, float defaultValue) => Get(key, defaultValue);
         public static void SetString(string key, string value) => Set(key, value ?? "");
         public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
 
         public static bool HasKey(string key) { lock (gate) return Values.ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (gate) Values.Remove(key); }
-        public static void DeleteAll() { lock (gate) Values.Clear(); }
 
         public static void Save()
         {

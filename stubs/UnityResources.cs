@@ -13,11 +13,8 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly byte[] data;
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { data = Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { data = bytes; }
 
-        public byte[] bytes => (byte[])data.Clone();
         public string text
         {
             get
@@ -42,15 +39,10 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            return new Sprite { name = texture.name };
         }
     }
 

@@ -8,18 +8,9 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
-        public bool isLoaded => buildIndex >= 0;
-        public bool IsValid() => buildIndex >= 0;
-    }
-
     public static class SceneManager
     {
         static readonly List<(string name, Action build)> scenes = new List<(string, Action)>();
-        static int activeIndex = -1;
         static int pendingIndex = -1;
 
         /// <summary>Extra: makes a scene known by name; its build index is the order of registration.</summary>
@@ -30,23 +21,11 @@ namespace UnityEngine.SceneManagement
             else scenes.Add((name, build));
         }
 
-        public static int sceneCountInBuildSettings => scenes.Count;
-
-        public static Scene GetActiveScene() =>
-            new Scene { name = activeIndex >= 0 ? scenes[activeIndex].name : "", buildIndex = activeIndex };
-
         public static void LoadScene(string sceneName)
         {
             int i = scenes.FindIndex(s => s.name == sceneName);
             if (i < 0) Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings.");
             else pendingIndex = i;
-        }
-
-        public static void LoadScene(int sceneBuildIndex)
-        {
-            if (sceneBuildIndex < 0 || sceneBuildIndex >= scenes.Count)
-                Debug.LogError("Scene with build index " + sceneBuildIndex + " couldn't be loaded because it has not been added to the build settings.");
-            else pendingIndex = sceneBuildIndex;
         }
 
         internal static void LoadPending()
@@ -55,7 +34,6 @@ namespace UnityEngine.SceneManagement
             int index = pendingIndex;
             pendingIndex = -1;
             Engine.DestroyObjects(Engine.Roots().Where(g => !g.dontDestroyOnLoad && !g.isPrefabRoot).ToList());
-            activeIndex = index;
             Engine.deferDepth++;
             try { scenes[index].build(); }
             finally { Engine.deferDepth--; }
@@ -65,7 +43,6 @@ namespace UnityEngine.SceneManagement
 
         internal static void ClearState()
         {
-            activeIndex = -1;
             pendingIndex = -1;
         }
     }

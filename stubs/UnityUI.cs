@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: the UnityEngine.UI controls, with Unity's rules and no drawing.
 // Slider clamps and rounds through its protected virtual Set and fires onValueChanged only on a
-// change; Toggle, Scrollbar, Dropdown and InputField fire theirs only on a change too. Dropdown.value
+// change; Toggle, Dropdown and InputField fire theirs only on a change too. Dropdown.value
 // updates captionText before it fires. InputField gets focus when selected or activated and loses it
 // (firing onEndEdit) when deactivated, deselected, disabled, or on Return/Escape while focused. A
 // slider's handle is placed along its parent's rect by the value, as Unity's slider does.
@@ -11,8 +11,6 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-
     public sealed class Canvas : Behaviour { }
 }
 
@@ -23,29 +21,20 @@ namespace UnityEngine.UI
         [SerializeField] Color m_Color = Color.white;
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public RectTransform rectTransform => (RectTransform)transform;
-        public bool raycastTarget { get; set; } = true;
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Text : MaskableGraphic
     {
         [SerializeField] string m_Text = "";
         public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
-        public int fontSize { get; set; } = 14;
-        public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
     }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         [SerializeField] float m_FillAmount = 1f;
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public bool preserveAspect { get; set; }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
     }
 
@@ -112,7 +101,6 @@ namespace UnityEngine.UI
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
-        public Graphic graphic;
         public ToggleEvent onValueChanged = new ToggleEvent();
         [SerializeField] bool m_IsOn;
 
@@ -179,8 +167,6 @@ namespace UnityEngine.UI
             set => this.value = Mathf.Lerp(minValue, maxValue, value);
         }
 
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
-
         /// <summary>Clamps to minValue..maxValue, rounds when wholeNumbers, and fires onValueChanged only when the value changes.</summary>
         protected virtual void Set(float input, bool sendCallback = true)
         {
@@ -236,28 +222,9 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        [Serializable] public class ScrollEvent : UnityEvent<float> { }
-        [SerializeField] float m_Value, m_Size = 0.2f;
-        [SerializeField] int m_NumberOfSteps;
-        [SerializeField] ScrollEvent m_OnValueChanged = new ScrollEvent();
+        [SerializeField] float m_Value;
 
-        public RectTransform handleRect { get; set; }
-        public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
-        public int numberOfSteps { get => m_NumberOfSteps; set => m_NumberOfSteps = value; }
-        public float value
-        {
-            get => m_NumberOfSteps > 1 ? Mathf.Round(m_Value * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1) : m_Value;
-            set => Set(value, true);
-        }
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
-
-        void Set(float input, bool sendCallback)
-        {
-            float old = value;
-            m_Value = Mathf.Clamp01(input);
-            if (old != value && sendCallback) m_OnValueChanged.Invoke(value);
-        }
+        public float value { get => m_Value; set => m_Value = Mathf.Clamp01(value); }
     }
 
     public class Dropdown : Selectable
@@ -266,28 +233,18 @@ namespace UnityEngine.UI
         public class OptionData
         {
             [SerializeField] string m_Text;
-            [SerializeField] Sprite m_Image;
-            public OptionData() { }
             public OptionData(string text) { m_Text = text; }
-            public OptionData(Sprite image) { m_Image = image; }
-            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
             public string text { get => m_Text; set => m_Text = value; }
-            public Sprite image { get => m_Image; set => m_Image = value; }
         }
 
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
 
-        [SerializeField] Text m_CaptionText, m_ItemText;
-        [SerializeField] Image m_CaptionImage;
-        [SerializeField] RectTransform m_Template;
+        [SerializeField] Text m_CaptionText;
         [SerializeField] int m_Value;
         [SerializeField] List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
 
         public Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
-        public Text itemText { get => m_ItemText; set => m_ItemText = value; }
-        public RectTransform template { get => m_Template; set => m_Template = value; }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
 
@@ -307,17 +264,6 @@ namespace UnityEngine.UI
         {
             var data = m_Options.Count > 0 ? m_Options[Mathf.Clamp(m_Value, 0, m_Options.Count - 1)] : null;
             if (m_CaptionText != null) m_CaptionText.text = data?.text ?? "";
-            if (m_CaptionImage != null)
-            {
-                m_CaptionImage.sprite = data?.image;
-                m_CaptionImage.enabled = m_CaptionImage.sprite != null;
-            }
-        }
-
-        public void AddOptions(List<OptionData> options)
-        {
-            m_Options.AddRange(options);
-            RefreshShownValue();
         }
 
         public void AddOptions(List<string> options)
@@ -336,34 +282,26 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable, IUpdateSelectedHandler, ISubmitHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum ContentType { Standard, Password = 7 }
+        public enum LineType { SingleLine, MultiLineNewline = 2 }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
 
         [SerializeField] Text m_TextComponent;
-        [SerializeField] Graphic m_Placeholder;
         [SerializeField] string m_Text = "";
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
-        [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         bool focused, wasCanceled;
         string originalText = "";
 
         public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
         public ContentType contentType { get; set; }
         public LineType lineType { get; set; }
-        public bool multiLine => lineType != LineType.SingleLine;
         public int characterLimit { get; set; }
-        public bool readOnly { get; set; }
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public bool isFocused => focused;
 
-        public string text { get => m_Text; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
+        public string text { get => m_Text; set => SetText(value); }
 
-        void SetText(string value, bool sendCallback)
+        void SetText(string value)
         {
             if (m_Text == value) return;
             value = (value ?? "").Replace("\0", "");
@@ -371,13 +309,11 @@ namespace UnityEngine.UI
             if (characterLimit > 0 && value.Length > characterLimit) value = value.Substring(0, characterLimit);
             m_Text = value;
             UpdateLabel();
-            if (sendCallback) m_OnValueChanged.Invoke(m_Text);
         }
 
         void UpdateLabel()
         {
             if (m_TextComponent != null) m_TextComponent.text = contentType == ContentType.Password ? new string('*', m_Text.Length) : m_Text;
-            if (m_Placeholder != null) m_Placeholder.enabled = m_Text.Length == 0;
         }
 
         /// <summary>Selects the field and gives it focus (at once; Unity does it in the field's next update).</summary>
@@ -444,12 +380,5 @@ namespace UnityEngine.UI
 
     public abstract class LayoutGroup : UIBehaviour { }
 
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
-    {
-        public float spacing { get; set; }
-    }
-
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class HorizontalLayoutGroup : LayoutGroup { }
 }
