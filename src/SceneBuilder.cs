@@ -15,10 +15,10 @@ using UnityEngine.EventSystems;
 /// </summary>
 public static class SceneBuilder
 {
-    public const string BLEDeviceName = "DSP";
-    public const string BLEServiceUUID = "ffe0";
-    public const string BLESubscribeCharacteristic = "ffe1";
-    public const string BLEWriteCharacteristic = "ffe2";
+    private const string BLEDeviceName = "DSP";
+    private const string BLEServiceUUID = "ffe0";
+    private const string BLESubscribeCharacteristic = "ffe1";
+    private const string BLEWriteCharacteristic = "ffe2";
 
     public static void BuildAppLoader()
     {
