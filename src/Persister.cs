@@ -439,7 +439,7 @@ public class Persister : MonoBehaviour {
                 }
                 element.SetAttributeValue(field.Name, string.Join(";", items));
             }
-            else
+            else if (value != null)
             {
                 element.SetAttributeValue(field.Name, Convert.ToString(value, CultureInfo.InvariantCulture));
             }
