@@ -422,7 +422,8 @@ public class Persister : MonoBehaviour {
     }
 
     /// <summary>
-    /// One attribute per public field; arrays and lists are written as ';'-separated values.
+    /// One attribute per public field that is set; arrays and lists are written as ';'-separated
+    /// values.
     /// </summary>
     private static XElement writeFields(string name, object obj)
     {
