@@ -110,6 +110,7 @@ public class CommManager : MonoBehaviour
     private static float _ackWaitStart;
     private static int _rtaOutputChannel;
     private static byte[] _currentPresetDump;
+    private static byte[] _reportedLevels = new byte[0];
     private static bool _pleaseWaitShown = false;
 
     void Awake()
@@ -202,7 +203,7 @@ public class CommManager : MonoBehaviour
             updateInProgress.showMessage = false;
             BaseChannelModifier.updateInProgress = false;
 
-            if (_pleaseWaitShown && HeaderPanel.pleaseWaitMessage != null)
+            if (_pleaseWaitShown && HeaderPanel.pleaseWaitMessage != null && !Persister.instance.sendingLoadedFileToHW)
             {
                 HeaderPanel.pleaseWaitMessage.Hide();
             }
@@ -283,11 +284,13 @@ public class CommManager : MonoBehaviour
     }
 
     /// <summary>
-    /// True from a lost connection until the hardware is alive again.
+    /// True once after a lost connection, so HeaderPanel shows its notice once per loss.
     /// </summary>
     public static bool didHardwareGoOffline()
     {
-        return _hardwareWentOffline;
+        bool wentOffline = _hardwareWentOffline;
+        _hardwareWentOffline = false;
+        return wentOffline;
     }
 
     /// <summary>
@@ -499,6 +502,7 @@ public class CommManager : MonoBehaviour
         HeaderPanel.mustShowHardwareOfflineMessage = true;
         HeaderPanel.mustUpdateToolsMenu = true;
         setCheckCommTimeout(true);
+        BluetoothDeviceList.hideMessageBox();
 
         startReading();
     }
@@ -650,7 +654,8 @@ public class CommManager : MonoBehaviour
         ViewSelectorPanel.mustUpdateSelectedDevice = true;
         MemoriesModifier.mustUpdateMemoriesNamesTextBoxes = true;
         HeaderPanel.mustUpdateToolsMenu = true;
-        if (HeaderPanel.pleaseWaitMessage != null && !Persister.instance.sendingLoadedFileToHW)
+        // While sends are still held (updateInProgress), the box stays up until the hold ends.
+        if (HeaderPanel.pleaseWaitMessage != null && !Persister.instance.sendingLoadedFileToHW && updateInProgress.timeout <= 0)
         {
             HeaderPanel.pleaseWaitMessage.Hide();
         }
@@ -741,6 +746,8 @@ public class CommManager : MonoBehaviour
         persister.milcClicpStatus = r[i++] != 0;
         int outputs = r[i++];
         List<OutputChannel> channels = persister.currentDevice.outputChannels;
+        byte[] previousLevels = _reportedLevels;
+        _reportedLevels = new byte[2 * outputs];
 
         for (int ch = 0; ch < outputs; ch++, i += 3)
         {
@@ -749,9 +756,11 @@ public class CommManager : MonoBehaviour
                 persister.accubassLEDStatus[ch] = r[i] != 0;
             }
 
-            // Levels turned on the remote (ACR3) follow the unit.
-            if (ch < channels.Count && channels[ch].ACR3LevelOn && persister.hardwareIsAlive
-                && (r[i + 1] != levelByte(channels[ch].levelLeft) || r[i + 2] != levelByte(channels[ch].levelRight)))
+            // Levels turned on the remote (ACR3) follow the unit when it reports a change of them.
+            _reportedLevels[2 * ch] = r[i + 1];
+            _reportedLevels[2 * ch + 1] = r[i + 2];
+            if (ch < channels.Count && channels[ch].ACR3LevelOn && persister.hardwareIsAlive && previousLevels.Length == _reportedLevels.Length
+                && (r[i + 1] != previousLevels[2 * ch] || r[i + 2] != previousLevels[2 * ch + 1]))
             {
                 channels[ch].levelLeft = decodeByte(r[i + 1], StaticVars.OUTCH_LEVEL_MAX, StaticVars.OUTCH_LEVEL_MIN, levelByte);
                 channels[ch].levelRight = decodeByte(r[i + 2], StaticVars.OUTCH_LEVEL_MAX, StaticVars.OUTCH_LEVEL_MIN, levelByte);

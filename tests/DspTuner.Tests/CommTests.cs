@@ -176,6 +176,7 @@ public class CommTests
         ShowOutput();
         SummingModifier summing = App.Find<SummingModifier>("OutputPanel/Summing");
         summing.monoBtn.onClick.Invoke();
+        summing.ACR3LevelBtn.onClick.Invoke();
         App.Find<AccuBassModifier>("OutputPanel/AccuBass").levelSlider.value = 0.5f;
         App.Run();
         Assert.Null(unit.Param(40, 1, 2));
@@ -194,6 +195,13 @@ public class CommTests
         Assert.Equal(unit.Param(24, 0).Skip(2), unit.Param(24, 1).Skip(2));
         Assert.Equal(new byte[] { 40, 1, 1, 0, 1000 >> 8, 1000 & 0xFF }, unit.Param(40, 1, 2));
         Assert.Equal(StaticVars.UI_BLUE, summing.linkBtn.image.color);
+
+        // Both under the remote: a level set on 1-2 still reaches 3-4.
+        Assert.Equal(new byte[] { 26, 1, 1 }, unit.Param(26, 1));
+        summing.levelStereoSlider.value = -30;
+        App.PointerUp(summing.levelStereoSlider);
+        App.Run(3);
+        Assert.Equal(new byte[] { 24, 1, 127, 127 }, unit.Param(24, 1));
 
         summing.linkBtn.onClick.Invoke();
         App.Run();
@@ -389,9 +397,14 @@ public class CommTests
         App.Run();
         Assert.False(picker.ContainerBox.activeSelf);
 
+        App.Run(8);
         App.Pick(App.Find<HeaderPanel>().ToolsDropdown, "Scan for devices...");
         Assert.True(picker.ContainerBox.activeSelf);
         Assert.Equal("AP-DSP-BT00001", picker.DevicesList.captionText.text);
+        picker.OkButton.onClick.Invoke();
+        Online();
+        Assert.True(BluetoothManager.instance.isConnected());
+        Assert.Empty(App.Boxes());
         Assert.Empty(Player.Exceptions);
     }
 
@@ -463,6 +476,8 @@ public class CommTests
         Assert.True(header.HWConnectionStatusLabel.enabled);
         unit.Presets[0][(2, 0, 0)] = new byte[] { 2, 0, 207 }; // +6 dB stored on the unit meanwhile
         App.Box("Connection with hardware has been lost!").centerButton.onClick.Invoke();
+        App.Run(1);
+        Assert.Empty(App.Boxes()); // the notice shows once per loss
         ProcessorUnit.Plug(UnitLink.Usb);
         Online();
         App.Run(3);

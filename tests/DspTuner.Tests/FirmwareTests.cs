@@ -77,6 +77,9 @@ public class FirmwareTests : IDisposable
         // back alive with the new version, and the site file saved before the update sent again (+6 dB is 207)
         int sent = unit.Received.Count;
         Assert.True(Player.RunUntil(() => unit.Received.Skip(sent).Any(p => p.SequenceEqual(new byte[] { 2, 0, 207 })), 15));
+        App.Run(5);
+        Assert.True(Persister.instance.sendingLoadedFileToHW);
+        Assert.Contains(App.Boxes(), b => b.messageToShow.text.StartsWith("Please wait"));
         Assert.True(unit.Alive);
         Assert.Equal("v2.31", Persister.instance.hardwareFirmwareVersion);
         Assert.Equal(site, Persister.instance.currentFileName);

@@ -408,6 +408,10 @@ public class OutputTests
     public void CrossoverSlopesDelaysAnd180ReachTheUnitAndTheDelayUnitCycles()
     {
         using var app = Usb();
+        // Edits are held a while after the reading: the please-wait box stays up as long.
+        Assert.True(Player.RunUntil(() => CommManager.currentState == CommManager.States.Online, 15));
+        Assert.True(BaseChannelModifier.updateInProgress);
+        Assert.Contains(App.Boxes(), b => b.messageToShow.text.StartsWith("Please wait"));
         ProcessorUnit unit = Online();
         ShowOutputEQ();
         CrossoverOutDelayModifier x = App.Find<CrossoverOutDelayModifier>("OutputPanel/Crossover");
