@@ -654,8 +654,8 @@ public class CommManager : MonoBehaviour
         ViewSelectorPanel.mustUpdateSelectedDevice = true;
         MemoriesModifier.mustUpdateMemoriesNamesTextBoxes = true;
         HeaderPanel.mustUpdateToolsMenu = true;
-        // While sends are still held (updateInProgress), the box stays up until the hold ends.
-        if (HeaderPanel.pleaseWaitMessage != null && !Persister.instance.sendingLoadedFileToHW && updateInProgress.timeout <= 0)
+        // A box that the hold's timer shows stays up until the hold ends and the timer hides it.
+        if (HeaderPanel.pleaseWaitMessage != null && !Persister.instance.sendingLoadedFileToHW && !_pleaseWaitShown)
         {
             HeaderPanel.pleaseWaitMessage.Hide();
         }
