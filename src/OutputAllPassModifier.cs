@@ -103,8 +103,6 @@ public class OutputAllPassModifier : OutputChannelModifier
         {
             freqSlidersLeft[i].minValue = freqSlidersRight[i].minValue = 0;
             freqSlidersLeft[i].maxValue = freqSlidersRight[i].maxValue = 1;
-            QSlidersLeft[i].minValue = QSlidersRight[i].minValue = cMinQ;
-            QSlidersLeft[i].maxValue = QSlidersRight[i].maxValue = cMaxQ;
             orderDropdownsLeft[i].ClearOptions();
             orderDropdownsRight[i].ClearOptions();
             orderDropdownsLeft[i].AddOptions(orders);

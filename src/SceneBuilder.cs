@@ -25,6 +25,7 @@ public static class SceneBuilder
         GameObject loader = new GameObject("AppLoader");
         loader.AddComponent<JSONReader>();
         loader.AddComponent<Persister>();
+        loader.AddComponent<LogReportManager>();
         loader.AddComponent<AppLoader>();
     }
 
@@ -223,6 +224,12 @@ public static class SceneBuilder
 
         allPass = Child<OutputAllPassModifier>(parent, "AllPass");
         Fill(allPass);
+        // The Q range is the sliders' own, set before any listener could take the clamp for an edit.
+        for (int i = 0; i < 2; i++)
+        {
+            allPass.QSlidersLeft[i].minValue = allPass.QSlidersRight[i].minValue = OutputAllPassModifier.cMinQ;
+            allPass.QSlidersLeft[i].maxValue = allPass.QSlidersRight[i].maxValue = OutputAllPassModifier.cMaxQ;
+        }
     }
 
     private static EQBaseController EQ(Transform parent, string name, MessageBox messageBoxPrefab, PopupEQ_RTA popup)
@@ -242,7 +249,6 @@ public static class SceneBuilder
             Slider slider = EQSlider(eq.SlidersContainer, "Band" + i, i);
             Trigger(slider, EventTriggerType.Select, () => eq.sliderEQOnSelect(band));
             Trigger(slider, EventTriggerType.Deselect, eq.sliderEQOnDeselect);
-            Trigger(slider, EventTriggerType.PointerDown, eq.sliderEQPointerDown);
             Trigger(slider, EventTriggerType.PointerUp, () => eq.sliderEQPointerUp(band));
             Trigger(slider, EventTriggerType.PointerClick, () => eq.sliderEQOnClick(band));
 
@@ -278,7 +284,7 @@ public static class SceneBuilder
 
     /// <summary>
     /// A slider column with its handle, placed as the container's layout group lays the 30 columns
-    /// out from left to right.
+    /// out from left to right; its x is where its column starts, as the draw EQ hit test reads it.
     /// </summary>
     private static Slider EQSlider(Transform container, string name, int column)
     {
@@ -286,7 +292,8 @@ public static class SceneBuilder
         Rect area = container.GetComponent<RectTransform>().rect;
         RectTransform rect = slider.GetComponent<RectTransform>();
         rect.sizeDelta = new Vector2(area.width / 30, area.height);
-        rect.localPosition = new Vector3(area.xMin + area.width / 30 * (column + 0.5f), 0, 0);
+        rect.pivot = new Vector2(0, 0.5f);
+        rect.localPosition = new Vector3(area.xMin + area.width / 30 * column, 0, 0);
         slider.minValue = -12;
         slider.maxValue = 12;
         slider.direction = Slider.Direction.BottomToTop;

@@ -155,7 +155,10 @@ public class OutputTests
         Assert.True(eq.DrawEQArea.gameObject.activeSelf);
         Assert.Equal(StaticVars.UI_BLUE, eq.drawEQBtn.image.color);
 
-        Input.SetMousePosition(new Vector3(band5.transform.position.x + 1, eq.DrawEQArea.transform.position.y + 25, 0));
+        // A quarter into band 5's column of the draw area
+        Vector3[] area = new Vector3[4];
+        eq.DrawEQArea.GetComponent<RectTransform>().GetWorldCorners(area);
+        Input.SetMousePosition(new Vector3(area[0].x + (area[2].x - area[0].x) / 30 * 5.25f, eq.DrawEQArea.transform.position.y + 25, 0));
         App.PointerDown(eq.DrawEQArea);
         App.Run();
         App.PointerUp(eq.DrawEQArea);
@@ -204,10 +207,20 @@ public class OutputTests
         using var app = Usb();
         ProcessorUnit unit = Online();
         EQBaseController eq = ShowOutputEQ();
+        App.PointerDown(Band(eq.SlidersContainer, 3));
+        App.PointerUp(Band(eq.SlidersContainer, 3));
 
         eq.bands10Btn.onClick.Invoke();
         App.Run();
         Assert.Equal(new byte[] { 8, 0, 1 }, unit.Param(8, 0));
+        // the mouse over a PEQ slider with no button pressed moves nothing
+        Slider peq1 = Band(eq.PEQSlidersContainer, 1);
+        float peq1X = peq1.transform.position.x;
+        Input.SetMousePosition(new Vector3(peq1X, 0, 0));
+        App.Run(0.2f);
+        Input.SetMousePosition(new Vector3(peq1X + 30, 0, 0));
+        App.Run(0.2f);
+        Assert.Equal(peq1X, peq1.transform.position.x);
         Assert.True(eq.PEQSlidersContainer.gameObject.activeSelf);
         Assert.False(eq.SlidersContainer.gameObject.activeSelf);
         Assert.True(Band(eq.PEQSlidersContainer, 16).gameObject.activeSelf);
@@ -480,10 +493,13 @@ public class OutputTests
     {
         using var app = Usb();
         ProcessorUnit unit = Online();
+        App.Run(1);
         ShowOutputEQ();
         OutputAllPassModifier apf = App.Find<OutputAllPassModifier>("OutputPanel/AllPass");
         HeaderPanel header = App.Find<HeaderPanel>();
         Assert.False(apf.gameObject.activeSelf);
+        Assert.Equal(new[] { 0.7f, 0.7f }, apf.QSlidersLeft.Select(q => q.value)); // showing the channel changes and sends nothing
+        Assert.DoesNotContain(unit.Received, p => p[0] == 41);
 
         App.Pick(header.ToolsDropdown, "Enable All Pass Filter Settings");
         App.Run();

@@ -130,5 +130,6 @@ public class ReportTests : IDisposable
         Assert.StartsWith("DM Smart DSP - Environment variables\n", log);
         Assert.DoesNotContain("an old session", log);
         Assert.True(log.IndexOf("Version=1.0\n") < log.IndexOf("a line of this session\n"));
+        Assert.Contains("Entering StartProcess()\n", log);
     }
 }
