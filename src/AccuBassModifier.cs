@@ -7,6 +7,7 @@ public class AccuBassModifier : OutputChannelModifier{
     public Slider levelSlider;
     public Button bypassBtn;
     public Image accubassLED;  
+    private bool? ledActiveShown;
 
     /// <summary>
     /// Each handler always updates the model. It marks the change and sends to hardware only
@@ -59,10 +60,15 @@ public class AccuBassModifier : OutputChannelModifier{
         }
 
         // Runs every frame from BaseChannelModifier.Update. It loads the texture and builds a new
-        // sprite on each call.
+        // sprite only when the LED state to show changes.
         bypassBtn.image.color = outputChannel.accubassBypassOn ? StaticVars.UI_BLUE : Color.black;
 
         // LED state is indexed by this channel's number.
+        if (Persister.instance.accubassLEDStatus[outputChannel.chNumber] == ledActiveShown)
+        {
+            return;
+        }
+        ledActiveShown = Persister.instance.accubassLEDStatus[outputChannel.chNumber];
         if (Persister.instance.accubassLEDStatus[outputChannel.chNumber] == true)
         {
             var tempTexture = Resources.Load("ledAccuBassActive") as Texture2D;

@@ -82,12 +82,12 @@ void Start()
 
                 Debug.Log("Entered pingDevice...");
                 // Comm timeout checks stay off for the whole upload and are turned back on in
-                // reconnectToProcessor.
+                // reconnectToProcessor, which an error's OK also leads to.
                 CommManager.setCheckCommTimeout(false);
 
                 // openDFUFile returns false when a reader is already open, so the null check lets
-                // a retry go on with the existing reader. openDFUFile sets state to idle, but this
-                // case overwrites that.
+                // the upload go on with the existing reader. openDFUFile sets state to idle, but
+                // this case overwrites that.
                 if (openDFUFile() || dfuBinary != null)
                 {
                     Debug.Log("UpdateState.pingDevice: DFU file opened successfully!");
@@ -243,7 +243,14 @@ void Start()
     {
         // Drop the delegate so a later dialog does not reuse this callback.
         genericMessageBox.setLeftBtnDelegate(null);
-        state = UpdateState.idle;
+        // The failed upload's reader is closed so a retry opens the file anew, and the comm
+        // settings are restored and the processor reconnected as after a success.
+        if (dfuBinary != null)
+        {
+            dfuBinary.Close();
+            dfuBinary = null;
+        }
+        state = UpdateState.reconnectToProcessor;
     }
 
     void MessageSuccessOKButtonCallbak()
@@ -388,14 +395,14 @@ void Start()
     {
         if (dfuBinary != null)
         {
-            // Only on a fresh transfer (nothing read, size unset). The transfer length is this
-            // fixed count, not the file's length.
+            // Only on a fresh transfer (nothing read, size unset). The transfer length is the
+            // file's length.
             if (DFUFileReadPtr == 0 && DFUFileSize == 0)
             {
                 USB_FTDI.instance.flushFIFOs();
                 CommManager.sendDataToHardware(new byte[] { 59 }, false);
                 
-                DFUFileRemainingBytes = 1877950;
+                DFUFileRemainingBytes = getDFUImageSize();
                 DFUFileSize = DFUFileRemainingBytes;
             }
         }

@@ -160,7 +160,7 @@ public class BluetoothDeviceList : MonoBehaviour
 
         // No remembered device turns autoconnect off, so the first refresh shows the list for
         // manual choice.
-        if (_rememberedDevice == "") _autoconnect = false;
+        if (string.IsNullOrEmpty(_rememberedDevice)) _autoconnect = false;
     }
 
 
@@ -462,9 +462,9 @@ public class BluetoothDeviceList : MonoBehaviour
                 AutoconnectToggle.SetIsOnWithoutNotify(false);
             }
         }
-        else
+        // Any non-USB index maps straight into the module list; an empty list leaves the toggle.
+        else if (DevicesList.value < Persister.instance.availableBluetoothModules.Count)
         {
-            // Any non-USB index maps straight into the module list.
             if (_rememberedDevice == Persister.instance.availableBluetoothModules.ToArray()[DevicesList.value])
             {
                 AutoconnectToggle.SetIsOnWithoutNotify(true);

@@ -399,6 +399,7 @@ public class BluetoothManager : MonoBehaviour
                         }
                         else
                         {
+                            _deviceAddress = null;
                             BluetoothLEHardwareInterface.DeInitialize(() =>
                             {
                                 Debug.Log("Enterred DeInitialize (2)!");
@@ -645,8 +646,8 @@ public class BluetoothManager : MonoBehaviour
         // Unsubscribe/Disconnect
         //----------------------------------------------
         SetState(States.Unsubscribe, 0.1f);
-        // Cleared at once, so isConnected() is false before the scheduled Unsubscribe runs.
-        _deviceAddress = null;
+        // Cleared at once, so isConnected() is false before the scheduled Unsubscribe runs. The
+        // address stays for Unsubscribe and is cleared when Disconnect deinitializes.
         _isConnected = false;
     }
 

@@ -196,23 +196,24 @@ public class CrossoverOutDelayModifier : OutputChannelModifier
         if (outputChannel == null)
             return;
 
-        // Typed delays are committed on the frame focus is lost, read in the unit shown. A
-        // non-number throws, and the text reverts to the slider value.
+        // Typed delays are committed on the frame focus is lost, read in the unit shown, less a
+        // unit label left in the text. A non-number throws, and the text reverts to the slider
+        // value.
         try
         {
             if (!monoText.isFocused && monoTextWasFocused)
             {
-                monoDelaySlider.value = float.Parse(monoText.text) / unitsPerMillisecond();
+                monoDelaySlider.value = float.Parse(monoText.text.Replace(unitLabel(), "")) / unitsPerMillisecond();
                 updateDelayTexts();
             }
             if (!leftText.isFocused && leftTextWasFocused)
             {
-                leftDelaySlider.value = float.Parse(leftText.text) / unitsPerMillisecond();
+                leftDelaySlider.value = float.Parse(leftText.text.Replace(unitLabel(), "")) / unitsPerMillisecond();
                 updateDelayTexts();
             }
             if (!rightText.isFocused && rightTextWasFocused)
             {
-                rightDelaySlider.value = float.Parse(rightText.text) / unitsPerMillisecond();
+                rightDelaySlider.value = float.Parse(rightText.text.Replace(unitLabel(), "")) / unitsPerMillisecond();
                 updateDelayTexts();
             }
         }

@@ -40,10 +40,13 @@ public class DualSliderController : MonoBehaviour {
         maxSlider.other = minSlider;
         maxSlider.wholeNumbers = minSlider.wholeNumbers = wholeNumbers;
         maxSlider.difference = minSlider.difference = minGap;
-        // The min slider's value is assigned while the max slider still holds its previous value,
-        // so MinimumSlider.Set checks against that old value.
-        maxSlider.minValue = minSlider.minValue = minSlider.value = minValue;
-        maxSlider.maxValue = minSlider.maxValue = maxSlider.value = maxValue;
+        // Each range is set before its value, so the value is not clamped to an old limit. The min
+        // slider's value is assigned while the max slider still holds its previous value, so
+        // MinimumSlider.Set checks against that old value.
+        maxSlider.minValue = minSlider.minValue = minValue;
+        minSlider.value = minValue;
+        maxSlider.maxValue = minSlider.maxValue = maxValue;
+        maxSlider.value = maxValue;
         minSlider.enabled = true;
         maxSlider.enabled = true;
 	}

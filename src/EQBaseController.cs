@@ -359,7 +359,7 @@ public class EQBaseController : MonoBehaviour {
 		if (Persister.instance != null) {
 			_isSelectedOutVerticalScrollBar = Persister.instance._isSelectedOutVerticalScrollBar;
 		}
-		if (_isEQSelected && !_isSelectedOutVerticalScrollBar) {
+		if (_isEQSelected && !_isSelectedOutVerticalScrollBar && eq.lastSliderUsedIdx != -1) {
 			float newValue = 0;
 			if (Input.GetKeyDown (KeyCode.UpArrow)) {
 				int EQBand = eq.lastSliderUsedIdx;
@@ -719,10 +719,10 @@ public class EQBaseController : MonoBehaviour {
 				// WasFocused flags are refreshed after this check at the end of Update, so that
 				// order must stay.
 				if (!QFilterText.isFocused && QFilterTextWasFocused) { // Q factor input text
-					// Parse uses the current culture and fails on the displayed "2.87Q" or
-					// "1.0kHz" forms. The exception is caught below and logged, and the stored
+					// Parse uses the current culture; a "Q" left from the displayed "2.87Q" form is
+					// dropped first. Other text throws, is caught below and logged, and the stored
 					// value is left as it was.
-					float filter = float.Parse(QFilterText.text);
+					float filter = float.Parse(QFilterText.text.Replace("Q", ""));
 					if (filter < 0.25f) {
 						filter = 0.25f;
 					} else if (filter > 30f) {
@@ -739,7 +739,9 @@ public class EQBaseController : MonoBehaviour {
 					this.sendQFilterToDSP (eq.lastPEQSliderUsedIdx, false);
 				} 
 				if (!FrequencyInputText.isFocused && FrequencyInputTextWasFocused) { //Frequency input text
-					float freq = float.Parse(FrequencyInputText.text);
+					// A unit left from the displayed "1.0kHz" or "800.0Hz" forms is read as such.
+					string freqText = FrequencyInputText.text;
+					float freq = freqText.EndsWith("kHz") ? float.Parse(freqText.Replace("kHz", "")) * 1000 : float.Parse(freqText.Replace("Hz", ""));
 					if (freq < 25f) {
 						freq = 25f;
 					} else if (freq > 20000f) {
@@ -1072,8 +1074,14 @@ public class EQBaseController : MonoBehaviour {
 					_autoEQStateMachineTimeout = 1f;
 					_autoEQStateMachine++;
 				} else {
+					// An aborted run ends sampling and undoes steps 3 and 0 as steps 6 and 7 do.
 					eq.autoEQOn = false;
 					_runAutoEQ = false;
+					_autoEQSamplingRunning = false;
+					RTABaseController.sendRTAResponseTimeToHardware (true);
+					if (!channel.accubassBypassOn) {
+						AccuBassModifier.sendAccubassBypassToDSPs (channel.chNumber, false);
+					}
 				}
 			}
 			break;
@@ -2109,6 +2117,9 @@ public class EQBaseController : MonoBehaviour {
 		if (!channel.EQBypass) {
 			sendPEQBandToDSP (peqBand, false);
 		}
+		// The release ends the press and the drag even when the send above was skipped.
+		_pointerDownEQSlider = false;
+		_movingPEQSlider = false;
 	}
 
 	public void sendPEQBandToDSP(int peqBand, bool mustWaitForResponse){

@@ -60,6 +60,10 @@ public class FWAutoUpdateModifier : MonoBehaviour
 
     public void OkButtonCallback()
     {
+        // With no bundled image there is nothing to confirm.
+        if (FirmareList.options.Count == 0)
+            return;
+
         // Handle UI
         genericMessageBox.setLeftBtnDelegate(updateFirmwareNoMessageBox);
         genericMessageBox.setRightBtnDelegate(updateFirmwareYesMessageBox);

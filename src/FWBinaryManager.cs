@@ -27,6 +27,7 @@ public class FWBinaryManager : MonoBehaviour
     private float genericTimeout = 0;
     private float showMessageBoxTimeout = 0;
     private byte pingRetries = 0;
+    private bool errorReported = false;
 
     public enum RxOpCodes
     {
@@ -95,6 +96,7 @@ public class FWBinaryManager : MonoBehaviour
 
                 //send command to update
                 sendUpdateFirmwareToMCU();
+                pingRetries = 0;
                 
                 // Gives the processor one second to enter its bootloader before the first ping.
                 genericTimeout = 1; //sec
@@ -156,8 +158,8 @@ public class FWBinaryManager : MonoBehaviour
                     }
                     else if(getNakState() == true)
                     {
-                        // A NAK before three retries is ignored. Timeouts alone re-ping without
-                        // limit; only a NAK after three or more retries ends in gotErrors.
+                        // A NAK before three retries is ignored; a NAK after three or more
+                        // retries, like a fourth unanswered ping, ends in gotErrors.
                         if(pingRetries >= 3)
                         {
                             state = UpdateState.gotErrors;
@@ -167,7 +169,7 @@ public class FWBinaryManager : MonoBehaviour
                 else
                 {
                     pingRetries++;
-                    state = UpdateState.pingDevice;
+                    state = (pingRetries > 3) ? UpdateState.gotErrors : UpdateState.pingDevice;
                 }
 
                 break;
@@ -265,6 +267,7 @@ public class FWBinaryManager : MonoBehaviour
                 {
                     // Unable to update firmware, sending email
                     CommManager.sendNewInstallationEMail(1, 0, "");
+                    errorReported = true;
 
                     genericMessageBox.Show(JsonController.GetText(TextID.error_upgrading_firmware, "There was an error while upgrading the firmware binary!"), JsonController.GetText(TextID.ok, "OK"));
 
@@ -290,11 +293,15 @@ public class FWBinaryManager : MonoBehaviour
 
             case UpdateState.gotErrors:
                 // Stays in this state and reshows the box every frame until the OK callback
-                // returns to idle.
+                // returns to idle; the failure is reported once.
                 Debug.Log("WARNING!!! Entered gotErrors...");
 
                 // Unable to update firmware, sending email
-                CommManager.sendNewInstallationEMail(1, 0, "");
+                if (!errorReported)
+                {
+                    CommManager.sendNewInstallationEMail(1, 0, "");
+                    errorReported = true;
+                }
 
                 genericMessageBox.Show(JsonController.GetText(TextID.error_upgrading_firmware, "There was an error while upgrading the firmware binary!"), JsonController.GetText(TextID.ok, "OK"));
                 genericMessageBox.setLeftBtnDelegate(MessageErrorOKButtonCallbak);
@@ -306,6 +313,13 @@ public class FWBinaryManager : MonoBehaviour
     void MessageErrorOKButtonCallbak()
     {
         genericMessageBox.setLeftBtnDelegate(null);
+        errorReported = false;
+        // The failed upgrade's file is closed, so a retry opens the chosen file from its start.
+        if(firmwareBinary != null)
+        {
+            firmwareBinary.Close();
+            firmwareBinary = null;
+        }
         state = UpdateState.idle;
     }
 

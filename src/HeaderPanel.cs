@@ -50,6 +50,7 @@ public class HeaderPanel : MonoBehaviour
 	private bool _newFileOptionWasSelected = false;
 	private bool _openOptionWasSelected = false;
 	private bool _shouldOpenSiteFileOpenDialog = false;
+	private bool _shouldCreateNewFileAfterSave = false;
 	private bool _saveOptionWasSelected = false;
 	private bool _saveAsOptionWasSelected = false;
 	private bool _openRTAOptionWasSelected = false;
@@ -320,6 +321,7 @@ public class HeaderPanel : MonoBehaviour
 		{
 			if(Persister.instance.hardwarePIN.Equals(userInput))
 			{
+				messageBox.setLeftBtnDelegate (null);
 				messageBox.setRightBtnDelegate (resetHardwareSettingsAndCreateNewFile);
 				messageBox.Show (JsonController.GetText (TextID.validate_pin_ok, "This will reset the current hardware settings.\n\nAre you sure you'd like to continue?"), JsonController.GetText (TextID.no, "No"), JsonController.GetText (TextID.yes, "Yes"));
 			}
@@ -448,19 +450,26 @@ public class HeaderPanel : MonoBehaviour
 
 
 	/// <summary>
-	/// Yes stores the current preset in memory and in hardware first, then runs the file action the
-	/// user picked. The menu handler sets exactly one choice flag.
+	/// Yes stores the current preset in memory and in hardware first, unless the prompt was about
+	/// RTA memories, then runs the file action the user picked. The menu handler sets exactly one
+	/// choice flag.
 	/// </summary>
 	private void yesBtnParamsChangedMsg()
 	{
-		Persister.instance.memParamChanged = false;
-		MemoriesModifier.storePreset (MemoriesModifier.currentPreset);
-		MemoriesModifier.storePresetInHardware ((byte)MemoriesModifier.currentPreset);
+		if (!_openRTAOptionWasSelected && !_saveRTAOptionWasSelected)
+		{
+			Persister.instance.memParamChanged = false;
+			MemoriesModifier.storePreset (MemoriesModifier.currentPreset);
+			MemoriesModifier.storePresetInHardware ((byte)MemoriesModifier.currentPreset);
+		}
 
 		if (_newFileOptionWasSelected) 
 		{
+			// Without a file name the save dialog runs later, so New waits for it like Open.
+			_shouldCreateNewFileAfterSave = String.IsNullOrEmpty (Persister.instance.currentFileName);
 			saveToFile ();
-			createNewFile ();
+			if (!_shouldCreateNewFileAfterSave)
+				createNewFile ();
 		} 
 		else if (_openOptionWasSelected) 
 		{
@@ -666,6 +675,9 @@ public class HeaderPanel : MonoBehaviour
 		}
 
 		this.ProductDropdown.value = index;
+		// Cleared when the assignment raised no change (same or clamped index), so the next real
+		// pick is not swallowed.
+		mustIgnoreNextProductChange = false;
 	}
 
 	public static void ChangeProduct (int productIdx, bool mustSetDefaultValues)
@@ -842,11 +854,16 @@ public class HeaderPanel : MonoBehaviour
 					Persister.instance.writeXMLFile (fs);
 					Persister.instance.currentFileName = FileBrowser.Result[0];
 
-					// This completes an Open that was waiting for this save.
+					// This completes an Open or a New that was waiting for this save.
 					if (_shouldOpenSiteFileOpenDialog) 
 					{
 						_shouldOpenSiteFileOpenDialog = false;
 						showSiteFileOpenDialog ();
+					}
+					if (_shouldCreateNewFileAfterSave) 
+					{
+						_shouldCreateNewFileAfterSave = false;
+						createNewFile ();
 					}
 
 					updateSiteFileMenu();
@@ -860,6 +877,9 @@ public class HeaderPanel : MonoBehaviour
 				Debug.LogError ("Exception saving file: " + e);
 			}
 		}
+		// A cancelled or failed save ends the waiting Open or New too.
+		_shouldOpenSiteFileOpenDialog = false;
+		_shouldCreateNewFileAfterSave = false;
 	}
 
 	private void showRTAFileSaveDialog()
@@ -1055,7 +1075,8 @@ public class HeaderPanel : MonoBehaviour
 				pinForm.setPromptText(JsonController.GetText(TextID.enter_pin, "Please enter PIN:"));
 				pinForm.Show();
 			}
-			else
+			// Offline the reset is confirmed without a PIN; while the PIN form shows, nothing more.
+			else if (!Persister.instance.hardwareIsAlive)
 			{
 				resetHWSettingsMessage.Show(JsonController.GetText(TextID.reset_hw_settings, "Are you sure you'd like to reset H/W to factory settings?"), JsonController.GetText(TextID.no, "No"), JsonController.GetText(TextID.yes, "Yes"));
 			}
@@ -1073,6 +1094,7 @@ public class HeaderPanel : MonoBehaviour
 				// first new PIN.
 				_timesPINEntered = 0;
 				pinForm.setOKBtnDelegate (enterPINFormOKButton);
+				pinForm.setCancelBtnDelegate (changePINFormCancelButton);
 				pinForm.setPromptText (JsonController.GetText (TextID.enter_current_pin, "Please enter current PIN:"));
 				pinForm.Show ();
 			}
@@ -1180,6 +1202,10 @@ public class HeaderPanel : MonoBehaviour
 
 			}
 		}
+
+		// The menu rests on its "Language..." header, which has no action, so any entry can be
+		// picked again: the dropdown reports a pick only when the value changes.
+		dropdown.SetValueWithoutNotify (dropdown.options.FindIndex (o => o.text == JsonController.GetText (TextID.language, "Language...")));
 	}
 		
 	private void autosaveSettingOKMessageBox()
@@ -1307,7 +1333,8 @@ public class HeaderPanel : MonoBehaviour
             // Version from the file name: take the text after the last '_', drop its first
             // character and its last three, then remove the dots. Example: "x_v1.2.3.dfu" gives
             // "1.2.3." and then 123.
-            int version = int.Parse(s[s.Length - 1].Substring(1, s[s.Length - 1].Length - 4).Replace(".", ""));
+            // A name without such a version gives 0, which no expected version matches.
+            int.TryParse(s[s.Length - 1].Substring(1, s[s.Length - 1].Length - 4).Replace(".", ""), out int version);
             // The installed version drops only its first character before the dots are removed, so
             // "v1.2.3" also gives 123 and the two compare as plain integers.
             int installedVersion = int.Parse(Persister.instance.BC127FWVersion.Substring(1, Persister.instance.BC127FWVersion.Length - 1).Replace(".", ""));
@@ -1438,7 +1465,7 @@ public class HeaderPanel : MonoBehaviour
 	}
 
 
-	void Destroy()
+	void OnDestroy()
 	{
 		ProductDropdown.onValueChanged.RemoveAllListeners();
 		SiteFileDropdown.onValueChanged.RemoveAllListeners();

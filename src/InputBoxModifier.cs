@@ -81,6 +81,7 @@ public class InputBoxModifier : MonoBehaviour
     private void OkButtonCallback()
     {
         _userInputText = inputFieldText.text;
+        _formIsOnScreen = false;
         gameObject.SetActive(false);
         if (_mustCallCallbackOK)
             if (_OKBtnCallback != null)

@@ -15,6 +15,7 @@ public class InputGainModifier : InputChannelModifier
     public Text ClipText;
 
     bool gainTextWasFocused = false;
+    bool? ledActiveShown;
 
     protected override void SetHandlers()
     {
@@ -62,11 +63,12 @@ public class InputGainModifier : InputChannelModifier
 
         try
         {
-            // Text is committed on the frame focus is lost, then "dB" is appended. A non-number
-            // throws, and the next frame the text reverts to the slider value.
+            // Text is committed on the frame focus is lost, less a "dB" left in it, then "dB" is
+            // appended. A non-number throws, and the next frame the text reverts to the slider
+            // value.
             if (!gainText.isFocused && gainTextWasFocused)
             {
-                float thisCGainVal = float.Parse(gainText.text);
+                float thisCGainVal = float.Parse(gainText.text.Replace("dB", ""));
                 channel.inputGain = thisCGainVal;
                 // Setting the slider fires onValueChanged, which sends the gain unless
                 // updateInProgress is set.
@@ -88,7 +90,13 @@ public class InputGainModifier : InputChannelModifier
 
         muteBtn.image.color = channel.muteOn ? StaticVars.UI_BLUE : Color.black;
 
-        // The LED shows active only when the hardware is alive and milcClicpStatus is false.
+        // The LED shows active only when the hardware is alive and milcClicpStatus is false. Its
+        // sprite is built only when that state changes.
+        if ((!Persister.instance.milcClicpStatus && Persister.instance.hardwareIsAlive) == ledActiveShown)
+        {
+            return;
+        }
+        ledActiveShown = !Persister.instance.milcClicpStatus && Persister.instance.hardwareIsAlive;
         if (!Persister.instance.milcClicpStatus && Persister.instance.hardwareIsAlive)
         {
             Texture2D texture = Resources.Load("ledMILCActive") as Texture2D;

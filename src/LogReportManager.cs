@@ -150,7 +150,10 @@ public class LogReportManager : MonoBehaviour
 					System.IO.File.AppendAllText(filename, logString + "\n");
 				}
 				catch{
+					// The failure is logged without another append, which would fail and log again.
+					saveConsoleLogs = false;
 					Debug.Log("Error excecuting System.IO.File.AppendAllText");
+					saveConsoleLogs = true;
 				}
 			}
 		}

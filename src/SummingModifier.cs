@@ -762,7 +762,7 @@ public class SummingModifier : OutputChannelModifier {
         if (Persister.instance.isADSMaestroHWOnline || Persister.instance.isADSMaestroOfflineEditingOn)
         {
             ADSRoutingLeft.gameObject.SetActive(true);
-            ADSRoutingRight.gameObject.SetActive(true);
+            ADSRoutingRight.gameObject.SetActive(!outputChannel.isChMono);
             inputChannelsCont.gameObject.SetActive(false);
             outputSummingLabel.gameObject.SetActive(false);
         } else
@@ -812,10 +812,10 @@ public class SummingModifier : OutputChannelModifier {
             // focused, it is rewritten every frame from its slider with one decimal place.
             try {
                 if (!levelStereoText.isFocused && _levelStereoTextWasFocused) {
-                    // float.Parse follows the current culture. It throws on text such as a
-                    // leftover "dB" suffix, and the catch below then skips the remaining fields
-                    // for this frame.
-                    float tmpVal = float.Parse(levelStereoText.text);
+                    // float.Parse follows the current culture. A "dB" suffix left in the text is
+                    // dropped first; other text throws, and the catch below then skips the
+                    // remaining fields for this frame.
+                    float tmpVal = float.Parse(levelStereoText.text.Replace(JsonController.GetText(TextID.db, "dB"), ""));
                     if (tmpVal > StaticVars.OUTCH_LEVEL_MIN) {
                         tmpVal = StaticVars.OUTCH_LEVEL_MIN;
                     } else if (tmpVal < StaticVars.OUTCH_LEVEL_MAX) {
@@ -832,7 +832,7 @@ public class SummingModifier : OutputChannelModifier {
                 }
 
                 if (!levelLeftText.isFocused && _levelLeftTextWasFocused) {
-                    float tmpVal = float.Parse(levelLeftText.text);
+                    float tmpVal = float.Parse(levelLeftText.text.Replace(JsonController.GetText(TextID.db, "dB"), ""));
                     if (tmpVal > StaticVars.OUTCH_LEVEL_MIN) {
                         tmpVal = StaticVars.OUTCH_LEVEL_MIN;
                     } else if (tmpVal < StaticVars.OUTCH_LEVEL_MAX) {
@@ -848,7 +848,7 @@ public class SummingModifier : OutputChannelModifier {
                 }
 
                 if (!levelRightText.isFocused && _levelRightTextWasFocused) {
-                    float tmpVal = float.Parse(levelRightText.text);
+                    float tmpVal = float.Parse(levelRightText.text.Replace(JsonController.GetText(TextID.db, "dB"), ""));
                     if (tmpVal > StaticVars.OUTCH_LEVEL_MIN) {
                         tmpVal = StaticVars.OUTCH_LEVEL_MIN;
                     } else if (tmpVal < StaticVars.OUTCH_LEVEL_MAX) {

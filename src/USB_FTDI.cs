@@ -165,9 +165,9 @@ public class USB_FTDI : MonoBehaviour {
 
                         try
                         {
-                            // The port object is created once and reused on later scans, keeping
-                            // the port name it was built with.
-                            if(USBPort == null)
+                            // The port object is created once and reused on later scans while the
+                            // unit keeps the port name it was built with.
+                            if(USBPort == null || USBPort.PortName != portName)
                             {
                                 USBPort = new SerialPort(portName, 115200, Parity.None, 8); //8N1; 115200,8,N,1
                             }
@@ -196,6 +196,8 @@ public class USB_FTDI : MonoBehaviour {
                         {
                             Debug.Log("lookForHardware(): USB exception caught!");
                             Debug.Log(e.Message);
+                            // A port that did not open is not connected; the scan goes on.
+                            continue;
                         }
                     
                         _wasDetected = true;
@@ -281,6 +283,9 @@ public class USB_FTDI : MonoBehaviour {
                 {
                     _rxInProgress = false;
                     _rxSuccessful = true;
+                    // The frame is checked below before any later byte is read; those wait in
+                    // the port for the next call.
+                    break;
                 }
                 else
                 {
@@ -333,7 +338,7 @@ public class USB_FTDI : MonoBehaviour {
                 n = 0;
             }
 
-            if(n == _rxUSB[_rxDataLength - 1])
+            if(_rxDataLength > 0 && n == _rxUSB[_rxDataLength - 1])
             {
                 // The length passed on still includes the trailing checksum byte.
                 CommManager.processCmd(_rxDataLength, _rxUSB);
@@ -359,7 +364,7 @@ public class USB_FTDI : MonoBehaviour {
             {
                 Persister.instance.txInProgress = true;
 
-                Byte[] txData = new Byte[10 * data.Length]; //worst case is all garbage'being replaced by byte stuffing --> x2
+                Byte[] txData = new Byte[10 * data.Length + 4]; //worst case is all garbage'being replaced by byte stuffing --> x2
 
                 //capsule data using start, stop and checksum bytes
                 int buffIdx = 0;

@@ -26,7 +26,8 @@
 // Bootloader mode (after EnterBootloader): packets [length, checksum, opcode, data...] answered by
 // the raw bytes 0xCC (ACK) or 0x33 (NAK); zero bytes between packets are skipped.
 // DFU mode (after BC127Dfu): raw bytes 0x11 (ready), 0x14 (send next packet), 0x0E (packet taken),
-// 0x0F (refused); each write is one packet of DfuPacketSize bytes (the last one shorter).
+// 0x0F (refused, which ends DFU mode); each write is one packet of DfuPacketSize bytes (the last one
+// shorter).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -854,6 +855,7 @@ public class ProcessorUnit
         if (data.Length != Math.Min(DfuPacketSize, left))
         {
             Raw(tx, 0x0F);
+            Mode = UnitMode.Normal;
             return;
         }
         _dfuImage.AddRange(data);

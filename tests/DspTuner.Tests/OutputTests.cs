@@ -345,7 +345,7 @@ public class OutputTests
     }
 
     [Fact]
-    public void AutoEqWithNoBandInsideTheCrossoverShowsTheErrorAndChangesNothing()
+    public void AutoEqWithNoBandInsideTheCrossoverShowsTheErrorAndRestoresTheUnit()
     {
         using var app = Usb();
         ProcessorUnit unit = Online();
@@ -364,7 +364,9 @@ public class OutputTests
         Assert.Empty(App.Boxes());
         Assert.All(eq.channel.EQValuesLeft, v => Assert.Equal(0f, v));
         Assert.Equal(Color.black, eq.autoEQBtn.image.color);
-        Assert.DoesNotContain(unit.Received, p => p[0] == 46);
+        // the RTA time constant and the AccuBass bypass are put back
+        Assert.Equal(ProcessorUnit.DefaultRtaTimeConstant, unit.RtaTimeConstant[1]);
+        Assert.Equal(new byte[] { 23, 0, 0 }, unit.Param(23, 0));
     }
 
     [Fact]
