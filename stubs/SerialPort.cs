@@ -1,8 +1,8 @@
 // Stands in for System.IO.Ports.SerialPort (the FTDI USB-serial cable to the processor). The only
 // port it lists is the processor unit stand-in's, "/dev/tty.usbserial-" + its serial number, while
-// the unit is plugged in over USB. Writes go to the unit. Its answers come down the line one at a
-// time: a look at BytesToRead with nothing left unread lets the next answer frame (or raw byte)
-// arrive, as a slow line would between two reads.
+// the unit is plugged in over USB. Writes go to the unit. Its answers come down the line together:
+// a look at BytesToRead lets every answer frame (or raw byte) sent so far arrive, as a fast line
+// would between two reads.
 using System.Collections.Generic;
 
 namespace System.IO.Ports
@@ -49,7 +49,7 @@ namespace System.IO.Ports
         {
             get
             {
-                if (_inBuffer.Count == 0 && _onTheLine.Count > 0)
+                while (_onTheLine.Count > 0)
                 {
                     foreach (byte b in _onTheLine.Dequeue()) _inBuffer.Enqueue(b);
                 }

@@ -98,6 +98,9 @@ public class CommTests
         Assert.Equal("3.0dB", gain.gainText.text);
         Assert.Equal(3, unit.InputGainDb(0), 0);
         Assert.Equal("ledMILCInactive", gain.milcLED.sprite.name);
+        Sprite led = gain.milcLED.sprite;
+        App.Run();
+        Assert.Same(led, gain.milcLED.sprite); // made once per LED state, not every frame
 
         unit.InputLevelDb = 4; // 4 + 3 dB is past the unit's clip threshold
         App.Run();
@@ -121,6 +124,8 @@ public class CommTests
         App.Run();
         Assert.True(unit.InputMuted(0));
         Assert.Equal(StaticVars.UI_BLUE, gain.muteBtn.image.color);
+        Type(gain.gainText, "1.5dB"); // the unit left in the text
+        Assert.Equal(1.5, unit.InputGainDb(0), 0);
         Assert.Empty(Player.Exceptions);
     }
 
@@ -150,6 +155,8 @@ public class CommTests
         Arrow(summing.levelStereoSlider, KeyCode.RightArrow);
         Assert.Equal("-11.5dB", summing.levelStereoText.text);
         Assert.Equal(-11.5, unit.OutputLevelDb(0, false), 0);
+        Type(summing.levelStereoText, "-10.0dB"); // the unit left in the text
+        Assert.Equal(-10, unit.OutputLevelDb(0, false), 0);
 
         summing.muteStereoBtn.onClick.Invoke();
         summing.monoBtn.onClick.Invoke();
@@ -251,6 +258,9 @@ public class CommTests
         Assert.Equal(new byte[] { 10, 0, 255 }, unit.Param(10, 0));
         Assert.True(unit.AccuBassActive(0));
         Assert.Equal("ledAccuBassActive", accuBass.accubassLED.sprite.name);
+        Sprite led = accuBass.accubassLED.sprite;
+        App.Run();
+        Assert.Same(led, accuBass.accubassLED.sprite); // made once per LED state, not every frame
 
         accuBass.bypassBtn.onClick.Invoke();
         App.Run();
@@ -346,6 +356,8 @@ public class CommTests
 
         Tools("Reset hardware settings...");
         Assert.Equal("Please enter PIN:", UnityEngine.Object.FindObjectsOfType<InputBoxModifier>().Single(f => f.gameObject.activeSelf).promptText.text);
+        Tools("Reset hardware settings..."); // again while the PIN form shows: still no way past it
+        Assert.Empty(App.Boxes());
         Enter("1234");
         App.Box("Wrong PIN!").centerButton.onClick.Invoke();
         Assert.Equal("4321", unit.Pin);
@@ -405,6 +417,18 @@ public class CommTests
         Online();
         Assert.True(BluetoothManager.instance.isConnected());
         Assert.Empty(App.Boxes());
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void ScanForDevicesWithNothingFoundOpensAnEmptyPicker()
+    {
+        using var app = new App();
+        App.Run(9);
+        App.Pick(App.Find<HeaderPanel>().ToolsDropdown, "Scan for devices...");
+        BluetoothDeviceList picker = App.Find<BluetoothDeviceList>();
+        Assert.True(picker.ContainerBox.activeSelf);
+        Assert.Empty(picker.DevicesList.options);
         Assert.Empty(Player.Exceptions);
     }
 
@@ -483,6 +507,42 @@ public class CommTests
         App.Run(3);
         Assert.False(header.HWConnectionStatusLabel.enabled);
         Assert.Equal(6f, gain.inputGainSlider.value);
+
+        // Offline again, a product pick asks; back on a port of another serial number, it connects.
+        ProcessorUnit.Unplug();
+        App.Run(5);
+        App.Box("Connection with hardware has been lost!").centerButton.onClick.Invoke();
+        header.ProductDropdown.value = 2;
+        App.Run();
+        App.Box("Changing product").leftButton.onClick.Invoke();
+        unit.SerialNumber = "CY00AB12";
+        ProcessorUnit.Plug(UnitLink.Usb);
+        Online();
+        Assert.Equal("CY00AB12", Persister.instance.HWSerialNumber);
+        Assert.Empty(Player.Exceptions);
+    }
+
+    [Fact]
+    public void LostBluetoothLinkIsReleasedAndScanForDevicesReconnects()
+    {
+        using var app = new App(UnitLink.Ble);
+        BluetoothDeviceList picker = App.Find<BluetoothDeviceList>();
+        Assert.True(Player.RunUntil(() => picker.ContainerBox.activeSelf, 20));
+        picker.OkButton.onClick.Invoke();
+        Online();
+
+        ProcessorUnit.Unplug();
+        App.Run(8);
+        App.Box("Connection with hardware has been lost!").centerButton.onClick.Invoke();
+        // the link was unsubscribed, then the interface let go and started again
+        string log = File.ReadAllText(Path.Combine(Application.persistentDataPath, "DMSmartLogs", "logSession-1.txt"));
+        Assert.Contains("Enterred DeInitialize (2)!", log);
+        ProcessorUnit.Plug(UnitLink.Ble);
+        App.Run(2);
+        App.Pick(App.Find<HeaderPanel>().ToolsDropdown, "Scan for devices...");
+        picker.OkButton.onClick.Invoke();
+        Online();
+        Assert.True(BluetoothManager.instance.isConnected());
         Assert.Empty(Player.Exceptions);
     }
 

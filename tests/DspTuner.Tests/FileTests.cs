@@ -113,6 +113,14 @@ public class FileTests
         Assert.Equal("Bass", XElement.Load(path).Elements("Memory").ElementAt(1).Attribute("name").Value);
         Assert.Equal("Memory 2", App.Find<MemoriesModifier>().textMem2.text);
         Assert.DoesNotContain(header.SiteFileDropdown.options, o => o.text == "    Save");
+
+        // With no file name, New waits for the save dialog, so the file keeps the edits.
+        Edit(2, 0, "Kick");
+        string other = Path.Combine(app.Folder, "other.auc");
+        Dialog("    New", other, "Yes");
+        Assert.Equal("2", Saved(other, "Memory").Attribute("inputGain").Value);
+        Assert.Equal("Kick", XElement.Load(other).Elements("Memory").ElementAt(1).Attribute("name").Value);
+        Assert.Equal("Memory 2", App.Find<MemoriesModifier>().textMem2.text);
         Assert.Empty(Player.Exceptions);
     }
 

@@ -100,6 +100,10 @@ public class FirmwareTests : IDisposable
         UpdateFirmware(Path.Combine(app.Folder, "before.auc"), bin);
         UploadUntil("error while upgrading the firmware", 5);
         Assert.Null(unit.BootloaderImage);
+        App.Run(1); // the box stays up; the failure is reported once
+        Assert.NotNull(CloudService.WaitFor(r => r.Text.Contains("reason=0")));
+        Thread.Sleep(300);
+        Assert.Single(CloudService.Received, r => r.Text.Contains("reason=0"));
         App.Box("error while upgrading the firmware").centerButton.onClick.Invoke();
         App.Run();
         Assert.Empty(App.Boxes());
@@ -137,14 +141,23 @@ public class FirmwareTests : IDisposable
         Assert.False(App.Find<FWAutoUpdateModifier>().gameObject.activeSelf);
     }
 
-    /// <summary>An AC-BT24 image of the size the updater sends, carrying its version.</summary>
-    private static string DfuFile(App app, string version)
+    /// <summary>An AC-BT24 image of the given size, carrying its version.</summary>
+    private static string DfuFile(App app, string version, int size = 1877950)
     {
-        byte[] image = new byte[1877950];
+        byte[] image = new byte[size];
         System.Text.Encoding.ASCII.GetBytes("FWVER:" + version).CopyTo(image, 0);
         string path = Path.Combine(app.Folder, "AC-BT24_" + version + ".dfu");
         File.WriteAllBytes(path, image);
         return path;
+    }
+
+    /// <summary>Tools → Update AC-BT24 firmware: the file picked, Yes.</summary>
+    private static void UpdateBluetoothModule(string dfu)
+    {
+        App.Pick(App.Find<HeaderPanel>().ToolsDropdown, "Update AC-BT24 firmware...");
+        FileBrowser.Answer(dfu);
+        App.Run(0.1f);
+        App.Box("Do you want to update the bluetooth device").rightButton.onClick.Invoke();
     }
 
     [Fact]
@@ -152,12 +165,19 @@ public class FirmwareTests : IDisposable
     {
         using var app = new App(UnitLink.Usb);
         ProcessorUnit unit = Online();
-        string dfu = DfuFile(app, "v7.3.1");
+        string dfu = DfuFile(app, "v7.3.1", 938975);
 
-        App.Pick(App.Find<HeaderPanel>().ToolsDropdown, "Update AC-BT24 firmware...");
-        FileBrowser.Answer(dfu);
-        App.Run(0.1f);
-        App.Box("Do you want to update the bluetooth device").rightButton.onClick.Invoke();
+        // A module expecting a longer image refuses the last packet; OK reconnects the processor.
+        unit.DfuImageSize = 938976;
+        UpdateBluetoothModule(dfu);
+        UploadUntil("error while upgrading the AC-BT24 firmware", 150);
+        App.Box("error while upgrading the AC-BT24 firmware").centerButton.onClick.Invoke();
+        Assert.True(Player.RunUntil(() => unit.Alive, 15));
+        App.Run(3);
+
+        // The retry sends the file's length from its start.
+        unit.DfuImageSize = 938975;
+        UpdateBluetoothModule(dfu);
         List<string> progress = UploadUntil("AC-BT24 firmware was updated successfully", 150);
         Assert.Equal(Enumerable.Range(0, 101).Select(p => p + "%"), progress);
         Assert.Equal(File.ReadAllBytes(dfu), unit.DfuImage);

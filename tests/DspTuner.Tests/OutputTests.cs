@@ -452,13 +452,11 @@ public class OutputTests
         HeaderPanel header = App.Find<HeaderPanel>();
         App.Pick(header.ToolsDropdown, DelayUnitMenu);
         Assert.Equal("34.3 cm", x.leftText.text);
-        App.Pick(header.ToolsDropdown, "Language...");
-        App.Pick(header.ToolsDropdown, DelayUnitMenu);
+        App.Pick(header.ToolsDropdown, DelayUnitMenu); // the same entry again
         Assert.Equal("1.0 ms", x.leftText.text);
-        Type(x.rightText, "2.5");
+        Type(x.rightText, "2.5 ms");
         Assert.Equal(2.5f, x.rightDelaySlider.value);
         Assert.Equal(new byte[] { 36, 0, 1, 0, 250 }, unit.Param(36, 0, 1));
-        App.Pick(header.ToolsDropdown, "Language...");
         App.Pick(header.ToolsDropdown, DelayUnitMenu);
         Assert.Equal("33.8 in", x.rightText.text);
         Type(x.rightText, "far");

@@ -131,5 +131,14 @@ public class ReportTests : IDisposable
         Assert.DoesNotContain("an old session", log);
         Assert.True(log.IndexOf("Version=1.0\n") < log.IndexOf("a line of this session\n"));
         Assert.Contains("Entering StartProcess()\n", log);
+
+        // A line that can't be appended is reported once, and the log goes on when it can be again.
+        string file = Path.Combine(folder, "logSession-1.txt");
+        File.Delete(file);
+        Directory.CreateDirectory(file);
+        Debug.Log("a line that can't be written");
+        Directory.Delete(file);
+        Debug.Log("a later line");
+        Assert.Equal("a later line\n", File.ReadAllText(file));
     }
 }
