@@ -1433,6 +1433,8 @@ public class HeaderPanel : MonoBehaviour
 			}
 		}
 		this.ToolsDropdown.AddOptions(Tools);
+		// It rests on the "Language..." header, as after a pick, so the first entry can be picked.
+		this.ToolsDropdown.SetValueWithoutNotify (Tools.IndexOf (JsonController.GetText (TextID.language, "Language...")));
 	}
 
 	// HELP

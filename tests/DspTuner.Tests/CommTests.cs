@@ -354,9 +354,10 @@ public class CommTests
         gain.inputGainSlider.value = 5;
         App.Run();
 
-        Tools("Reset hardware settings...");
+        Dropdown tools = App.Find<HeaderPanel>().ToolsDropdown;
+        App.Pick(tools, "Reset hardware settings..."); // the menu's first entry, picked first
         Assert.Equal("Please enter PIN:", UnityEngine.Object.FindObjectsOfType<InputBoxModifier>().Single(f => f.gameObject.activeSelf).promptText.text);
-        Tools("Reset hardware settings..."); // again while the PIN form shows: still no way past it
+        App.Pick(tools, "Reset hardware settings..."); // again while the PIN form shows: still no way past it
         Assert.Empty(App.Boxes());
         Enter("1234");
         App.Box("Wrong PIN!").centerButton.onClick.Invoke();
