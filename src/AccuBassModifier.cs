@@ -64,12 +64,13 @@ public class AccuBassModifier : OutputChannelModifier{
         bypassBtn.image.color = outputChannel.accubassBypassOn ? StaticVars.UI_BLUE : Color.black;
 
         // LED state is indexed by this channel's number.
-        if (Persister.instance.accubassLEDStatus[outputChannel.chNumber] == ledActiveShown)
+        bool ledActive = Persister.instance.accubassLEDStatus[outputChannel.chNumber];
+        if (ledActive == ledActiveShown)
         {
             return;
         }
-        ledActiveShown = Persister.instance.accubassLEDStatus[outputChannel.chNumber];
-        if (Persister.instance.accubassLEDStatus[outputChannel.chNumber] == true)
+        ledActiveShown = ledActive;
+        if (ledActive)
         {
             var tempTexture = Resources.Load("ledAccuBassActive") as Texture2D;
             Sprite newSprite = Sprite.Create(tempTexture, new Rect(0, 0, tempTexture.width, tempTexture.height), Vector2.zero);

@@ -92,12 +92,13 @@ public class InputGainModifier : InputChannelModifier
 
         // The LED shows active only when the hardware is alive and milcClicpStatus is false. Its
         // sprite is built only when that state changes.
-        if ((!Persister.instance.milcClicpStatus && Persister.instance.hardwareIsAlive) == ledActiveShown)
+        bool ledActive = !Persister.instance.milcClicpStatus && Persister.instance.hardwareIsAlive;
+        if (ledActive == ledActiveShown)
         {
             return;
         }
-        ledActiveShown = !Persister.instance.milcClicpStatus && Persister.instance.hardwareIsAlive;
-        if (!Persister.instance.milcClicpStatus && Persister.instance.hardwareIsAlive)
+        ledActiveShown = ledActive;
+        if (ledActive)
         {
             Texture2D texture = Resources.Load("ledMILCActive") as Texture2D;
             Sprite sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.zero);
