@@ -73,14 +73,12 @@ public class AccuBassModifier : OutputChannelModifier{
         if (ledActive)
         {
             var tempTexture = Resources.Load("ledAccuBassActive") as Texture2D;
-            Sprite newSprite = Sprite.Create(tempTexture, new Rect(0, 0, tempTexture.width, tempTexture.height), Vector2.zero);
-            accubassLED.sprite = newSprite;
+            accubassLED.sprite = Sprite.Create(tempTexture, new Rect(0, 0, tempTexture.width, tempTexture.height), Vector2.zero);
         }
         else
         {
             var tempTexture = Resources.Load("ledAccuBassInactive") as Texture2D;
-            Sprite newSprite = Sprite.Create(tempTexture, new Rect(0, 0, tempTexture.width, tempTexture.height), Vector2.zero);
-            accubassLED.sprite = newSprite;
+            accubassLED.sprite = Sprite.Create(tempTexture, new Rect(0, 0, tempTexture.width, tempTexture.height), Vector2.zero);
         }        
     }
 

@@ -16,12 +16,12 @@ public class FWAutoUpdateModifier : MonoBehaviour
 
     private int firmwareProductSelected;
     private String[] firmwareFullPath;
-    private List<string> firmwareFullPathList = new List<string>();
+    private List<string> productNames = new List<string>();
 
     public MessageBox messageBoxPrefab;
     private static MessageBox genericMessageBox;
 
-    private int i;
+    private int pathIndex;
 
     public void Start()
     {
@@ -38,24 +38,24 @@ public class FWAutoUpdateModifier : MonoBehaviour
     {
         FirmareList.ClearOptions();
 
-        string[] finfo = Directory.GetFiles(Application.dataPath + "/Resources/", "*.bin");
-        firmwareFullPath = new String[finfo.Length];
+        string[] binPaths = Directory.GetFiles(Application.dataPath + "/Resources/", "*.bin");
+        firmwareFullPath = new String[binPaths.Length];
 
-        i = 0;
-        foreach (var _finfo in finfo)
+        pathIndex = 0;
+        foreach (var binPath in binPaths)
         {
-            var returnres = _finfo.Split(new[] { "/" }, System.StringSplitOptions.None);
+            var pathParts = binPath.Split(new[] { "/" }, System.StringSplitOptions.None);
             // The option label is the file name up to its first underscore, so
             // ".../Resources/X_v3.bin" is listed as "X".
-            var namefile = returnres[returnres.Length - 1].Split(new[] { "_" }, System.StringSplitOptions.None)[0];
-            firmwareFullPathList.Add(namefile.ToString());
+            var productName = pathParts[pathParts.Length - 1].Split(new[] { "_" }, System.StringSplitOptions.None)[0];
+            productNames.Add(productName);
             // The paths are kept in the same order as the options, so the dropdown value indexes
             // this array directly.
-            firmwareFullPath[i] = _finfo;
-            i++;
+            firmwareFullPath[pathIndex] = binPath;
+            pathIndex++;
         }
 
-        FirmareList.AddOptions(firmwareFullPathList);
+        FirmareList.AddOptions(productNames);
     }
 
     public void OkButtonCallback()
@@ -80,10 +80,10 @@ public class FWAutoUpdateModifier : MonoBehaviour
 
         FWBinaryManager.firmwarePath = firmwareFullPath[firmwareProductSelected];
         FWBinaryManager.state = FWBinaryManager.UpdateState.sendUpdateCmd;
-        var returnres = FWBinaryManager.firmwarePath.Split(new[] { "_" }, System.StringSplitOptions.None);
+        var nameParts = FWBinaryManager.firmwarePath.Split(new[] { "_" }, System.StringSplitOptions.None);
         // The stored version is the text after the last underscore minus the 4-character ".bin",
         // so "X_v3.bin" stores "v3".
-        PlayerPrefs.SetString("current_FW_version", returnres[returnres.Length - 1].Substring(0, returnres[returnres.Length - 1].Length - 4));
+        PlayerPrefs.SetString("current_FW_version", nameParts[nameParts.Length - 1].Substring(0, nameParts[nameParts.Length - 1].Length - 4));
         PlayerPrefs.Save();
 
         // Send E-mail report

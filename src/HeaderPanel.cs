@@ -119,8 +119,7 @@ public class HeaderPanel : MonoBehaviour
 					&& (this.HWConnectionStatusLabel.enabled))
 				{
 					Texture2D t = Resources.Load("ledAccuBassActive") as Texture2D;
-					Sprite s = Sprite.Create(t, new Rect(0, 0, t.width, t.height), Vector2.zero);
-					this.bluetoothStatusImage.sprite = s;
+					this.bluetoothStatusImage.sprite = Sprite.Create(t, new Rect(0, 0, t.width, t.height), Vector2.zero);
 					this.HWConnectionStatusLabel.enabled = false;
 					// While hardware is connected, the product dropdown moves up to the site-file
 					// row and its arrow is hidden.
@@ -141,8 +140,7 @@ public class HeaderPanel : MonoBehaviour
 			else if (!this.HWConnectionStatusLabel.enabled)
 			{
 				Texture2D t = Resources.Load("ledAccuBassInactive") as Texture2D;
-				Sprite s = Sprite.Create(t, new Rect(0, 0, t.width, t.height), Vector2.zero);
-				this.bluetoothStatusImage.sprite = s;
+				this.bluetoothStatusImage.sprite = Sprite.Create(t, new Rect(0, 0, t.width, t.height), Vector2.zero);
 				this.HWConnectionStatusLabel.enabled = true;
 				this.ProductDropdown.GetComponent <RectTransform> ().transform.position = new Vector3(this.ProductDropdown.GetComponent<RectTransform> ().transform.position.x, this.GetComponent<RectTransform> ().transform.position.y + this.ProductDropdown.GetComponent<RectTransform> ().sizeDelta.y );
 
@@ -1270,14 +1268,13 @@ public class HeaderPanel : MonoBehaviour
 		if (FileBrowser.Success) { 
 
 			binaryPaths = FileBrowser.Result;
-			string [] ss = binaryPaths[0].Split(new string[]{"/"}, StringSplitOptions.None);
+			string [] pathParts = binaryPaths[0].Split(new string[]{"/"}, StringSplitOptions.None);
 
 			// The product name shown for confirmation is the part of the file name before its
 			// first '_', so "model_2.10.bin" gives "model". The path was split on '/' above.
-			string [] s = ss[ss.Length-1].Split (new string[]{"_"}, StringSplitOptions.None);
+			string [] nameParts = pathParts[pathParts.Length-1].Split (new string[]{"_"}, StringSplitOptions.None);
 
-			string productName ="";
-			productName	= s[0];
+			string productName = nameParts[0];
 
 			messageBox.setLeftBtnDelegate (null);
 			messageBox.setRightBtnDelegate (updateFirmwareYesMessageBox);
@@ -1297,12 +1294,12 @@ public class HeaderPanel : MonoBehaviour
 				FWBinaryManager.firmwarePath = binaryPaths[0];
 				FWBinaryManager.state = FWBinaryManager.UpdateState.sendUpdateCmd;
 
-				string [] s1 = FWBinaryManager.firmwarePath.Split(new string[]{"_"}, StringSplitOptions.None);
+				string [] nameParts = FWBinaryManager.firmwarePath.Split(new string[]{"_"}, StringSplitOptions.None);
 
 				PlayerPrefs.SetString("previous_FW_version", Persister.instance.hardwareFirmwareVersion);
 				// The version is the text after the last '_' of the full path, minus its last four
 				// characters. Example: ".../model_2.10.bin" gives "2.10".
-				PlayerPrefs.SetString("current_FW_version", s1 [s1.Length-1].Substring (0, s1 [s1.Length-1].Length-4));
+				PlayerPrefs.SetString("current_FW_version", nameParts [nameParts.Length-1].Substring (0, nameParts [nameParts.Length-1].Length-4));
 				PlayerPrefs.Save ();
 
 				CommManager.sendNewInstallationEMail (1, 3, "");
@@ -1328,13 +1325,13 @@ public class HeaderPanel : MonoBehaviour
 
         yield return FileBrowser.WaitForLoadDialog(FileBrowser.PickMode.Files, false, initialPath, null, JsonController.GetText (TextID.open_firmware_binary, "Open DFU file..."), "Select");
         if (FileBrowser.Success) {
-            string[] ss = FileBrowser.Result[0].Split(new string[] { "/" }, StringSplitOptions.None);
-            string[] s = ss[ss.Length - 1].Split(new string[] { "_" }, StringSplitOptions.None);
+            string[] pathParts = FileBrowser.Result[0].Split(new string[] { "/" }, StringSplitOptions.None);
+            string[] nameParts = pathParts[pathParts.Length - 1].Split(new string[] { "_" }, StringSplitOptions.None);
             // Version from the file name: take the text after the last '_', drop its first
             // character and its last three, then remove the dots. Example: "x_v1.2.3.dfu" gives
             // "1.2.3." and then 123.
             // A name without such a version gives 0, which no expected version matches.
-            int.TryParse(s[s.Length - 1].Substring(1, s[s.Length - 1].Length - 4).Replace(".", ""), out int version);
+            int.TryParse(nameParts[nameParts.Length - 1].Substring(1, nameParts[nameParts.Length - 1].Length - 4).Replace(".", ""), out int version);
             // The installed version drops only its first character before the dots are removed, so
             // "v1.2.3" also gives 123 and the two compare as plain integers.
             int installedVersion = int.Parse(Persister.instance.BC127FWVersion.Substring(1, Persister.instance.BC127FWVersion.Length - 1).Replace(".", ""));

@@ -68,11 +68,11 @@ public class InputGainModifier : InputChannelModifier
             // value.
             if (!gainText.isFocused && gainTextWasFocused)
             {
-                float thisCGainVal = float.Parse(gainText.text.Replace("dB", ""));
-                channel.inputGain = thisCGainVal;
+                float typedGain = float.Parse(gainText.text.Replace("dB", ""));
+                channel.inputGain = typedGain;
                 // Setting the slider fires onValueChanged, which sends the gain unless
                 // updateInProgress is set.
-                inputGainSlider.value = thisCGainVal;
+                inputGainSlider.value = typedGain;
                 gainText.text += "dB";
             }
             else if (!gainText.isFocused)
@@ -101,14 +101,12 @@ public class InputGainModifier : InputChannelModifier
         if (ledActive)
         {
             Texture2D texture = Resources.Load("ledMILCActive") as Texture2D;
-            Sprite sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.zero);
-            milcLED.sprite = sprite;
+            milcLED.sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.zero);
         }
         else
         {
             Texture2D texture = Resources.Load("ledMILCInactive") as Texture2D;
-            Sprite sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.zero);
-            milcLED.sprite = sprite;
+            milcLED.sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.zero);
         }
     }
 
@@ -120,17 +118,17 @@ public class InputGainModifier : InputChannelModifier
     protected override void GetDefaultValues()
     {
         bool backupCurParamChanged = Persister.instance.memParamChanged;
-        bool tempIUpdateInProgress = false;
+        bool tmpUpdateInProgress = false;
         if (updateInProgress)
         {
-            tempIUpdateInProgress = true;
+            tmpUpdateInProgress = true;
         }
         else
         {
             updateInProgress = true;
         }
         inputGainSlider.value = channel.inputGain;
-        if (!tempIUpdateInProgress)
+        if (!tmpUpdateInProgress)
         {
             updateInProgress = false;
         }
@@ -188,9 +186,8 @@ public class InputGainModifier : InputChannelModifier
                 // gives 159.375, truncated to 159.
                 byte gainToSend = (byte)(255d * ((inputGain + 20f) / 32f));
                 Debug.Log("Gain value=" + gainToSend);
-                byte cmdToSend = (byte)commandMajor.inputGainLevel;
                 CommManager.sendDataToHardware(new byte[]{
-                    cmdToSend,
+                    (byte)commandMajor.inputGainLevel,
                     chNumber,
                     gainToSend
                 });
@@ -229,7 +226,7 @@ public class InputGainModifier : InputChannelModifier
         // Payload is the minor command, the channel, then mute as 1 or 0.
         CommManager.sendDataToHardware(new[]
         {
-            (byte) commandMinor.inputMute, (byte) chNumber, System.Convert.ToByte(mute)
+            (byte) commandMinor.inputMute, chNumber, System.Convert.ToByte(mute)
         });
     }
 }

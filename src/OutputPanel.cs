@@ -15,7 +15,7 @@ public class OutputPanel : MonoBehaviour
     {
         // The saved value is restored after the modifiers initialise, so loading a channel into
         // the panel leaves memParamChanged unchanged.
-        bool storageValue = Persister.instance.memParamChanged;
+        bool savedMemParamChanged = Persister.instance.memParamChanged;
 
         summing.Initialize(channel);
         crossover.Initialize(channel);
@@ -24,7 +24,7 @@ public class OutputPanel : MonoBehaviour
         rta.Initialize(Persister.instance.outputRTA, true);
         eq.Initialize(channel, Persister.instance.eq);
 
-        Persister.instance.memParamChanged = storageValue;
+        Persister.instance.memParamChanged = savedMemParamChanged;
     }
 
     public void Update()
