@@ -115,8 +115,7 @@ public class MemoriesModifier : MonoBehaviour {
 		// elapsedTime under 2 s. cursorIsOnMemBtn then stays set until a dialog button clears it.
 		if ((elapsedTime > 2f) && (cursorIsOnMemBtn >= 0) && (Input.GetMouseButton (0))) {
 			// show save preset warning/message
-			string overrideText = JsonController.GetText(TextID.override_memory,"Are you sure you wish to overwrite memory location ");
-			overwriteMemMessageBox.Show (overrideText + (cursorIsOnMemBtn + 1) + "?", 
+			overwriteMemMessageBox.Show (JsonController.GetText(TextID.override_memory,"Are you sure you wish to overwrite memory location ") + (cursorIsOnMemBtn + 1) + "?", 
                 JsonController.GetText(TextID.not_override, "No, do not overwrite"), 
                 JsonController.GetText(TextID.yes_override, "Yes, overwrite settings"));
 		} else if (!(Input.GetMouseButton (0)) && (cursorIsOnMemBtn >= 0)) {
@@ -144,7 +143,7 @@ public class MemoriesModifier : MonoBehaviour {
                 currentPreset = Persister.instance.presetFromHW;
                 // 4 and 5 are not app slots. currentPreset still takes the value so the check
                 // above stops firing, but no slot is recalled or highlighted.
-                if(currentPreset < 4) // received 4 or 5 indicates 'EE/custom preset'
+                if(currentPreset < Memory.cMaxMemoryPresets) // received 4 or 5 indicates 'EE/custom preset'
                 {
                     MemoriesModifier.recallPreset(currentPreset);
                     ViewSelectorPanel.mustUpdateSelectedDevice = true;
@@ -209,10 +208,10 @@ public class MemoriesModifier : MonoBehaviour {
 		enableMemoryInputField (memoryIndex);
 	}
 
-	private void OnEndEditMemoryInputField(InputField memName, int memoryIndex)
+	private void OnEndEditMemoryInputField(InputField memNameField, int memoryIndex)
 	{
 		// An empty entry keeps the stored name and sends nothing; only the label comes back.
-		if (memName.text == "") // go back to 'normal' Text-Box
+		if (memNameField.text == "") // go back to 'normal' Text-Box
 		{
             if (memoryIndex == 0) textMem1.gameObject.SetActive(true);
 			else if (memoryIndex == 1) textMem2.gameObject.SetActive(true);
@@ -221,16 +220,16 @@ public class MemoriesModifier : MonoBehaviour {
 		} else
 		{
 			// The stored name is updated before it is sent, so the app and the device agree.
-			Persister.instance.memoriesNames[memoryIndex] = memName.text;
+			Persister.instance.memoriesNames[memoryIndex] = memNameField.text;
 		
-			if (memoryIndex == 0) textMem1.text = memName.text;
-			else if (memoryIndex == 1) textMem2.text = memName.text;
-			else if (memoryIndex == 2) textMem3.text = memName.text;
-			else if (memoryIndex == 3) textMem4.text = memName.text;
+			if (memoryIndex == 0) textMem1.text = memNameField.text;
+			else if (memoryIndex == 1) textMem2.text = memNameField.text;
+			else if (memoryIndex == 2) textMem3.text = memNameField.text;
+			else if (memoryIndex == 3) textMem4.text = memNameField.text;
 
 			Persister.instance.globalParamChanged = true;
 			// tell H/W about new name
-			sendPresetNameToMCU(memName.text, (byte) memoryIndex);
+			sendPresetNameToMCU(memNameField.text, (byte) memoryIndex);
 		}
 	}
 
@@ -460,7 +459,7 @@ public class MemoriesModifier : MonoBehaviour {
 
 			memories [presetIdx].outputChannelMemories [idxOut].EQBypass = outputChannel.EQBypass;
 			memories [presetIdx].outputChannelMemories [idxOut].EQLinkState = outputChannel.EQLinkState;
-			for (i = 0; i < 30; i++)
+			for (i = 0; i < StaticVars.EQ_PARAMS_IN_PRESET; i++)
 			{
 				memories [presetIdx].outputChannelMemories [idxOut].EQValuesLeft [i] = outputChannel.EQValuesLeft [i];
 				memories [presetIdx].outputChannelMemories [idxOut].EQValuesRight [i] = outputChannel.EQValuesRight [i];
@@ -477,7 +476,7 @@ public class MemoriesModifier : MonoBehaviour {
 				memories [presetIdx].outputChannelMemories [idxOut].APFOrderOptionRight [i] = outputChannel.APFOrderOptionRight [i];
 			}
 
-			for (i = 0; i < 10; i++)
+			for (i = 0; i < StaticVars.PEQ_PARAMS; i++)
 			{
 				memories [presetIdx].outputChannelMemories [idxOut].PEQFrequencyLeft [i] = outputChannel.PEQFrequencyLeft [i];
 				memories [presetIdx].outputChannelMemories [idxOut].PEQFrequencyRight [i] = outputChannel.PEQFrequencyRight [i];
@@ -490,7 +489,7 @@ public class MemoriesModifier : MonoBehaviour {
             memories[presetIdx].outputChannelMemories[idxOut].chName = outputChannel.chName;
 
             // output routing is shared by all presets
-            for (i = 0; i < 4; i++)
+            for (i = 0; i < Memory.cMaxMemoryPresets; i++)
             {
                 memories[i].outputChannelMemories[idxOut].ADSOutputRoutingLeft = outputChannel.ADSOutputRoutingLeft;
                 memories[i].outputChannelMemories[idxOut].ADSOutputRoutingRight = outputChannel.ADSOutputRoutingRight;
@@ -568,7 +567,7 @@ public class MemoriesModifier : MonoBehaviour {
 
 				outputChannel.EQBypass = memories [presetIdx].outputChannelMemories [idxOut].EQBypass;
 				outputChannel.EQLinkState = memories [presetIdx].outputChannelMemories [idxOut].EQLinkState;
-				for (int i = 0; i < 30; i++)
+				for (int i = 0; i < StaticVars.EQ_PARAMS_IN_PRESET; i++)
 				{
 					outputChannel.EQValuesLeft [i] = memories [presetIdx].outputChannelMemories [idxOut].EQValuesLeft [i];
 					outputChannel.EQValuesRight [i] = memories [presetIdx].outputChannelMemories [idxOut].EQValuesRight [i];
@@ -585,7 +584,7 @@ public class MemoriesModifier : MonoBehaviour {
 					outputChannel.APFOrderOptionRight [i] = memories [presetIdx].outputChannelMemories [idxOut].APFOrderOptionRight [i];
 				}
 
-				for (int i = 0; i < 10; i++)
+				for (int i = 0; i < StaticVars.PEQ_PARAMS; i++)
 				{
 					outputChannel.PEQFrequencyLeft [i] = memories [presetIdx].outputChannelMemories [idxOut].PEQFrequencyLeft [i];
 					outputChannel.PEQFrequencyRight [i] = memories [presetIdx].outputChannelMemories [idxOut].PEQFrequencyRight [i];
@@ -665,12 +664,12 @@ public class MemoriesModifier : MonoBehaviour {
 		byte[] byteArr = new byte[26];
 		byteArr [0] = 30;
 		byteArr [1] = memoryIdx;
-		byte[] str = System.Text.Encoding.ASCII.GetBytes (memoryName);
+		byte[] nameBytes = System.Text.Encoding.ASCII.GetBytes (memoryName);
 		for (int i = 0; i < (26 - 2); i++)
 		{
-			if (i < str.Length)
+			if (i < nameBytes.Length)
 			{
-				byteArr [i + 2] = (byte)str [i];
+				byteArr [i + 2] = nameBytes [i];
 			}
 			else
 			{

@@ -617,7 +617,7 @@ public class SummingModifier : OutputChannelModifier {
 
         // linkTo of -1 means this channel has no partner. The button is labelled N/A and greyed
         // out.
-        if (outputChannel.linkTo != -1)
+        if (outputChannel.linkTo != StaticVars.LINK_TO_NONE)
         {
             linkBtn.GetComponentInChildren<Text>().text = JsonController.GetText(TextID.link, "Link") + ": " + Persister.instance.currentDevice.outputChannels[outputChannel.linkTo].chTitle;
         }
@@ -745,8 +745,7 @@ public class SummingModifier : OutputChannelModifier {
     /// </summary>
     private void OnInputChannelSelected(Button btn, int channelIdx)
     {
-        bool state = OutputChannel.IsInputChannelEnabled(channelIdx, outputChannel.inputSummingChannels);
-        state = !state;
+        bool state = !OutputChannel.IsInputChannelEnabled(channelIdx, outputChannel.inputSummingChannels);
         btn.image.color = state ? StaticVars.UI_BLUE : Color.black;
         outputChannel.modifyInputSummingChannels(channelIdx, state);
         sendChannelSummingToDSPs(outputChannel.chNumber, outputChannel.inputSummingChannels);
@@ -1198,7 +1197,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFFreqBand0Left > 0) {
             _timeoutLinkAPFFreqBand0Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFFreqBand0Left > -0.5f) {
-            OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, (byte)0, (byte)0, outputChannel.APFFreqLeft[0], false);
+            OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, 0, 0, outputChannel.APFFreqLeft[0], false);
             _timeoutLinkAPFFreqBand0Left = -1;
         }
         if (Persister.instance.currentDevice.outputChannels[linkingTo].APFFreqLeft[1] != outputChannel.APFFreqLeft[1]) {
@@ -1207,7 +1206,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFFreqBand1Left > 0) {
             _timeoutLinkAPFFreqBand1Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFFreqBand1Left > -0.5f) {
-            OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, (byte)0, (byte)1, outputChannel.APFFreqLeft[1], false);
+            OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, 0, 1, outputChannel.APFFreqLeft[1], false);
             _timeoutLinkAPFFreqBand1Left = -1;
         }
 
@@ -1217,7 +1216,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFQBand0Left > 0) {
             _timeoutLinkAPFQBand0Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFQBand0Left > -0.5f) {
-            OutputAllPassModifier.sendAPF_QToDSP(linkingTo, (byte)0, (byte)0, outputChannel.APFQLeft[0]);
+            OutputAllPassModifier.sendAPF_QToDSP(linkingTo, 0, 0, outputChannel.APFQLeft[0]);
             _timeoutLinkAPFQBand0Left = -1;
         }
         if (Persister.instance.currentDevice.outputChannels[linkingTo].APFQLeft[1] != outputChannel.APFQLeft[1]) {
@@ -1226,7 +1225,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFQBand1Left > 0) {
             _timeoutLinkAPFQBand1Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFQBand1Left > -0.5f) {
-            OutputAllPassModifier.sendAPF_QToDSP(linkingTo, (byte)0, (byte)1, outputChannel.APFQLeft[1]);
+            OutputAllPassModifier.sendAPF_QToDSP(linkingTo, 0, 1, outputChannel.APFQLeft[1]);
             _timeoutLinkAPFQBand1Left = -1;
         }
 
@@ -1236,7 +1235,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFOrderBand0Left > 0) {
             _timeoutLinkAPFOrderBand0Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFOrderBand0Left > -0.5f) {
-            OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, (byte)0, (byte)0, outputChannel.APFOrderOptionLeft[0]);
+            OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, 0, 0, outputChannel.APFOrderOptionLeft[0]);
             _timeoutLinkAPFOrderBand0Left = -1;
         }
         if (Persister.instance.currentDevice.outputChannels[linkingTo].APFOrderOptionLeft[1] != outputChannel.APFOrderOptionLeft[1]) {
@@ -1245,7 +1244,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkAPFOrderBand1Left > 0) {
             _timeoutLinkAPFOrderBand1Left -= Time.deltaTime;
         } else if (_timeoutLinkAPFOrderBand1Left > -0.5f) {
-            OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, (byte)0, (byte)1, outputChannel.APFOrderOptionLeft[1]);
+            OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, 0, 1, outputChannel.APFOrderOptionLeft[1]);
             _timeoutLinkAPFOrderBand1Left = -1;
         }
 
@@ -1257,7 +1256,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFFreqBand0Right > 0) {
                 _timeoutLinkAPFFreqBand0Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFFreqBand0Right > -0.5f) {
-                OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, (byte)1, (byte)0, outputChannel.APFFreqRight[0], false);
+                OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, 1, 0, outputChannel.APFFreqRight[0], false);
                 _timeoutLinkAPFFreqBand0Right = -1;
             }
             if (Persister.instance.currentDevice.outputChannels[linkingTo].APFFreqRight[1] != outputChannel.APFFreqRight[1]) {
@@ -1266,7 +1265,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFFreqBand1Right > 0) {
                 _timeoutLinkAPFFreqBand1Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFFreqBand1Right > -0.5f) {
-                OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, (byte)1, (byte)1, outputChannel.APFFreqRight[1], false);
+                OutputAllPassModifier.sendAPFFreqToDSP(linkingTo, 1, 1, outputChannel.APFFreqRight[1], false);
                 _timeoutLinkAPFFreqBand1Right = -1;
             }
 
@@ -1276,7 +1275,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFQBand0Right > 0) {
                 _timeoutLinkAPFQBand0Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFQBand0Right > -0.5f) {
-                OutputAllPassModifier.sendAPF_QToDSP(linkingTo, (byte)1, (byte)0, outputChannel.APFQRight[0]);
+                OutputAllPassModifier.sendAPF_QToDSP(linkingTo, 1, 0, outputChannel.APFQRight[0]);
                 _timeoutLinkAPFQBand0Right = -1;
             }
             if (Persister.instance.currentDevice.outputChannels[linkingTo].APFQRight[1] != outputChannel.APFQRight[1]) {
@@ -1285,7 +1284,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFQBand1Right > 0) {
                 _timeoutLinkAPFQBand1Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFQBand1Right > -0.5f) {
-                OutputAllPassModifier.sendAPF_QToDSP(linkingTo, (byte)1, (byte)1, outputChannel.APFQRight[1]);
+                OutputAllPassModifier.sendAPF_QToDSP(linkingTo, 1, 1, outputChannel.APFQRight[1]);
                 _timeoutLinkAPFQBand1Right = -1;
             }
 
@@ -1295,7 +1294,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFOrderBand0Right > 0) {
                 _timeoutLinkAPFOrderBand0Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFOrderBand0Right > -0.5f) {
-                OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, (byte)1, (byte)0, outputChannel.APFOrderOptionRight[0]);
+                OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, 1, 0, outputChannel.APFOrderOptionRight[0]);
                 _timeoutLinkAPFOrderBand0Right = -1;
             }
             if (Persister.instance.currentDevice.outputChannels[linkingTo].APFOrderOptionRight[1] != outputChannel.APFOrderOptionRight[1]) {
@@ -1304,7 +1303,7 @@ public class SummingModifier : OutputChannelModifier {
             } else if (_timeoutLinkAPFOrderBand1Right > 0) {
                 _timeoutLinkAPFOrderBand1Right -= Time.deltaTime;
             } else if (_timeoutLinkAPFOrderBand1Right > -0.5f) {
-                OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, (byte)1, (byte)1, outputChannel.APFOrderOptionRight[1]);
+                OutputAllPassModifier.sendAPFOrderToDSP(linkingTo, 1, 1, outputChannel.APFOrderOptionRight[1]);
                 _timeoutLinkAPFOrderBand1Right = -1;
             }
         }
@@ -1422,9 +1421,9 @@ public class SummingModifier : OutputChannelModifier {
         if (outputChannel.xoverHighFreq > Persister.instance.currentDevice.outputChannels[linkingTo].xoverHighFreq / 2f)
         {
             Persister.instance.currentDevice.outputChannels[linkingTo].xoverHighFreq = 2f * outputChannel.xoverHighFreq;
-            if (Persister.instance.currentDevice.outputChannels[linkingTo].xoverHighFreq > 20000f)
+            if (Persister.instance.currentDevice.outputChannels[linkingTo].xoverHighFreq > CrossoverOutDelayModifier.cMaxXOverFreq)
             {
-                Persister.instance.currentDevice.outputChannels[linkingTo].xoverHighFreq = 20000f;
+                Persister.instance.currentDevice.outputChannels[linkingTo].xoverHighFreq = CrossoverOutDelayModifier.cMaxXOverFreq;
             }
         }
         if (outputChannel.xoverHighFreq > 3500f)
@@ -1445,9 +1444,9 @@ public class SummingModifier : OutputChannelModifier {
         if (outputChannel.xoverLowFreq < 2f * Persister.instance.currentDevice.outputChannels[linkingTo].xoverLowFreq)
         {
             Persister.instance.currentDevice.outputChannels[linkingTo].xoverLowFreq = outputChannel.xoverLowFreq / 2f;
-            if (Persister.instance.currentDevice.outputChannels[linkingTo].xoverLowFreq < 20f)
+            if (Persister.instance.currentDevice.outputChannels[linkingTo].xoverLowFreq < CrossoverOutDelayModifier.cMinXOverFreq)
             {
-                Persister.instance.currentDevice.outputChannels[linkingTo].xoverLowFreq = 20f;
+                Persister.instance.currentDevice.outputChannels[linkingTo].xoverLowFreq = CrossoverOutDelayModifier.cMinXOverFreq;
             }
         }
         if (outputChannel.xoverLowFreq < 100f)
@@ -1467,7 +1466,7 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkEQBypass > 0) {
             _timeoutLinkEQBypass -= Time.deltaTime;
         } else if (_timeoutLinkEQBypass > -0.5f) {
-            EQBaseController.sendEQBypassToDSP((byte)linkingTo, outputChannel.EQBypass);
+            EQBaseController.sendEQBypassToDSP(linkingTo, outputChannel.EQBypass);
             _timeoutLinkEQBypass = -1;
         }
 
@@ -1510,18 +1509,18 @@ public class SummingModifier : OutputChannelModifier {
                 // The EQ link state picks which side is sent. EQ_LINK_NO and EQ_LINK_YES send the
                 // left values, and any other state sends the right values.
                 if (outputChannel.EQLinkState == StaticVars.EQ_LINK_NO || outputChannel.EQLinkState == StaticVars.EQ_LINK_YES) {
-                    EQBaseController.sendEQAllBandsToDSP((byte)linkingTo, outputChannel.EQValuesLeft, outputChannel.EQLinkState, false);
+                    EQBaseController.sendEQAllBandsToDSP(linkingTo, outputChannel.EQValuesLeft, outputChannel.EQLinkState, false);
                 } else {
-                    EQBaseController.sendEQAllBandsToDSP((byte)linkingTo, outputChannel.EQValuesRight, outputChannel.EQLinkState, false);
+                    EQBaseController.sendEQAllBandsToDSP(linkingTo, outputChannel.EQValuesRight, outputChannel.EQLinkState, false);
                 }
             } else {
                 // While a PEQ slider or Q bubble is being moved, the expired countdown sends
                 // nothing and still resets to -1. Only a later value change starts a new send.
                 if (!EQBaseController._movingPEQSlider && !EQBaseController._movingQbubble) {
                     if (outputChannel.EQLinkState == StaticVars.EQ_LINK_NO || outputChannel.EQLinkState == StaticVars.EQ_LINK_YES) {
-                        EQBaseController.sendPEQAllBandsToDSP((byte)linkingTo, outputChannel.PEQValuesLeft, outputChannel.EQLinkState, false);
+                        EQBaseController.sendPEQAllBandsToDSP(linkingTo, outputChannel.PEQValuesLeft, outputChannel.EQLinkState, false);
                     } else {
-                        EQBaseController.sendPEQAllBandsToDSP((byte)linkingTo, outputChannel.PEQValuesRight, outputChannel.EQLinkState, false);
+                        EQBaseController.sendPEQAllBandsToDSP(linkingTo, outputChannel.PEQValuesRight, outputChannel.EQLinkState, false);
                     }
                 }
             }
@@ -1545,9 +1544,9 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkPEQQValues > -0.5f) {
             if (!EQBaseController._movingPEQSlider && !EQBaseController._movingQbubble) {
                 if (outputChannel.EQLinkState == StaticVars.EQ_LINK_NO || outputChannel.EQLinkState == StaticVars.EQ_LINK_YES) {
-                    EQBaseController.sendPEQAllQFilterToDSP((byte)linkingTo, outputChannel.QValuesLeft, outputChannel.EQLinkState);
+                    EQBaseController.sendPEQAllQFilterToDSP(linkingTo, outputChannel.QValuesLeft, outputChannel.EQLinkState);
                 } else {
-                    EQBaseController.sendPEQAllQFilterToDSP((byte)linkingTo, outputChannel.QValuesRight, outputChannel.EQLinkState);
+                    EQBaseController.sendPEQAllQFilterToDSP(linkingTo, outputChannel.QValuesRight, outputChannel.EQLinkState);
                 }
             }
             _timeoutLinkPEQQValues = -1;
@@ -1569,9 +1568,9 @@ public class SummingModifier : OutputChannelModifier {
         } else if (_timeoutLinkPEQFreqValues > -0.5f) {
             if (!EQBaseController._movingPEQSlider && !EQBaseController._movingQbubble) {
                 if (outputChannel.EQLinkState == StaticVars.EQ_LINK_NO || outputChannel.EQLinkState == StaticVars.EQ_LINK_YES) {
-                    EQBaseController.sendPEQAllFreqsToDSP((byte)linkingTo, outputChannel.PEQFrequencyLeft, outputChannel.EQLinkState);
+                    EQBaseController.sendPEQAllFreqsToDSP(linkingTo, outputChannel.PEQFrequencyLeft, outputChannel.EQLinkState);
                 } else {
-                    EQBaseController.sendPEQAllFreqsToDSP((byte)linkingTo, outputChannel.PEQFrequencyRight, outputChannel.EQLinkState);
+                    EQBaseController.sendPEQAllFreqsToDSP(linkingTo, outputChannel.PEQFrequencyRight, outputChannel.EQLinkState);
                 }
             }
             _timeoutLinkPEQFreqValues = -1;
@@ -1651,40 +1650,40 @@ public class SummingModifier : OutputChannelModifier {
                 // In this sequence the second argument is the side (0 left, 1 right) and the third
                 // is the band (0 or 1).
                 case StaticVars.LINK_PARAM_APF_LF_FREQ:
-                    OutputAllPassModifier.sendAPFFreqToDSP((byte)outputChannel.linkTo, (byte)0, (byte)0, outputChannel.APFFreqLeft[0], false);
+                    OutputAllPassModifier.sendAPFFreqToDSP((byte)outputChannel.linkTo, 0, 0, outputChannel.APFFreqLeft[0], false);
                     break;
                 case StaticVars.LINK_PARAM_APF_RF_FREQ:
-                    OutputAllPassModifier.sendAPFFreqToDSP((byte)outputChannel.linkTo, (byte)1, (byte)0, outputChannel.APFFreqRight[0], false);
+                    OutputAllPassModifier.sendAPFFreqToDSP((byte)outputChannel.linkTo, 1, 0, outputChannel.APFFreqRight[0], false);
                     break;
                 case StaticVars.LINK_PARAM_APF_LB_FREQ:
-                    OutputAllPassModifier.sendAPFFreqToDSP((byte)outputChannel.linkTo, (byte)0, (byte)1, outputChannel.APFFreqLeft[1], false);
+                    OutputAllPassModifier.sendAPFFreqToDSP((byte)outputChannel.linkTo, 0, 1, outputChannel.APFFreqLeft[1], false);
                     break;
                 case StaticVars.LINK_PARAM_APF_RB_FREQ:
-                    OutputAllPassModifier.sendAPFFreqToDSP((byte)outputChannel.linkTo, (byte)1, (byte)1, outputChannel.APFFreqRight[1], false);
+                    OutputAllPassModifier.sendAPFFreqToDSP((byte)outputChannel.linkTo, 1, 1, outputChannel.APFFreqRight[1], false);
                     break;
                 case StaticVars.LINK_PARAM_APF_LF_Q:
-                    OutputAllPassModifier.sendAPF_QToDSP((byte)outputChannel.linkTo, (byte)0, (byte)0, outputChannel.APFQLeft[0]);
+                    OutputAllPassModifier.sendAPF_QToDSP((byte)outputChannel.linkTo, 0, 0, outputChannel.APFQLeft[0]);
                     break;
                 case StaticVars.LINK_PARAM_APF_RF_Q:
-                    OutputAllPassModifier.sendAPF_QToDSP((byte)outputChannel.linkTo, (byte)1, (byte)0, outputChannel.APFQRight[0]);
+                    OutputAllPassModifier.sendAPF_QToDSP((byte)outputChannel.linkTo, 1, 0, outputChannel.APFQRight[0]);
                     break;
                 case StaticVars.LINK_PARAM_APF_LB_Q:
-                    OutputAllPassModifier.sendAPF_QToDSP((byte)outputChannel.linkTo, (byte)0, (byte)1, outputChannel.APFQLeft[1]);
+                    OutputAllPassModifier.sendAPF_QToDSP((byte)outputChannel.linkTo, 0, 1, outputChannel.APFQLeft[1]);
                     break;
                 case StaticVars.LINK_PARAM_APF_RB_Q:
-                    OutputAllPassModifier.sendAPF_QToDSP((byte)outputChannel.linkTo, (byte)1, (byte)1, outputChannel.APFQRight[1]);
+                    OutputAllPassModifier.sendAPF_QToDSP((byte)outputChannel.linkTo, 1, 1, outputChannel.APFQRight[1]);
                     break;
                 case StaticVars.LINK_PARAM_APF_LF_ORDER:
-                    OutputAllPassModifier.sendAPFOrderToDSP((byte)outputChannel.linkTo, (byte)0, (byte)0, outputChannel.APFOrderOptionLeft[0]);
+                    OutputAllPassModifier.sendAPFOrderToDSP((byte)outputChannel.linkTo, 0, 0, outputChannel.APFOrderOptionLeft[0]);
                     break;
                 case StaticVars.LINK_PARAM_APF_RF_ORDER:
-                    OutputAllPassModifier.sendAPFOrderToDSP((byte)outputChannel.linkTo, (byte)1, (byte)0, outputChannel.APFOrderOptionRight[0]);
+                    OutputAllPassModifier.sendAPFOrderToDSP((byte)outputChannel.linkTo, 1, 0, outputChannel.APFOrderOptionRight[0]);
                     break;
                 case StaticVars.LINK_PARAM_APF_LB_ORDER:
-                    OutputAllPassModifier.sendAPFOrderToDSP((byte)outputChannel.linkTo, (byte)0, (byte)1, outputChannel.APFOrderOptionLeft[1]);
+                    OutputAllPassModifier.sendAPFOrderToDSP((byte)outputChannel.linkTo, 0, 1, outputChannel.APFOrderOptionLeft[1]);
                     break;
                 case StaticVars.LINK_PARAM_APF_RB_ORDER:
-                    OutputAllPassModifier.sendAPFOrderToDSP((byte)outputChannel.linkTo, (byte)1, (byte)1, outputChannel.APFOrderOptionRight[1]);
+                    OutputAllPassModifier.sendAPFOrderToDSP((byte)outputChannel.linkTo, 1, 1, outputChannel.APFOrderOptionRight[1]);
                     break;
                 case StaticVars.LINK_PARAM_EQ_LEFT:
                     // When the EQ type doesn't match, the case sends nothing but still takes up
@@ -1806,8 +1805,8 @@ public class SummingModifier : OutputChannelModifier {
         CommManager.sendDataToHardware(new[] { StaticVars.CMD_WRITE_SUMMING_OUT_CONTROL, chNumber, Convert.ToByte(ACR3Level) });
     }
 
-    public static void sendOutputMonoToDSPs(byte chNumber, bool isChMono) {
-        CommManager.sendDataToHardware(new[] { StaticVars.CMD_WRITE_SUMMING_MONO, chNumber, Convert.ToByte(isChMono) });
+    public static void sendOutputMonoToDSPs(byte chNumber, bool monoOn) {
+        CommManager.sendDataToHardware(new[] { StaticVars.CMD_WRITE_SUMMING_MONO, chNumber, Convert.ToByte(monoOn) });
     }
 
     private void sendOutputLevelToDSPs(bool mustWaitForResponse) {
