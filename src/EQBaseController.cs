@@ -177,14 +177,13 @@ public class EQBaseController : MonoBehaviour {
 			});
 		}
 		muteBtn.onClick.AddListener(() => {
-			// The link state is compared as a raw number here. 0 toggles only the left mute and 2
-			// only the right; 1 toggles the left and copies its new state to the right. The DSP
-			// always receives both flags.
-			if (channel.EQLinkState == 0) {
+			// Link_Off toggles only the left mute and Link_Even only the right; Link_On toggles
+			// the left and copies its new state to the right. The DSP always receives both flags.
+			if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off)) {
 				channel.muteOnLeft = !channel.muteOnLeft;
-			} else if (channel.EQLinkState == 2) {
+			} else if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Even)) {
 				channel.muteOnRight = !channel.muteOnRight;
-			} else if (channel.EQLinkState == 1) {
+			} else if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
 				bool muteOn = !channel.muteOnLeft;
 				channel.muteOnLeft = muteOn;
 				channel.muteOnRight = muteOn;
@@ -220,15 +219,14 @@ public class EQBaseController : MonoBehaviour {
 					eq.lastPEQSliderUsedIdx = 1;
 				}
 				EnableQFiltersAndSliders (true);
-				// The type byte sent is 1 for PEQ mode and 0 for 30-band mode.
-				sendEQTypeToDSP (1, channel.chNumber);
+				sendEQTypeToDSP ((byte)EQObject.equalizerType.eq_10_peq_bands, channel.chNumber);
 			});
 			bands30Btn.onClick.AddListener(() => {
 				EQObject.eqType = EQObject.equalizerType.eq_30_bands;
 				UpdateEQSliders();
 				EnableBands();
 				EnableQFiltersAndSliders (false);
-				sendEQTypeToDSP (0, channel.chNumber);
+				sendEQTypeToDSP ((byte)EQObject.equalizerType.eq_30_bands, channel.chNumber);
 			});
 		}
 
@@ -247,7 +245,7 @@ public class EQBaseController : MonoBehaviour {
 			linkEQBtn.onClick.AddListener (() => {
 				int odd;
 				int even;
-				if (Persister.instance.currentDeviceIndex == 4 && channel.chNumber == 3) {
+				if (Persister.instance.currentDeviceIndex == StaticVars.DEVICE_DM_608 && channel.chNumber == 3) {
 					odd = 7;
 					even = 8;
 				} else {
@@ -291,7 +289,7 @@ public class EQBaseController : MonoBehaviour {
 							// → −0.5. Only the upper limit is clamped here. Writing the rounded
 							// value back re-enters this listener, which then finds nothing left to
 							// change.
-							float newValue = (float)(Math.Round((float)PEQslider.value * 2, MidpointRounding.AwayFromZero) / 2);
+							float newValue = (float)(Math.Round(PEQslider.value * 2, MidpointRounding.AwayFromZero) / 2);
 							if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) ||
 								channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
 								if (newValue > 12.0f) {
@@ -322,7 +320,7 @@ public class EQBaseController : MonoBehaviour {
 							int tempBand = eq.lastSliderUsedIdx;
 							// Same 0.5 dB rounding. Nothing is sent while Draw EQ is on, because
 							// that mode sends all bands from UpdateValues.
-							float newValue = (float)(Math.Round((float)slider.value * 2, MidpointRounding.AwayFromZero) / 2);
+							float newValue = (float)(Math.Round(slider.value * 2, MidpointRounding.AwayFromZero) / 2);
 							if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) ||
 								channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
 								if (newValue > 12.0f) {
@@ -446,7 +444,7 @@ public class EQBaseController : MonoBehaviour {
 		if (_isQFilterSelected) {
 			if (eq.lastQFilterSliderUsedIdx != -1 && !_movingPEQSlider) {
 				float newValue = 0.0f;
-				int tempPEQBand = eq.lastQFilterSliderUsedIdx;
+				int qFilterSliderIdx = eq.lastQFilterSliderUsedIdx;
 				if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) ||
 					channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
 					newValue = channel.QValuesLeft [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
@@ -458,7 +456,7 @@ public class EQBaseController : MonoBehaviour {
 					// The parity of lastQFilterSliderUsedIdx picks the bubble; even means left.
 					// Right arrow lowers Q on the left bubble and raises it on the right, Left
 					// arrow the reverse. Results stay within 0.25…30, and nothing is sent here.
-					if ((tempPEQBand % 2) == 0) { // Left QBubble
+					if ((qFilterSliderIdx % 2) == 0) { // Left QBubble
 						isLeftBubble = true;
 						newValue -= 0.5f;
 						if (newValue < 0.25f) {
@@ -497,7 +495,7 @@ public class EQBaseController : MonoBehaviour {
 					}
 				} else if (Input.GetKeyDown (KeyCode.LeftArrow)) {
 					bool isLeftBubble;
-					if ((tempPEQBand % 2) == 0) { // Left QBubble
+					if ((qFilterSliderIdx % 2) == 0) { // Left QBubble
 						isLeftBubble = true;
 						newValue += 0.5f;
 						if (newValue > 30f) {
@@ -592,8 +590,8 @@ public class EQBaseController : MonoBehaviour {
 					sliderBand = 1;
 				}
 				foreach (Slider slider in SlidersContainer.GetComponentsInChildren<Slider>()) {
-					float leftLimit = (float)slider.transform.position.x;
-					float rightLimit = (float)slider.transform.position.x + barWidth;
+					float leftLimit = slider.transform.position.x;
+					float rightLimit = slider.transform.position.x + barWidth;
 					if (mouseX > leftLimit && mouseX < rightLimit && IsBandEnabled(sliderBand)) {
 						// Height is measured from the draw area's pivot: a pointer half the area's
 						// height above it gives +12 dB, one at the pivot 0 dB. Assigning to the
@@ -803,7 +801,7 @@ public class EQBaseController : MonoBehaviour {
 				}
 			}
 			if (EQObject.eqType == EQObject.equalizerType.eq_10_peq_bands) {
-				for (int i = 0; i < 10; i++) {
+				for (int i = 0; i < StaticVars.PEQ_PARAMS; i++) {
 					if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off)) {
 						channel.PEQFrequencyLeft [i] = (float)ISOPEQBands [i];
 						channel.QValuesLeft [i] = 2.87f;
@@ -841,7 +839,7 @@ public class EQBaseController : MonoBehaviour {
 		// Back to initial message
 		autoEQMessage.setRightBtnDelegate(yesBtnAutoEQMessage);
 		autoEQMessage.setLeftBtnDelegate(noBtnAutoEQMessage);
-		for (int i = 0; i < 30; i++) {
+		for (int i = 0; i < StaticVars.EQ_PARAMS_IN_PRESET; i++) {
 			channel.EQValuesLeft [i] = _prevEQValues [i];
 			channel.EQValuesRight [i] = _prevEQValues [i];
 		}
@@ -859,10 +857,10 @@ public class EQBaseController : MonoBehaviour {
 	private void yesBtnEnquireLinkedEQMessage() {
 		Persister.instance.memParamChanged = true;
 		if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off)) {
-			for (int i = 0; i < 30; i++) {
+			for (int i = 0; i < StaticVars.EQ_PARAMS_IN_PRESET; i++) {
 				channel.EQValuesRight [i] = channel.EQValuesLeft [i];
 			}
-			for (int i = 0; i < 10; i++) {
+			for (int i = 0; i < StaticVars.PEQ_PARAMS; i++) {
 				channel.PEQValuesRight[i] = channel.PEQValuesLeft[i];
 				channel.PEQFrequencyRight[i] = channel.PEQFrequencyLeft[i];
 				channel.QValuesRight[i] = channel.QValuesLeft[i];
@@ -870,10 +868,10 @@ public class EQBaseController : MonoBehaviour {
 			}
 			channel.muteOnRight = channel.muteOnLeft;
 		} else if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Even)) {
-			for (int i = 0; i < 30; i++) {
+			for (int i = 0; i < StaticVars.EQ_PARAMS_IN_PRESET; i++) {
 				channel.EQValuesLeft [i] = channel.EQValuesRight [i];
 			}
-			for (int i = 0; i < 10; i++) {
+			for (int i = 0; i < StaticVars.PEQ_PARAMS; i++) {
 				channel.PEQValuesLeft[i] = channel.PEQValuesRight[i];
 				channel.PEQFrequencyLeft[i] = channel.PEQFrequencyRight[i];
 				channel.QValuesLeft[i] = channel.QValuesRight[i];
@@ -1143,9 +1141,9 @@ public class EQBaseController : MonoBehaviour {
 	/// If Left or Right arrow went down this frame, the selection flags and the dB label are kept.
 	/// </summary>
 	public void sliderEQOnDeselect() {
-		bool isKeyLeftPressed = Input.GetKeyDown (KeyCode.RightArrow);
-		bool isKeyRightPressed = Input.GetKeyDown (KeyCode.LeftArrow);
-		if (!isKeyLeftPressed && !isKeyRightPressed) {
+		bool isKeyRightPressed = Input.GetKeyDown (KeyCode.RightArrow);
+		bool isKeyLeftPressed = Input.GetKeyDown (KeyCode.LeftArrow);
+		if (!isKeyRightPressed && !isKeyLeftPressed) {
 			_isEQSelected = false;
 			_isPEQSelected = false;
 			dB_Text.gameObject.SetActive (false);
@@ -1202,12 +1200,12 @@ public class EQBaseController : MonoBehaviour {
 					// stays the geometric mean of the pair. Q = f0 / |upper − lower| then inverts
 					// the edge formula in calcCutoffFrequencies. Example: f0 = 1000 Hz with a
 					// bubble at 841 Hz gives a mirror at 1189 Hz and Q ≈ 2.87.
-					double squareFrequency = Math.Pow (equalizerFrequency, 2) / newFrequency;
+					double mirrorFrequency = Math.Pow (equalizerFrequency, 2) / newFrequency;
 					double newQValue;
-					if (squareFrequency > newFrequency) {
-						newQValue = (equalizerFrequency) / (squareFrequency - newFrequency);
+					if (mirrorFrequency > newFrequency) {
+						newQValue = (equalizerFrequency) / (mirrorFrequency - newFrequency);
 					} else {
-						newQValue = (equalizerFrequency) / (newFrequency - squareFrequency);
+						newQValue = (equalizerFrequency) / (newFrequency - mirrorFrequency);
 					}
 					// A bubble released exactly on the centre frequency divides by zero and gives
 					// infinity, which this clamp turns into 30.
@@ -1234,15 +1232,13 @@ public class EQBaseController : MonoBehaviour {
 
 	private void GetSliders(){
 		foreach (Transform t in SlidersContainer) {
-			Slider tempSlider = t.GetComponentInChildren<Slider>();
-			this.sliders.Add(tempSlider);
+			this.sliders.Add(t.GetComponentInChildren<Slider>());
 		}
 	}
 
 	private void GetPEQSliders() {
 		foreach (Transform t in PEQSlidersContainer) {
-			Slider tempSlider = t.GetComponentInChildren<Slider>();
-			this.PEQsliders.Add(tempSlider);
+			this.PEQsliders.Add(t.GetComponentInChildren<Slider>());
 		}
 	}
 	private void ResizeSlidersHandlers() {
@@ -1307,11 +1303,11 @@ public class EQBaseController : MonoBehaviour {
 			if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) ||
 				channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
 				if (channel.EQValuesLeft.Count != 0) {
-					sliders [i].value = (float)(channel.EQValuesLeft [i]);
+					sliders [i].value = channel.EQValuesLeft [i];
 				}
 			} else {
 				if (channel.EQValuesRight.Count != 0) {
-					sliders [i].value = (float)(channel.EQValuesRight [i]);
+					sliders [i].value = channel.EQValuesRight [i];
 				}
 			}
 		}
@@ -1321,11 +1317,11 @@ public class EQBaseController : MonoBehaviour {
 				if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) ||
 					channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
 					if (channel.PEQValuesLeft.Count != 0) {
-						PEQsliders [i].value = (float)channel.PEQValuesLeft [GetPEQValuesIdx (i)];
+						PEQsliders [i].value = channel.PEQValuesLeft [GetPEQValuesIdx (i)];
 					}
 				} else {
 					if (channel.PEQValuesRight.Count != 0) {
-						PEQsliders [i].value = (float)channel.PEQValuesRight [GetPEQValuesIdx (i)];
+						PEQsliders [i].value = channel.PEQValuesRight [GetPEQValuesIdx (i)];
 					}
 				}
 			} else {
@@ -1356,7 +1352,7 @@ public class EQBaseController : MonoBehaviour {
 			}
 			QFilterText.text = Math.Round (newValue, 2).ToString ();
 			QFilterText.text += "Q";
-			QFilterSlider.value = (float)(newValue);
+			QFilterSlider.value = newValue;
 		}
 	}
 
@@ -1370,11 +1366,11 @@ public class EQBaseController : MonoBehaviour {
 			for (int i = 0; i < PEQsliders.Count; i++) {
 				if (GetPEQValuesIdx (i) != -1) {
 					if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off)) {
-						channel.PEQValuesLeft [GetPEQValuesIdx (i)] = (float)(PEQsliders [i].value);
+						channel.PEQValuesLeft [GetPEQValuesIdx (i)] = PEQsliders [i].value;
 					} else if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Even)) {
-						channel.PEQValuesRight [GetPEQValuesIdx (i)] = (float)(PEQsliders [i].value);
+						channel.PEQValuesRight [GetPEQValuesIdx (i)] = PEQsliders [i].value;
 					} else if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
-						float newValue = (float)(PEQsliders [i].value);
+						float newValue = PEQsliders [i].value;
 						channel.PEQValuesLeft [GetPEQValuesIdx (i)] = newValue;
 						channel.PEQValuesRight [GetPEQValuesIdx (i)] = newValue;
 					}
@@ -1385,27 +1381,26 @@ public class EQBaseController : MonoBehaviour {
 						dB_Text.gameObject.SetActive (true);
 						float valueXpos = PEQsliders [i].transform.position.x;
 						// The label sits one handle width plus 4 units above the handle centre.
-						float valueYpos = (float)(PEQsliders [i].handleRect.position.y + PEQsliders [i].handleRect.rect.width + 4);
-						Vector3 valuePos = new Vector3 (valueXpos, valueYpos);
-						dB_Text.transform.position = valuePos;
-						double valueText;
+						float valueYpos = PEQsliders [i].handleRect.position.y + PEQsliders [i].handleRect.rect.width + 4;
+						dB_Text.transform.position = new Vector3 (valueXpos, valueYpos);
+						double frequency;
 						if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) ||
 							channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
-							valueText = channel.PEQFrequencyLeft [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
+							frequency = channel.PEQFrequencyLeft [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
 						}
 						else {
-							valueText = channel.PEQFrequencyRight [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
+							frequency = channel.PEQFrequencyRight [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
 						}
-						string postfix;
-						if (valueText >= 1000) {
-							valueText /= 1000;
-							postfix = valueText.ToString ("0.0") + "kHz";
+						string frequencyLabel;
+						if (frequency >= 1000) {
+							frequency /= 1000;
+							frequencyLabel = frequency.ToString ("0.0") + "kHz";
 						} else {
-							postfix = valueText.ToString ("0.0") + "Hz";
+							frequencyLabel = frequency.ToString ("0.0") + "Hz";
 						}
-						dB_Text.text = postfix + " / " + PEQsliders [i].value.ToString ("0.0");
+						dB_Text.text = frequencyLabel + " / " + PEQsliders [i].value.ToString ("0.0");
 						FrequencyInputText.transform.position = new Vector3 (PEQsliders [i].transform.position.x, FrequencyInputText.transform.position.y);
-						FrequencyInputText.text = postfix;
+						FrequencyInputText.text = frequencyLabel;
 						UpdateQFilterUIElements ();
 					} else if (dB_Text != null) {
 						dB_Text.gameObject.SetActive (false);
@@ -1417,11 +1412,11 @@ public class EQBaseController : MonoBehaviour {
 		} else {
 			for (int i = 0; i < sliders.Count; i++) {
 				if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) && channel.EQValuesLeft.Count != 0) {
-					channel.EQValuesLeft [i] = (float)(sliders [i].value);
+					channel.EQValuesLeft [i] = sliders [i].value;
 				} else if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Even) && channel.EQValuesRight.Count != 0) {
-					channel.EQValuesRight [i] = (float)(sliders [i].value);
+					channel.EQValuesRight [i] = sliders [i].value;
 				} else if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
-					float newValue = (float)(sliders [i].value);
+					float newValue = sliders [i].value;
 					if (channel.EQValuesLeft.Count != 0) {
 						channel.EQValuesLeft [i] = newValue;
 					}
@@ -1434,20 +1429,19 @@ public class EQBaseController : MonoBehaviour {
 					if (dB_Text != null && _isEQSelected) {
 						dB_Text.gameObject.SetActive (true);
 						float valueXpos = sliders [i].transform.position.x;
-						float valueYpos = (float)(sliders [i].handleRect.position.y + sliders [i].handleRect.rect.width + 4);
-						Vector3 valuePos = new Vector3 (valueXpos, valueYpos);
-						dB_Text.transform.position = valuePos;
-						double valueText;
+						float valueYpos = sliders [i].handleRect.position.y + sliders [i].handleRect.rect.width + 4;
+						dB_Text.transform.position = new Vector3 (valueXpos, valueYpos);
+						double frequency;
 						int idx = 2 * i;
-						valueText = EQBaseController.ISOBands [idx];
-						string postfix;
-						if (valueText >= 1000) {
-							valueText /= 1000;
-							postfix = valueText.ToString ("0.0") + "kHz";
+						frequency = EQBaseController.ISOBands [idx];
+						string frequencyLabel;
+						if (frequency >= 1000) {
+							frequency /= 1000;
+							frequencyLabel = frequency.ToString ("0.0") + "kHz";
 						} else {
-							postfix = valueText.ToString ("0.0") + "Hz";
+							frequencyLabel = frequency.ToString ("0.0") + "Hz";
 						}
-						dB_Text.text = postfix + " / " + sliders [i].value.ToString ("0.0");
+						dB_Text.text = frequencyLabel + " / " + sliders [i].value.ToString ("0.0");
 					} else if (dB_Text != null) {
 						dB_Text.gameObject.SetActive (false);
 					}
@@ -1517,21 +1511,21 @@ public class EQBaseController : MonoBehaviour {
 
 	private void calcCutoffFrequencies() {
 		double equalizerFrequency;
-		double pickValue;
+		double qValue;
 		if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) ||
 			channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
 			equalizerFrequency = channel.PEQFrequencyLeft [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
-			pickValue = channel.QValuesLeft [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
+			qValue = channel.QValuesLeft [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
 		}
 		else {
 			equalizerFrequency = channel.PEQFrequencyRight [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
-			pickValue = channel.QValuesRight [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
+			qValue = channel.QValuesRight [GetPEQValuesIdx (eq.lastPEQSliderUsedIdx)];
 		}
 		// Edge frequencies of a peak with centre f0 and quality Q are f0·(√(1 + 1/(4Q²)) ∓
 		// 1/(2Q)). Their product is f0² and their difference is f0/Q. With f0 = 1000 Hz and Q =
 		// 2.87 they come out near 841 Hz and 1189 Hz.
-		double cutoffFq = Math.Sqrt (1 + 1 / (4 * Math.Pow (pickValue, 2)));
-		double cutoffQ = 1 / (2 * pickValue);
+		double cutoffFq = Math.Sqrt (1 + 1 / (4 * Math.Pow (qValue, 2)));
+		double cutoffQ = 1 / (2 * qValue);
 		double lowCutoffFrequency = equalizerFrequency * (cutoffFq - cutoffQ);
 		double highCutoffFrequency = equalizerFrequency * (cutoffFq + cutoffQ);
         float position = calcPositionFromFrequency(lowCutoffFrequency);
@@ -1726,7 +1720,7 @@ public class EQBaseController : MonoBehaviour {
         {
             float frequency;
             float position;
-            for (int i = 0; i < 10; i++) {
+            for (int i = 0; i < StaticVars.PEQ_PARAMS; i++) {
                 if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) ||
                     channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
                     frequency = channel.PEQFrequencyLeft[i];
@@ -1897,28 +1891,28 @@ public class EQBaseController : MonoBehaviour {
     private void PEQcurve_dB_response() {
 		dBCalcResult = new double[freqToPlot, 10 + 2];
 		dBToPlot = new double[freqToPlot];
-		double f1;
+		double frequency;
 
 		double[] A1 = new double[10];
 		double[] w1 = new double[10];
-		double a, b, c;
-		for (int i = 0; i < 10; i++) {
+		double gain, centreFrequency, q;
+		for (int i = 0; i < StaticVars.PEQ_PARAMS; i++) {
 			if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) ||
 				channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
-				b = channel.PEQFrequencyLeft [i];
-				a = channel.PEQValuesLeft [i];
+				centreFrequency = channel.PEQFrequencyLeft [i];
+				gain = channel.PEQValuesLeft [i];
 			} else {
-				b = channel.PEQFrequencyRight [i];
-				a = channel.PEQValuesRight [i];
+				centreFrequency = channel.PEQFrequencyRight [i];
+				gain = channel.PEQValuesRight [i];
 			}
 			// Linear amplitude of the band's gain magnitude; +6 dB gives A ≈ 2.0. The sign of the
 			// gain only decides below whether A sits in the numerator (boost) or the denominator
 			// (cut).
-			A1 [i] = Math.Pow (10, Math.Abs (a) / 20);
-			w1 [i] = 2.0f * Math.PI * b;
+			A1 [i] = Math.Pow (10, Math.Abs (gain) / 20);
+			w1 [i] = 2.0f * Math.PI * centreFrequency;
 		}
 
-		f1 = 25.0f;  //start
+		frequency = 25.0f;  //start
 		double w2 = 2.0f * Math.PI * 100000.0f; //end
 		// Second-order low-pass at 100 kHz with Q 0.7. The 40·log10 below doubles a single
 		// section's 20·log10. Inside the plotted range its effect is tiny, about −0.03 dB at 20
@@ -1935,8 +1929,8 @@ public class EQBaseController : MonoBehaviour {
 		// before passing 20 kHz (ln 800 / ln 1.0292 ≈ 232.3). That is exactly freqToPlot. Changing
 		// the start, the end or the factor without changing freqToPlot overruns dBCalcResult or
 		// leaves zeros at the end of dBToPlot.
-		while (f1 < 20000.0f) {
-			double wA = 2.0f * Math.PI * f1;
+		while (frequency < 20000.0f) {
+			double wA = 2.0f * Math.PI * frequency;
 
 			// SWITCH
 			double Nswitchrealpart = Bswpow2 - Math.Pow (wA, 2);
@@ -1946,29 +1940,29 @@ public class EQBaseController : MonoBehaviour {
 			double dBSw = 40 * Math.Log10 (One);
 			dBCalcResult [xaxis, 0] = dBSw;
 
-			for (int j = 0; j < 10; j++) {
+			for (int j = 0; j < StaticVars.PEQ_PARAMS; j++) {
 				if (channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_Off) ||
 					channel.EQLinkState == (byte)(OutputChannel.EQLinkStates.Link_On)) {
-					a = channel.PEQValuesLeft [j];
-					c = channel.QValuesLeft [j];
+					gain = channel.PEQValuesLeft [j];
+					q = channel.QValuesLeft [j];
 				} else {
-					a = channel.PEQValuesRight [j];
-					c = channel.QValuesRight [j];
+					gain = channel.PEQValuesRight [j];
+					q = channel.QValuesRight [j];
 				}
-				if (a >= 0) {
+				if (gain >= 0) {
 					// Peaking-filter magnitude. At the centre frequency the (w1² − w²) terms
 					// vanish and the ratio reduces to A, so the curve peaks at exactly the band
 					// gain. Far from the centre the first terms dominate and the band adds 0 dB.
-					double EQnumpowreal = Math.Pow (Math.Pow (w1 [j], 2) - Math.Pow (wA, 2), 2) + Math.Pow (A1 [j] * wA * w1 [j] / c, 2);
-					double EQdenpowreal = Math.Pow (Math.Pow (w1 [j], 2) - Math.Pow (wA, 2), 2) + Math.Pow (w1 [j] * wA / c, 2);
+					double EQnumpowreal = Math.Pow (Math.Pow (w1 [j], 2) - Math.Pow (wA, 2), 2) + Math.Pow (A1 [j] * wA * w1 [j] / q, 2);
+					double EQdenpowreal = Math.Pow (Math.Pow (w1 [j], 2) - Math.Pow (wA, 2), 2) + Math.Pow (w1 [j] * wA / q, 2);
 					double Histosreal = Math.Sqrt (EQnumpowreal / EQdenpowreal);
 					double dBeq = 20.0f * Math.Log10 (Histosreal);
 					dBCalcResult [xaxis, j + 1] = dBeq;
 				} else {
 					// Same expression with A moved to the denominator, giving −|gain| at the
 					// centre.
-					double EQnumpowreal = Math.Pow (Math.Pow (w1 [j], 2) - Math.Pow (wA, 2), 2) + Math.Pow (w1 [j] * wA / c, 2);
-					double EQdenpowreal = Math.Pow (Math.Pow (w1 [j], 2) - Math.Pow (wA, 2), 2) + Math.Pow (A1 [j] * wA * w1 [j] / c, 2);
+					double EQnumpowreal = Math.Pow (Math.Pow (w1 [j], 2) - Math.Pow (wA, 2), 2) + Math.Pow (w1 [j] * wA / q, 2);
+					double EQdenpowreal = Math.Pow (Math.Pow (w1 [j], 2) - Math.Pow (wA, 2), 2) + Math.Pow (A1 [j] * wA * w1 [j] / q, 2);
 					double Histosreal = Math.Sqrt (EQnumpowreal / EQdenpowreal);
 					double dBeq = 20.0f * Math.Log10 (Histosreal);
 					dBCalcResult [xaxis, j + 1] = dBeq;
@@ -1984,7 +1978,7 @@ public class EQBaseController : MonoBehaviour {
 			dBCalcResult [xaxis, 11] = dBHp;
 
 			// xaxis
-			f1 *= 1.029200527;
+			frequency *= 1.029200527;
 			xaxis++;
 		}
 
@@ -2024,12 +2018,11 @@ public class EQBaseController : MonoBehaviour {
 				!mustWaitForResponse) {
 				Debug.Log ("sendEQAllBandsToDSP() called!");
 				Persister.instance.memParamChanged = true;
-				byte[] EQsChangedValues = new byte[30];
-				for (byte i = 0; i < 30; i++) {
-					float currentValue = EQValues [i];
+				byte[] EQsChangedValues = new byte[StaticVars.EQ_PARAMS_IN_PRESET];
+				for (byte i = 0; i < StaticVars.EQ_PARAMS_IN_PRESET; i++) {
 					// Maps −12…+12 dB linearly onto 0…255 and truncates: −12 → 0, 0 → 127, +6 →
 					// 191, +12 → 255. Gains outside ±12 dB do not fit this mapping.
-					EQsChangedValues[i] = (byte)(255 * ((currentValue + 12) / 24));
+					EQsChangedValues[i] = (byte)(255 * ((EQValues [i] + 12) / 24));
 				}
 				// Three header bytes (command, channel, link state) followed by the 30 gain bytes
 				// in slider order.
@@ -2057,10 +2050,9 @@ public class EQBaseController : MonoBehaviour {
 				!mustWaitForResponse) {
 				Debug.Log ("sendPEQAllBandsToDSP() called!");
 				Persister.instance.memParamChanged = true;
-				byte[] PEQsChangedValues = new byte[10];
-				for (byte i = 0; i < 10; i++) {
-					float currentValue = PEQValues[i];
-					PEQsChangedValues[i] = (byte)(255 * ((currentValue + 12) / 24));
+				byte[] PEQsChangedValues = new byte[StaticVars.PEQ_PARAMS];
+				for (byte i = 0; i < StaticVars.PEQ_PARAMS; i++) {
+					PEQsChangedValues[i] = (byte)(255 * ((PEQValues[i] + 12) / 24));
 				}
 				byte[] hardwareBuffer = new byte[13]
 				{
@@ -2229,10 +2221,9 @@ public class EQBaseController : MonoBehaviour {
 
 	public static void sendEQBypassToDSP(byte chNumber, bool EQBypass) {
 		// Convert.ToByte gives 1 when bypassed and 0 otherwise.
-		byte eqBypassValue = Convert.ToByte (EQBypass);
 		byte[] hardwareBuffer = new byte[3]
 		{
-			(byte)CmdType.CmdType_setEQBypass, chNumber, eqBypassValue
+			(byte)CmdType.CmdType_setEQBypass, chNumber, Convert.ToByte (EQBypass)
 		};
 		CommManager.sendDataToHardware (hardwareBuffer);
 	}
@@ -2267,7 +2258,7 @@ public class EQBaseController : MonoBehaviour {
 		sendPEQFreqToDSP (channel.chNumber, (byte)eqBand, PEQFreq, channel.EQLinkState);
 	}
 
-	public static void sendPEQFreqToDSP(byte chNumber, byte eqBand, int PEQFreq, byte eqType) {
+	public static void sendPEQFreqToDSP(byte chNumber, byte eqBand, int PEQFreq, byte linkState) {
 		if (!Persister.instance.txInProgress) {
 			ushort[] freqValueTemp = new ushort[1] { (ushort)PEQFreq };
 			byte[] freqValue = new byte[2];
@@ -2276,7 +2267,7 @@ public class EQBaseController : MonoBehaviour {
 			Buffer.BlockCopy (freqValueTemp, 0, freqValue, 0, 2);
 			byte[] hardwareBuffer = new byte[6]
 			{
-				(byte)CmdType.CmdType_setPEQFreq, chNumber, eqBand, freqValue[0], freqValue[1], eqType
+				(byte)CmdType.CmdType_setPEQFreq, chNumber, eqBand, freqValue[0], freqValue[1], linkState
 			};
 			CommManager.sendDataToHardware (hardwareBuffer);
 		} else {
@@ -2284,12 +2275,12 @@ public class EQBaseController : MonoBehaviour {
 		}
 	}
 
-	public static void sendPEQAllFreqsToDSP(byte chNumber, List<float> PEQFreq, byte eqType) {
+	public static void sendPEQAllFreqsToDSP(byte chNumber, List<float> PEQFreq, byte linkState) {
 		if (!Persister.instance.txInProgress) {
 			Debug.Log ("sendPEQAllFreqsToDSP() called!");
 			Persister.instance.memParamChanged = true;
             byte[] hardwareBuffer = new byte[20];
-			for (byte i = 0; i < 10; i++){
+			for (byte i = 0; i < StaticVars.PEQ_PARAMS; i++){
 				// Ten frequencies, two native-order bytes each, behind command, channel and link
 				// state: 23 bytes in all. The ushort cast drops fractional hertz.
 				ushort[] tempBuffer = new ushort[1]{ (ushort)PEQFreq[i] };
@@ -2300,7 +2291,7 @@ public class EQBaseController : MonoBehaviour {
 			}
 			byte[] hardwareBufferTmp = new byte[23]
 			{
-				(byte)CmdType.CmdType_setPEQFreqBlock, chNumber, eqType,
+				(byte)CmdType.CmdType_setPEQFreqBlock, chNumber, linkState,
 				hardwareBuffer[0], hardwareBuffer[1], hardwareBuffer[2], hardwareBuffer[3], hardwareBuffer[4],
 				hardwareBuffer[5], hardwareBuffer[6], hardwareBuffer[7], hardwareBuffer[8], hardwareBuffer[9],
 				hardwareBuffer[10], hardwareBuffer[11], hardwareBuffer[12], hardwareBuffer[13], hardwareBuffer[14],
@@ -2326,7 +2317,7 @@ public class EQBaseController : MonoBehaviour {
 		sendQFilterToDSP (channel.chNumber, (byte)eqBand, QFilter, channel.EQLinkState, mustWaitForResponse);
 	}
 
-	public static void sendQFilterToDSP(byte chNumber, byte eqBand, float QFilter, byte eqType,
+	public static void sendQFilterToDSP(byte chNumber, byte eqBand, float QFilter, byte linkState,
 		bool mustWaitForResponse) {
 		if (!Persister.instance.txInProgress) {
 			if ((mustWaitForResponse && CommManager.wasLastCmdReceivedSuccessfully) ||
@@ -2338,7 +2329,7 @@ public class EQBaseController : MonoBehaviour {
 				Buffer.BlockCopy (tmpBuffer, 0, QFilterBuffer, 0, 2);
 				byte[] hardwareBuffer = new byte[6]
 				{
-					(byte)CmdType.CmdType_setPEQQFilter, chNumber, eqBand, QFilterBuffer[0], QFilterBuffer[1], eqType
+					(byte)CmdType.CmdType_setPEQQFilter, chNumber, eqBand, QFilterBuffer[0], QFilterBuffer[1], linkState
 				};
 				CommManager.sendDataToHardware (hardwareBuffer);
 				return;
@@ -2347,11 +2338,11 @@ public class EQBaseController : MonoBehaviour {
 		Debug.Log ("ERROR!!! sendQFilterToDSP() missed!");
 	}
 
-	public static void sendPEQAllQFilterToDSP(byte chNumber, List<float> QFilter, byte eqType) {
+	public static void sendPEQAllQFilterToDSP(byte chNumber, List<float> QFilter, byte linkState) {
 		if (!Persister.instance.txInProgress) {
 			Persister.instance.memParamChanged = true;
             byte[] hardwareBuffer = new byte[20];
-			for (byte i = 0; i < 10; i++){
+			for (byte i = 0; i < StaticVars.PEQ_PARAMS; i++){
 				// Same Q-to-16-bit mapping as sendQFilterToDSP, ten bands back to back.
 				ushort[] tempBuffer = new ushort[1]{ (ushort)(((QFilter[i] - 0.25f) / 30.0f) * 65535.0f) };
 				byte[] PEQQFilter = new byte[2];
@@ -2361,7 +2352,7 @@ public class EQBaseController : MonoBehaviour {
 			}
 			byte[] hardwareBufferTemp = new byte[23]
 			{
-				(byte)CmdType.CmdType_setPEQQFilterBlock, chNumber, eqType,
+				(byte)CmdType.CmdType_setPEQQFilterBlock, chNumber, linkState,
                 hardwareBuffer[0], hardwareBuffer[1], hardwareBuffer[2], hardwareBuffer[3], hardwareBuffer[4],
 				hardwareBuffer[5], hardwareBuffer[6], hardwareBuffer[7], hardwareBuffer[8], hardwareBuffer[9],
 				hardwareBuffer[10], hardwareBuffer[11], hardwareBuffer[12], hardwareBuffer[13], hardwareBuffer[14],
