@@ -172,7 +172,7 @@ void Start()
                 {
                     // Example: size 2500 with 500 remaining gives 2000 / 2500 * 100 = 80, shown as
                     // "80".
-                    percentage = (float)(DFUFileSize - DFUFileRemainingBytes) / (float)DFUFileSize * 100;
+                    percentage = (float)(DFUFileSize - DFUFileRemainingBytes) / DFUFileSize * 100;
                     genericMessageBox.Show(JsonController.GetText(TextID.wait_BC127_upgraded, "Please wait while AC-BT24 firmware is upgraded...\n\n") + percentage.ToString("0") + "%\n\nBytes sent " + DFUFileSentBytes.ToString() + " to " + DFUFileSize.ToString());
 
                     // After the last packet, DFUFileRemainingBytes is 0.
@@ -310,7 +310,7 @@ void Start()
     /// </summary>
     public void sendDFUFile()
     {        
-        int sentControl = 0;
+        int bytesRead = 0;
         int lastPacket = 0;
         byte[] packet = new byte[dfuPacketsSize];
 
@@ -322,14 +322,14 @@ void Start()
                 {
                     try
                     {
-                        byte aux = dfuBinary.ReadByte();
+                        byte fileByte = dfuBinary.ReadByte();
                         // The checksum is a running sum of bytes read and is only logged.
-                        DFUCheckSum += aux;
-                        packet[i] = aux;
+                        DFUCheckSum += fileByte;
+                        packet[i] = fileByte;
 
                         DFUFileReadPtr++;
                         DFUFileRemainingBytes--;
-                        sentControl++;
+                        bytesRead++;
                     }
                     catch (System.IO.EndOfStreamException E)
                     {
@@ -350,12 +350,12 @@ void Start()
                 {
                     try
                     {
-                        byte aux = dfuBinary.ReadByte();
-                        DFUCheckSum += aux;
-                        lastPacketArray[i] = aux;
+                        byte fileByte = dfuBinary.ReadByte();
+                        DFUCheckSum += fileByte;
+                        lastPacketArray[i] = fileByte;
 
                         DFUFileReadPtr++;
-                        sentControl++;
+                        bytesRead++;
                     }
                     catch (System.IO.EndOfStreamException E)
                     {
@@ -375,7 +375,7 @@ void Start()
 
         // Counts bytes actually read, which is fewer than the packet length on an early end of
         // stream.
-        DFUFileSentBytes += sentControl;
+        DFUFileSentBytes += bytesRead;
 
         if (DFUFileRemainingBytes == 0)
         {

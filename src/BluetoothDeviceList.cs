@@ -191,8 +191,7 @@ public class BluetoothDeviceList : MonoBehaviour
                 {
                     Debug.Log("BDL - Update() -- Available BLE Modules: " + Persister.instance.availableBluetoothModules.Count + " PrevCount: " + Persister.instance._prevBLEDevicesCount);
 
-                    var BLEDeviceCount = Persister.instance.availableBluetoothModules.Count;
-                    Persister.instance._prevBLEDevicesCount = BLEDeviceCount;
+                    Persister.instance._prevBLEDevicesCount = Persister.instance.availableBluetoothModules.Count;
                     DeviceCountNro.text = Persister.instance._prevBLEDevicesCount.ToString();
 
                     // Clearing also drops the USB entry; show() adds it back.
@@ -430,8 +429,7 @@ public class BluetoothDeviceList : MonoBehaviour
             // options); on the next call 3 > 2, so it is skipped.
             if (DevicesList.options.Count <= Persister.instance.availableBluetoothModules.Count)
             {
-                List<string> tmpStr = new List<string> { _USBPortListName };
-                DevicesList.AddOptions(tmpStr); // If "USB" string already exists, don't add anything else...
+                DevicesList.AddOptions(new List<string> { _USBPortListName }); // If "USB" string already exists, don't add anything else...
             }
 
             // The count shown includes the USB entry.

@@ -553,25 +553,25 @@ public class BluetoothManager : MonoBehaviour
             
             // Parse Data
             dataToTransmitList.Clear();
-            dataToTransmitList.Add((byte)0x12);//Start 0x12
+            dataToTransmitList.Add((byte)commScapeChars.startByte);//Start 0x12
             int dataChk = 0;
             int dataLength = 0;
 
             dataLength = data.Length;
             for (int i = 0; i < dataLength; i++)
             {
-                if ((data[i] == 0x12) ||
-                    (data[i] == 0x13) ||
-                    (data[i] == 0x7D))
+                if ((data[i] == (byte)commScapeChars.startByte) ||
+                    (data[i] == (byte)commScapeChars.endByte) ||
+                    (data[i] == (byte)commScapeChars.escByte))
                 {
-                    dataToTransmitList.Add((byte)0x7d); //ESC character
+                    dataToTransmitList.Add((byte)commScapeChars.escByte); //ESC character
                     dataToTransmitList.Add(data[i]);
                     // The checksum uses the unescaped byte values.
-                    dataChk += (((int)data[i]));
+                    dataChk += data[i];
                 }
                 else
                 {
-                    dataToTransmitList.Add((byte)(data[i]));
+                    dataToTransmitList.Add(data[i]);
                     dataChk += data[i];
                 }
             }
@@ -592,11 +592,11 @@ public class BluetoothManager : MonoBehaviour
                 dataChk = 0;
             }
 
-            if ((dataChk == 0x12) ||
-                (dataChk == 0x13) ||
-                (dataChk == 0x7D))
+            if ((dataChk == (byte)commScapeChars.startByte) ||
+                (dataChk == (byte)commScapeChars.endByte) ||
+                (dataChk == (byte)commScapeChars.escByte))
             {
-                dataToTransmitList.Add((byte)0x7d); //ESC character
+                dataToTransmitList.Add((byte)commScapeChars.escByte); //ESC character
                 dataToTransmitList.Add((byte)dataChk);
             }
             else
@@ -604,7 +604,7 @@ public class BluetoothManager : MonoBehaviour
                 dataToTransmitList.Add((byte)dataChk);
             }
 
-            dataToTransmitList.Add((byte)0x13);//End 0x13
+            dataToTransmitList.Add((byte)commScapeChars.endByte);//End 0x13
             //------------------------------
             // Get all values and convert
             // them into a byte[] value
@@ -633,13 +633,13 @@ public class BluetoothManager : MonoBehaviour
         Debug.Log("BluetoothManager::closeHWConnection() called!");
 
         // Assumes both rtaData arrays hold at least 30 bytes.
-        for (int foo = 0; foo < 30; foo++)
+        for (int i = 0; i < 30; i++)
         {
-            Persister.instance.inputRTA.rtaData[foo] = (byte)0x00;
+            Persister.instance.inputRTA.rtaData[i] = 0;
         }
-        for (int foo = 0; foo < 30; foo++)
+        for (int i = 0; i < 30; i++)
         {
-            Persister.instance.outputRTA.rtaData[foo] = (byte)0x00;
+            Persister.instance.outputRTA.rtaData[i] = 0;
         }
 
         //----------------------------------------------

@@ -214,10 +214,9 @@ public class FWBinaryManager : MonoBehaviour
                 if(getAckState() == true)
                 {
                     // E.g. a 1000-byte image with 496 bytes left shows 50%.
-                    float completionPercent = (float)(firmwareBinarySize - firmwareBinaryRemainingBytes) / (float)firmwareBinarySize * 100f;
+                    float completionPercent = (float)(firmwareBinarySize - firmwareBinaryRemainingBytes) / firmwareBinarySize * 100f;
 
-                    string messageText = JsonController.GetText(TextID.wait_firmware_upgraded, "Please wait while firmware is upgraded...\n\n");
-                    genericMessageBox.Show(messageText + completionPercent.ToString("0") + "%");
+                    genericMessageBox.Show(JsonController.GetText(TextID.wait_firmware_upgraded, "Please wait while firmware is upgraded...\n\n") + completionPercent.ToString("0") + "%");
 
                     if(firmwareBinaryRemainingBytes > 0)
                     {
@@ -257,8 +256,7 @@ public class FWBinaryManager : MonoBehaviour
 
                 if(getAckState() == true)
                 {
-                    string messageText = JsonController.GetText(TextID.firmware_updated_successfully, "Firmware was updated successfully!\n\nPlease wait while device is reconnected...\n\nIf nothing happens after several seconds, please close and re-open the app and reboot the processor.");
-                    genericMessageBox.Show(messageText);
+                    genericMessageBox.Show(JsonController.GetText(TextID.firmware_updated_successfully, "Firmware was updated successfully!\n\nPlease wait while device is reconnected...\n\nIf nothing happens after several seconds, please close and re-open the app and reboot the processor."));
                     showMessageBoxTimeout = 8f;
 
                     state = UpdateState.reconnectToProcessor;
@@ -375,8 +373,7 @@ public class FWBinaryManager : MonoBehaviour
     /// </summary>
     public void sendFWBinary()
     {
-        // GetHashCode of an int-based enum returns its value, here 0x24.
-        int checksum = TxOpCodes.send_data.GetHashCode(); //opcode
+        int checksum = (int)TxOpCodes.send_data; //opcode
         byte length = 0;
         Byte[] txData = new Byte[255];
 
@@ -393,11 +390,11 @@ public class FWBinaryManager : MonoBehaviour
             {
                 for(int i = 3; i < 255; i++)
                 {
-                    Byte rxData = firmwareBinary.ReadByte();
+                    Byte fileByte = firmwareBinary.ReadByte();
                     
-                    checksum += rxData;
+                    checksum += fileByte;
                     
-                    txData[i] = rxData;
+                    txData[i] = fileByte;
 
                     length++;
                     firmwareBinaryReadPtr++;
@@ -408,11 +405,11 @@ public class FWBinaryManager : MonoBehaviour
             {
                 for(int i = 3; i < firmwareBinaryRemainingBytes + 3; i++)
                 {
-                    Byte rxData = firmwareBinary.ReadByte();
+                    Byte fileByte = firmwareBinary.ReadByte();
 
-                    checksum += rxData;
+                    checksum += fileByte;
 
-                    txData[i] = rxData;
+                    txData[i] = fileByte;
 
                     length++;
                     firmwareBinaryReadPtr++;
@@ -424,7 +421,7 @@ public class FWBinaryManager : MonoBehaviour
         
         txData[0] = (Byte)(length + 0x03); //length
         txData[1] = (Byte)(checksum & 0x00FF); //checksum - sum of bytes
-        txData[2] = 0x24; //opCode
+        txData[2] = (Byte)TxOpCodes.send_data; //opCode
         
         // The full 255-byte buffer is always written. After a short last chunk, zero bytes follow
         // beyond the declared length.
@@ -438,8 +435,8 @@ public class FWBinaryManager : MonoBehaviour
         // With no payload the checksum equals the opcode, so the order of bytes 1 and 2 makes no
         // difference.
         txData[0] = 0x03; //length
-        txData[1] = (Byte)TxOpCodes.ping.GetHashCode(); //opcode;
-        txData[2] = (Byte)TxOpCodes.ping.GetHashCode(); //checksum
+        txData[1] = (Byte)TxOpCodes.ping; //opcode;
+        txData[2] = (Byte)TxOpCodes.ping; //checksum
 
         USB_FTDI.instance.sendUSBData(txData, txData.Length);
     }
@@ -451,7 +448,7 @@ public class FWBinaryManager : MonoBehaviour
         // 0x45 = 0x12A, sent as 0x2A.
         int addr = 0xA000;
         firmwareBinarySize = getFirmwareImageSize();
-        int checksum = TxOpCodes.download.GetHashCode(); //opCode
+        int checksum = (int)TxOpCodes.download; //opCode
 
         checksum += ((addr >> 24) & 0xFF);
         checksum += ((addr >> 16) & 0xFF);
@@ -468,7 +465,7 @@ public class FWBinaryManager : MonoBehaviour
         byte[] txData = new byte[]{
             0x0B,
             (byte)(checksum),
-            (byte)TxOpCodes.download.GetHashCode(), //opCode
+            (byte)TxOpCodes.download, //opCode
             (byte)((addr >> 24) & 0xFF),
             (byte)((addr >> 16) & 0xFF),
             (byte)((addr >> 8) & 0xFF),
@@ -487,8 +484,8 @@ public class FWBinaryManager : MonoBehaviour
         Byte[] txData = new Byte[3];
 
         txData[0] = 0x03; //length
-        txData[1] = (Byte)TxOpCodes.reset.GetHashCode(); //opcode;
-        txData[2] = (Byte)TxOpCodes.reset.GetHashCode(); //checksum
+        txData[1] = (Byte)TxOpCodes.reset; //opcode;
+        txData[2] = (Byte)TxOpCodes.reset; //checksum
         
         USB_FTDI.instance.sendUSBData(txData, txData.Length);
     }

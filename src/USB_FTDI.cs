@@ -112,9 +112,9 @@ public class USB_FTDI : MonoBehaviour {
         // reassembled.
         if(USBPort != null && USBPort.IsOpen == true)
         {
-            int rxDataLength = USBPort.BytesToRead;
+            int bytesToRead = USBPort.BytesToRead;
 
-            if(rxDataLength > 0)
+            if(bytesToRead > 0)
             {
                 //EXPERIMENTAL
                 if(CommManager.firmwareUpgradeMode == true)
@@ -128,7 +128,7 @@ public class USB_FTDI : MonoBehaviour {
                     return;
                 }
 
-                processRxData_DMProtocol(rxDataLength);
+                processRxData_DMProtocol(bytesToRead);
             }
         }
     }
@@ -141,9 +141,7 @@ public class USB_FTDI : MonoBehaviour {
 
         // Scanning only covers the Mac and Unix platform IDs plus raw value 128. On any other
         // platform nothing is opened.
-        PlatformID plt = System.Environment.OSVersion.Platform;
-
-        switch(plt)
+        switch(Environment.OSVersion.Platform)
         {
             case PlatformID.MacOSX:
             case PlatformID.Unix:
@@ -226,11 +224,11 @@ public class USB_FTDI : MonoBehaviour {
 
         rxData = Convert.ToByte(USBPort.ReadByte());
 
-        if(rxData == 0xCC) //ACK
+        if(rxData == (byte)FWBinaryManager.RxOpCodes.ack)
         {
             FWBinaryManager.receivedAck = true;
         }
-        else if(rxData == 0x33) //NAK
+        else if(rxData == (byte)FWBinaryManager.RxOpCodes.nak)
         {
             FWBinaryManager.receivedNak = true;
         }
@@ -263,9 +261,9 @@ public class USB_FTDI : MonoBehaviour {
         }
     }
 
-    void processRxData_DMProtocol(int rxDataLength)
+    void processRxData_DMProtocol(int bytesToRead)
     {
-        for(int i = 0; i < rxDataLength; i++)
+        for(int i = 0; i < bytesToRead; i++)
         {
             Byte rxData;
 
@@ -321,24 +319,24 @@ public class USB_FTDI : MonoBehaviour {
         // passes, since 61 / 3 = 20.
         if(_rxSuccessful == true)
         {
-            int i = 0, n = 0;
+            int i = 0, packetChk = 0;
 
             for(i = 0; i < _rxDataLength - 1; i++)
             {
-                n += _rxUSB[i];
+                packetChk += _rxUSB[i];
             }
 
             // A frame holding only the checksum byte expects 0.
             if((_rxDataLength - 1) != 0)
             {
-                n = n / (_rxDataLength - 1);
+                packetChk = packetChk / (_rxDataLength - 1);
             }
             else
             {
-                n = 0;
+                packetChk = 0;
             }
 
-            if(_rxDataLength > 0 && n == _rxUSB[_rxDataLength - 1])
+            if(_rxDataLength > 0 && packetChk == _rxUSB[_rxDataLength - 1])
             {
                 // The length passed on still includes the trailing checksum byte.
                 CommManager.processCmd(_rxDataLength, _rxUSB);
