@@ -566,9 +566,8 @@ public class CommManager : MonoBehaviour
             Debug.LogWarning("CommManager >> unknown product: " + product);
         }
 
-        // Read after the product change, whose default values would reset them (mended: they were
-        // read before it, so another product's unit showed "Memory 1".."Memory 4").
-        for (int m = 0; m < 4; m++, i += 24)
+        // Read after the product change, whose default values would reset them.
+        for (int m = 0; m < Memory.cMaxMemoryPresets; m++, i += 24)
         {
             string name = readText(r, i, 24);
             Persister.instance.memoriesNames[m] = (name != "") ? name : JsonController.GetText(TextID.memory_lowercase, "Memory") + " " + (m + 1);
@@ -820,13 +819,13 @@ public class CommManager : MonoBehaviour
 
         if (cmd == StaticVars.CMD_WRITE_CHANNEL_LINKING)
         {
-            ChLinking l = MemoriesModifier.currentChLinking;
+            ChLinking linking = MemoriesModifier.currentChLinking;
             bool on = p[2] != 0;
-            if (ch == StaticVars.LINK_12_34_INDEX) l.link12_34 = on;
-            else if (ch == StaticVars.LINK_56_78_INDEX) l.link56_78 = on;
-            else if (ch == StaticVars.LINK_9_10_INDEX) l.link9_10 = on;
-            else if (ch == StaticVars.LINK_34_56_INDEX) l.link34_56 = on;
-            else if (ch == StaticVars.LINK_7_8_INDEX) l.link7_8 = on;
+            if (ch == StaticVars.LINK_12_34_INDEX) linking.link12_34 = on;
+            else if (ch == StaticVars.LINK_56_78_INDEX) linking.link56_78 = on;
+            else if (ch == StaticVars.LINK_9_10_INDEX) linking.link9_10 = on;
+            else if (ch == StaticVars.LINK_34_56_INDEX) linking.link34_56 = on;
+            else if (ch == StaticVars.LINK_7_8_INDEX) linking.link7_8 = on;
             return;
         }
 
@@ -876,20 +875,20 @@ public class CommManager : MonoBehaviour
                 o.accubassBypassOn = p[2] != 0;
                 break;
             case (byte)CmdType.CmdType_setEQGains:
-                for (int b = 0; b < StaticVars.EQ_PARAMS_IN_PRESET; b++)
-                    (right ? o.EQValuesRight : o.EQValuesLeft)[b] = decodeByte(p[3 + b], -12f, 12f, eqByte);
+                for (int band = 0; band < StaticVars.EQ_PARAMS_IN_PRESET; band++)
+                    (right ? o.EQValuesRight : o.EQValuesLeft)[band] = decodeByte(p[3 + band], -12f, 12f, eqByte);
                 break;
             case (byte)CmdType.CmdType_setPEQGains:
-                for (int b = 0; b < StaticVars.PEQ_PARAMS; b++)
-                    (right ? o.PEQValuesRight : o.PEQValuesLeft)[b] = decodeByte(p[3 + b], -12f, 12f, eqByte);
+                for (int band = 0; band < StaticVars.PEQ_PARAMS; band++)
+                    (right ? o.PEQValuesRight : o.PEQValuesLeft)[band] = decodeByte(p[3 + band], -12f, 12f, eqByte);
                 break;
             case (byte)CmdType.CmdType_setPEQFreqBlock:
-                for (int b = 0; b < StaticVars.PEQ_PARAMS; b++)
-                    (right ? o.PEQFrequencyRight : o.PEQFrequencyLeft)[b] = p[3 + 2 * b] | (p[4 + 2 * b] << 8);
+                for (int band = 0; band < StaticVars.PEQ_PARAMS; band++)
+                    (right ? o.PEQFrequencyRight : o.PEQFrequencyLeft)[band] = p[3 + 2 * band] | (p[4 + 2 * band] << 8);
                 break;
             case (byte)CmdType.CmdType_setPEQQFilterBlock:
-                for (int b = 0; b < StaticVars.PEQ_PARAMS; b++)
-                    (right ? o.QValuesRight : o.QValuesLeft)[b] = decodeQ(p[3 + 2 * b] | (p[4 + 2 * b] << 8));
+                for (int band = 0; band < StaticVars.PEQ_PARAMS; band++)
+                    (right ? o.QValuesRight : o.QValuesLeft)[band] = decodeQ(p[3 + 2 * band] | (p[4 + 2 * band] << 8));
                 break;
             case (byte)CmdType.CmdType_setEQBypass:
                 o.EQBypass = p[2] != 0;

@@ -59,8 +59,7 @@ public class JSONReader : MonoBehaviour {
 
         // The asset must exist and hold a top-level "devices" array; otherwise this throws.
         TextAsset textFile = (TextAsset)Resources.Load(configFileName, typeof(TextAsset));
-        string fileText = textFile.text;
-        JsonData jsonDeviceList = JsonMapper.ToObject(fileText)["devices"];
+        JsonData jsonDeviceList = JsonMapper.ToObject(textFile.text)["devices"];
 
         for (int i = 0; i < jsonDeviceList.Count; i++) {
             devices.Add(ReadDevice(jsonDeviceList[i]));
@@ -74,8 +73,7 @@ public class JSONReader : MonoBehaviour {
     public Device readSpecificDevice(int index)
     {
         TextAsset textFile = (TextAsset)Resources.Load(configFileName, typeof(TextAsset));
-        string fileText = textFile.text;
-        JsonData jsonDeviceList = JsonMapper.ToObject(fileText)["devices"];
+        JsonData jsonDeviceList = JsonMapper.ToObject(textFile.text)["devices"];
 
         if(index < devices.Count)
         {

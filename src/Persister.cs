@@ -199,8 +199,8 @@ public class Persister : MonoBehaviour {
             channel.muteOnRight = false;
             channel.monoOn = false;
             channel.ACR3LevelOn = false;
-            channel.ADSOutputRoutingLeft = 0;
-            channel.ADSOutputRoutingRight = 0;
+            channel.ADSOutputRoutingLeft = StaticVars.ADS_OUT_CHANNEL_NOT_USED;
+            channel.ADSOutputRoutingRight = StaticVars.ADS_OUT_CHANNEL_NOT_USED;
 
             channel.accubassLevel = 0;
             channel.accubassThres = 0;
@@ -425,12 +425,12 @@ public class Persister : MonoBehaviour {
     /// One attribute per public field that is set; arrays and lists are written as ';'-separated
     /// values.
     /// </summary>
-    private static XElement writeFields(string name, object obj)
+    private static XElement writeFields(string name, object source)
     {
         XElement element = new XElement(name);
-        foreach (FieldInfo field in obj.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+        foreach (FieldInfo field in source.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
         {
-            object value = field.GetValue(obj);
+            object value = field.GetValue(source);
             if (value is IList list)
             {
                 string[] items = new string[list.Count];
@@ -452,15 +452,15 @@ public class Persister : MonoBehaviour {
     /// Arrays and lists keep their length and are filled element by element. A field with no
     /// attribute (a null string when written) keeps its value.
     /// </summary>
-    private static void readFields(XElement element, object obj)
+    private static void readFields(XElement element, object target)
     {
-        foreach (FieldInfo field in obj.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+        foreach (FieldInfo field in target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
         {
             XAttribute attribute = element.Attribute(field.Name);
             if (attribute == null)
                 continue;
 
-            object value = field.GetValue(obj);
+            object value = field.GetValue(target);
             if (value is IList list)
             {
                 Type itemType = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType.GetGenericArguments()[0];
@@ -472,7 +472,7 @@ public class Persister : MonoBehaviour {
             }
             else
             {
-                field.SetValue(obj, Convert.ChangeType(attribute.Value, field.FieldType, CultureInfo.InvariantCulture));
+                field.SetValue(target, Convert.ChangeType(attribute.Value, field.FieldType, CultureInfo.InvariantCulture));
             }
         }
     }

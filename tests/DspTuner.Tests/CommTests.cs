@@ -4,7 +4,7 @@ using UnityEngine.UI;
 
 namespace DspTuner.Tests;
 
-/// <summary>Jobs 2, 3, 5 to 9, 16, 19, 20, 25, 26, 30 and 31: talking to the processor over USB and Bluetooth.</summary>
+/// <summary>Talking to the processor over USB and Bluetooth.</summary>
 public class CommTests
 {
     /// <summary>Frames until the unit answers alive, its parameters are read and the please-wait box is gone.</summary>

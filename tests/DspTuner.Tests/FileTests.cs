@@ -6,7 +6,7 @@ using UnityEngine.UI;
 
 namespace DspTuner.Tests;
 
-/// <summary>Jobs 17 and 18: site files and RTA files.</summary>
+/// <summary>Site files and RTA files.</summary>
 public class FileTests
 {
     /// <summary>Input gain, EQ band 4 of output 1-2 and the name of memory 2, through their controls.</summary>

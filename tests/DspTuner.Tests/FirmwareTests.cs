@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace DspTuner.Tests;
 
-/// <summary>Jobs 22, 23 and 24: the processor's firmware over USB, the auto-update prompt, the Bluetooth module's DFU.</summary>
+/// <summary>The processor's firmware over USB, the auto-update prompt, the Bluetooth module's DFU.</summary>
 public class FirmwareTests : IDisposable
 {
     public FirmwareTests() => Environment.SetEnvironmentVariable("DSP_CLOUD_URL", CloudService.Start());

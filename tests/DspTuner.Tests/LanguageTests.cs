@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 namespace DspTuner.Tests;
 
-/// <summary>Job 21: Tools → Language reloads MainScene in the chosen language.</summary>
+/// <summary>Tools → Language reloads MainScene in the chosen language.</summary>
 public class LanguageTests
 {
     [Fact]

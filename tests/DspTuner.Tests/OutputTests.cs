@@ -5,7 +5,7 @@ using UnityEngine.UI.Extensions;
 
 namespace DspTuner.Tests;
 
-/// <summary>Jobs 10 to 15: the output panel's EQ, PEQ, auto EQ, RTA, crossover/delay/180° and all-pass.</summary>
+/// <summary>The output panel's EQ, PEQ, auto EQ, RTA, crossover/delay/180° and all-pass.</summary>
 public class OutputTests
 {
     private const string DelayUnitMenu = "Change output delay unit (in > cm > mS)";
@@ -350,11 +350,11 @@ public class OutputTests
         using var app = Usb();
         ProcessorUnit unit = Online();
         EQBaseController eq = ShowOutputEQ();
-        CrossoverOutDelayModifier x = App.Find<CrossoverOutDelayModifier>("OutputPanel/Crossover");
-        x.xoverSlider.maxSlider.value = CrossoverOutDelayModifier.frequencyToSlider(1200);
-        x.xoverSlider.minSlider.value = CrossoverOutDelayModifier.frequencyToSlider(1050);
+        CrossoverOutDelayModifier crossover = App.Find<CrossoverOutDelayModifier>("OutputPanel/Crossover");
+        crossover.xoverSlider.maxSlider.value = CrossoverOutDelayModifier.frequencyToSlider(1200);
+        crossover.xoverSlider.minSlider.value = CrossoverOutDelayModifier.frequencyToSlider(1050);
         App.Run();
-        Assert.Equal("1050 Hz", x.xoverLowText.text);
+        Assert.Equal("1050 Hz", crossover.xoverLowText.text);
 
         MessageBox error = RunAutoEQ(eq, "No EQ bands are included within the XOver freqs.");
         Assert.Equal("OK", error.centerButton.GetComponentInChildren<Text>().text);
@@ -429,20 +429,20 @@ public class OutputTests
         Assert.Contains(App.Boxes(), b => b.messageToShow.text.StartsWith("Please wait"));
         ProcessorUnit unit = Online();
         ShowOutputEQ();
-        CrossoverOutDelayModifier x = App.Find<CrossoverOutDelayModifier>("OutputPanel/Crossover");
+        CrossoverOutDelayModifier crossover = App.Find<CrossoverOutDelayModifier>("OutputPanel/Crossover");
 
-        x.xoverSlider.minSlider.value = 0.3f;
-        x.xoverSlider.maxSlider.value = 0.8f;
-        x.lowSlopeDropdown.value = 3;
-        x.leftDelaySlider.value = 1f;
-        x.right180Btn.onClick.Invoke();
+        crossover.xoverSlider.minSlider.value = 0.3f;
+        crossover.xoverSlider.maxSlider.value = 0.8f;
+        crossover.lowSlopeDropdown.value = 3;
+        crossover.leftDelaySlider.value = 1f;
+        crossover.right180Btn.onClick.Invoke();
         App.Run();
 
-        Assert.Equal("159 Hz", x.xoverLowText.text);
-        Assert.Equal("5024 Hz", x.xoverHighText.text);
-        Assert.Equal("24 dB/oct", x.lowSlopeDropdown.captionText.text);
-        Assert.Equal("13.5 in", x.leftText.text);
-        Assert.Equal(StaticVars.UI_BLUE, x.right180Btn.image.color);
+        Assert.Equal("159 Hz", crossover.xoverLowText.text);
+        Assert.Equal("5024 Hz", crossover.xoverHighText.text);
+        Assert.Equal("24 dB/oct", crossover.lowSlopeDropdown.captionText.text);
+        Assert.Equal("13.5 in", crossover.leftText.text);
+        Assert.Equal(StaticVars.UI_BLUE, crossover.right180Btn.image.color);
         Assert.Equal(new byte[] { 33, 0, 0, 159 }, unit.Param(33, 0));
         Assert.Equal(new byte[] { 34, 0, 5024 >> 8, 5024 & 0xFF }, unit.Param(34, 0));
         Assert.Equal(new byte[] { 35, 0, 3, 0 }, unit.Param(35, 0));
@@ -451,16 +451,16 @@ public class OutputTests
 
         HeaderPanel header = App.Find<HeaderPanel>();
         App.Pick(header.ToolsDropdown, DelayUnitMenu);
-        Assert.Equal("34.3 cm", x.leftText.text);
+        Assert.Equal("34.3 cm", crossover.leftText.text);
         App.Pick(header.ToolsDropdown, DelayUnitMenu); // the same entry again
-        Assert.Equal("1.0 ms", x.leftText.text);
-        Type(x.rightText, "2.5 ms");
-        Assert.Equal(2.5f, x.rightDelaySlider.value);
+        Assert.Equal("1.0 ms", crossover.leftText.text);
+        Type(crossover.rightText, "2.5 ms");
+        Assert.Equal(2.5f, crossover.rightDelaySlider.value);
         Assert.Equal(new byte[] { 36, 0, 1, 0, 250 }, unit.Param(36, 0, 1));
         App.Pick(header.ToolsDropdown, DelayUnitMenu);
-        Assert.Equal("33.8 in", x.rightText.text);
-        Type(x.rightText, "far");
-        Assert.Equal("33.8 in", x.rightText.text);
+        Assert.Equal("33.8 in", crossover.rightText.text);
+        Type(crossover.rightText, "far");
+        Assert.Equal("33.8 in", crossover.rightText.text);
         Assert.Empty(Player.Exceptions);
     }
 
@@ -473,17 +473,17 @@ public class OutputTests
         ShowOutputEQ();
         App.Find<ViewSelectorPanel>().channelDropdown.value = 4;
         App.Run();
-        CrossoverOutDelayModifier x = App.Find<CrossoverOutDelayModifier>("OutputPanel/Crossover");
-        Assert.True(x.mono.activeSelf);
-        Assert.False(x.stereo.activeSelf);
+        CrossoverOutDelayModifier crossover = App.Find<CrossoverOutDelayModifier>("OutputPanel/Crossover");
+        Assert.True(crossover.mono.activeSelf);
+        Assert.False(crossover.stereo.activeSelf);
         Assert.False(App.Find<OutputAllPassModifier>("OutputPanel/AllPass").rightSide.activeSelf);
 
-        x.monoDelaySlider.value = 2f;
-        x.mono180degBtn.onClick.Invoke();
+        crossover.monoDelaySlider.value = 2f;
+        crossover.mono180degBtn.onClick.Invoke();
         App.Run();
 
-        Assert.Equal("27.0 in", x.monoText.text);
-        Assert.Equal(StaticVars.UI_BLUE, x.mono180degBtn.image.color);
+        Assert.Equal("27.0 in", crossover.monoText.text);
+        Assert.Equal(StaticVars.UI_BLUE, crossover.mono180degBtn.image.color);
         Assert.Equal(new byte[] { 36, 4, 0, 0, 200 }, unit.Param(36, 4, 0));
         Assert.Equal(new byte[] { 38, 4, 0, 1 }, unit.Param(38, 4, 0));
     }

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace DspTuner.Tests;
 
-/// <summary>Jobs 27, 28 and 29: Help and About, the bug report form and its upload, session logs.</summary>
+/// <summary>Help and About, the bug report form and its upload, session logs.</summary>
 public class ReportTests : IDisposable
 {
     public ReportTests() => Environment.SetEnvironmentVariable("DSP_CLOUD_URL", CloudService.Start());

@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 namespace DspTuner.Tests;
 
-/// <summary>The rules the jobs rest on: framing, the device list, texts, message boxes, range sliders.</summary>
+/// <summary>The rules the screens rest on: framing, the device list, texts, message boxes, range sliders.</summary>
 public class RuleTests
 {
     [Fact]
@@ -14,12 +14,12 @@ public class RuleTests
         ProcessorUnit unit = ProcessorUnit.Current;
         unit.Received.Clear();
 
-        byte[] name = new byte[26];
-        name[0] = 30; name[1] = 1; name[2] = 0x12; name[3] = 0x13; name[4] = 0x7D; name[5] = (byte)'A';
-        CommManager.sendDataToHardware(name, true);
+        byte[] command = new byte[26];
+        command[0] = 30; command[1] = 1; command[2] = 0x12; command[3] = 0x13; command[4] = 0x7D; command[5] = (byte)'A';
+        CommManager.sendDataToHardware(command, true);
         App.Run(0.2f);
 
-        Assert.Equal(name, unit.Received.Single(p => p[0] == 30));
+        Assert.Equal(command, unit.Received.Single(p => p[0] == 30));
         Assert.True(CommManager.wasLastCmdReceivedSuccessfully);
         Assert.Equal("\u0012\u0013}A", unit.MemoryNames[1]);
     }

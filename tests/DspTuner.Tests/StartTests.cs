@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 namespace DspTuner.Tests;
 
-/// <summary>Jobs 1, 4 and 32: the start, the product dropdown offline, views and panels.</summary>
+/// <summary>The start, the product dropdown offline, views and panels.</summary>
 public class StartTests
 {
     [Fact]
